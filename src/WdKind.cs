@@ -1,0 +1,6 @@
+namespace HostToolkit;
+
+/// <summary>
+/// None is the default value zero.
+/// </summary>
+internal enum WdKind { None, Enemy, Player, Head, Valuable }
