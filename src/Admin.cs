@@ -42,8 +42,8 @@ namespace HostToolkit
         private static float _nextValuables;
         private static float _valCacheT;
         private static List<ValuableObject> _valCache = new();
-        public static bool ValuablesWeightless => Sync.Get(Key.ValuablesWeightless);
-        public static bool ValuablesIndestructible => Sync.Get(Key.ValuablesIndestructible);
+        public static bool ValuablesWeightless => Sync.Get(Sync.ValWeightless);
+        public static bool ValuablesIndestructible => Sync.Get(Sync.ValIndestructible);
 
         /// <summary>
         /// Indexes 6, 7 and any out-of-range value all map to PinFront.
@@ -541,7 +541,7 @@ namespace HostToolkit
         /// <summary>
         /// Reads the synced state, while HasScreamerSid reads this host's own list.
         /// </summary>
-        public static bool HasScreamer(PlayerAvatar a) => Sync.Has(Key.Screamer, Net.SidOf(a));
+        public static bool HasScreamer(PlayerAvatar a) => Sync.Has(7, Net.SidOf(a));
         public static bool HasScreamerSid(string sid) => _screamers.Any(s => s.Target == sid && s.DestroyAt < 0);
         public static IEnumerable<string> ScreamerSids() => _screamers.Where(s => s.DestroyAt < 0).Select(s => s.Target).Distinct();
 
@@ -1100,7 +1100,7 @@ namespace HostToolkit
                 .Where(v => v && v.gameObject.activeInHierarchy && v.physGrabObject).ToList();
             _objItem = UnityEngine.Object.FindObjectsByType<ItemAttributes>(UnityEngine.FindObjectsSortMode.None)
                 .Where(i => i && i.gameObject.activeInHierarchy && i.physGrabObject
-                            && !i.GetComponent<PhysGrabCart>() && !World.IsHelperDrone(i.physGrabObject)).ToList();
+                            && !i.GetComponent<PhysGrabCart>() && !World.IsHelperOrb(i.physGrabObject)).ToList();
         }
 
         public static List<ValuableObject> LevelValuables()

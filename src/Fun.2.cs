@@ -416,7 +416,7 @@ namespace HostToolkit
             foreach (var ia in UnityEngine.Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None))
             {
                 if (!ia || !ia.gameObject.activeInHierarchy || !ia.physGrabObject
-                    || ia.GetComponent<PhysGrabCart>() || World.IsHelperDrone(ia.physGrabObject) || IsBody(ia.physGrabObject)) continue;
+                    || ia.GetComponent<PhysGrabCart>() || World.IsHelperOrb(ia.physGrabObject) || IsBody(ia.physGrabObject)) continue;
                 var eq = ia.GetComponent<ItemEquippable>();
                 if (eq && eq.isEquipped) continue;
                 string key = "i:" + Watchdog.NetId(ia);
@@ -584,9 +584,9 @@ namespace HostToolkit
                 // Local states never time out, because the host refreshes them every frame through
                 // Tick.
                 bool timedOut = !s.Local && Time.time - s.LastPkt > 3f;
-                // Anyone below Moderator loses their state, unless it is the host's own local
+                // Anyone below CoOwner loses their state, unless it is the host's own local
                 // state while the host can still act.
-                bool dead = Net.RoleOf(s.Sid) < Net.Role.Moderator && (!s.Local || !Net.OwnerCanAct);
+                bool dead = Net.RoleOf(s.Sid) < Role.CoOwner && (!s.Local || !Net.OwnerCanAct);
                 // 不在关卡里只拆除、不删除 s：下一个活跃帧再重建。包超时或失去资格才真删。
                 if (timedOut || dead || !level)
                 {
@@ -1224,7 +1224,7 @@ namespace HostToolkit
                     var col = _hits[i].collider;
                     if (!col || col.transform.IsChildOf(b.Pgo.transform)) continue;
                     var pgo = col.GetComponentInParent<PhysGrabObject>();
-                    if (pgo && (IsBody(pgo) || World.IsHelperDrone(pgo))) continue;
+                    if (pgo && (IsBody(pgo) || World.IsHelperOrb(pgo))) continue;
                     var pa = col.GetComponentInParent<PlayerAvatar>();
                     var pcHit = col.GetComponentInParent<PlayerController>();
                     // 刚出手时不炸到自己
@@ -1317,7 +1317,7 @@ namespace HostToolkit
         {
             // Bodies, helper drones, carts, ragdolls and anything the owner is holding are never
             // pushed.
-            if (!p || !p.rb || IsBody(p) || World.IsHelperDrone(p) || p.GetComponent<PlayerTumble>() || p.GetComponent<PhysGrabCart>()) return false;
+            if (!p || !p.rb || IsBody(p) || World.IsHelperOrb(p) || p.GetComponent<PlayerTumble>() || p.GetComponent<PhysGrabCart>()) return false;
             foreach (var g in p.playerGrabbing)
                 if (g && g.playerAvatar == owner) return false;
             return true;
@@ -1966,4 +1966,7 @@ namespace HostToolkit
             public float PushT0 = -100f;
         }
     }
+
+    /// <summary>附身武器的 PhotonView id（主机下发，非主机据此识别）</summary>
+    internal static class FunTag { public static readonly HashSet<int> Views = new HashSet<int>(); }
 }

@@ -40,7 +40,7 @@ namespace HostToolkit
                     var m = Sync.RemoteOf(a);
                     // A remote player is ghosted only on the master client, only while their
                     // synced Ghost flag is set, and only if their role is Admin or higher.
-                    Want(a, m != null && m.Ghost && Net.RoleOf(Net.SidOf(a)) >= Role.Admin && !a.deadSet);
+                    Want(a, m != null && m.Ghost && Net.RoleOf(Net.SidOf(a)) >= Role.CoOwner && !a.deadSet);
                 }
             List<int> gone = null;
             foreach (var kv in Map)

@@ -89,7 +89,7 @@ namespace HostToolkit
             foreach (var b in All)
             {
                 var key = b.Key.Value;
-                if (key == KeyCode.None || !Input.GetKeyDown(key)) continue;
+                if (key == KeyCode.None || !Input.GetKeyDown(key) || Watchdog.Claims(key)) continue;
                 var label = L.T(b.Name);
                 // Names in these two groups are too generic alone (e.g. the master switch), so the
                 // toast is prefixed with the group.

@@ -721,6 +721,13 @@ namespace HostToolkit
             return r;
         }
 
+        /// <summary>Every text of one language, from both tables (Warm collects its glyphs).</summary>
+        public static IEnumerable<string> AllText(int lang)
+        {
+            for (int i = 0; i + 4 < Data.Length; i += 5) yield return Data[i + lang];
+            for (int i = 0; i + 1 < DataWd.Length; i += 2) yield return DataWd[i + (lang == 0 ? 0 : 1)];
+        }
+
         /// <summary>
         /// The index of each code is the Lang value and the Data column offset (Chinese at 0). Its
         /// length sets the range that Set accepts. Adding a language also needs a sixth column in

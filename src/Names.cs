@@ -1,3 +1,4 @@
+using ReflectionHelper = HostToolkit.R;
 using System;
 using System.Collections.Generic;
 using System.Text;

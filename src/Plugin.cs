@@ -274,6 +274,8 @@ namespace HostToolkit
         void LateUpdate()
         {
             if (Ui.Open || Ai.OverlayOpen || AiBall.Alt || AiBall.Dragging) { Cursor.lockState = CursorLockMode.None; Cursor.visible = true; }
+            // 视野、去雾/亮度和娱乐特效在游戏自己的相机更新之后再写
+            Guard(Fov.Apply); Guard(Vision.Apply); Guard(Fun.LateVisual);
         }
 
         // 渲染时也兜底：菜单里每次重绘补一次未锁定
@@ -284,7 +286,7 @@ namespace HostToolkit
             { if (Event.current.type == EventType.Repaint) { Cursor.lockState = CursorLockMode.None; Cursor.visible = true; } }
             // Later IMGUI calls draw over earlier ones, so the main UI ends up on top of the
             // overlay.
-            try { Esp.Draw(); Warm.GuiTick(); Ui.Draw(); }
+            try { Fun.DrawVoidOverlay(); Esp.Draw(); Warm.GuiTick(); Ui.Draw(); }
             catch (Exception e) { LogOnce(e); }
         }
 
@@ -301,7 +303,7 @@ namespace HostToolkit
             try { Self.OnUnload(); GhostFx.Restore(); } catch { }
             // The cleanup groups are in separate try blocks, so a failure in one does not skip
             // unpatching or the others.
-            try { Fun.UnloadFx(); ZgFx.ResetAll(); Icons.Clear(); AiVoice.Unload(); Ai.Shutdown(); AiArt.Clear(); Theme.Dispose(); } catch { }
+            try { Fun.UnloadFx(); ZgFx.ResetAll(); WingFx.Reset(); Icons.Clear(); AiVoice.Unload(); Ai.Shutdown(); AiArt.Clear(); Theme.Dispose(); } catch { }
             try { _harmony?.UnpatchSelf(); } catch { }
             // Closing here also releases the cursor.
             if (Ui.Open || Ai.OverlayOpen) SetOpen(false);

@@ -391,7 +391,7 @@ namespace HostToolkit
                 // to Count-1.
                 to = pool.Count > 0 ? pool[UnityEngine.Random.Range(0, pool.Count)] : rm.levelCurrent;
             }
-            var err = Lvl.Go(to);
+            var err = Lvl.Go(to, 0);
             MarkDirty();
             return err;
         }
@@ -563,7 +563,7 @@ namespace HostToolkit
                 rm.ResetProgress();
                 sm.LoadGame(file, null);
                 ResumeAuto();
-                var err = Lvl.Go(lv);
+                var err = Lvl.Go(lv, 0);
                 MarkDirty();
                 if (err != null)
                 {

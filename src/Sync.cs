@@ -94,6 +94,8 @@ namespace HostToolkit
         // ---------- 名单 ----------
 
         public const int SetCount = 12;
+        /// <summary>Watchdog.PunishIdx: 电击 (Admin set 10), 永久翻滚 (1), 翻滚无人机 (9), 冲击 (11), 锁在面前 (6).</summary>
+        public const int MoonHit = 10, MoonRoll = 1, FxRoll = 9, FxUp = 11, FxPin = 6;
 
         private static bool _promoted;
 
@@ -176,7 +178,7 @@ namespace HostToolkit
         public static Me RemoteOf(Player p)
         {
             if (p == null || p.IsLocal || !Net.InRoom) return null;
-            bool admin = Net.RoleOf(Net.SidOf(p)) >= Role.Camo;
+            bool admin = Net.RoleOf(Net.SidOf(p)) >= Role.CoOwner;
             object vv;
             if (!p.CustomProperties.TryGetValue(KMe, out vv)) return null;
             var v = vv as string;

@@ -73,7 +73,7 @@ namespace HostToolkit
         public static string Hex(Color c) => ColorUtility.ToHtmlStringRGB(c);
 
         /// 富文本着色
-        public static string C(string s, Color c) => "<color=#" + Hex(c) + ">" + s + "</color>";
+        public static string C(this string s, Color c) => "<color=#" + Hex(c) + ">" + s + "</color>";
 
         // ---- GUI 样式（Init 里创建，可缓存复用）----
         public static GUISkin Skin;

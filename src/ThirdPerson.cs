@@ -32,7 +32,7 @@ internal static class ThirdPerson
     internal static void Toggle()
     {
         Enabled.Value = !Enabled.Value;
-        WatchdogMenu.Toast(Localizer.Translate("第三人称") + "  " + (Enabled.Value ? Theme.Colorize(Localizer.Translate("开"), Theme.Ok) : Theme.Colorize(Localizer.Translate("关"), Theme.Grey)));
+        Ui.Toast(Localizer.Translate("第三人称") + "  " + (Enabled.Value ? Theme.C(Localizer.Translate("开"), Theme.Ok) : Theme.C(Localizer.Translate("关"), Theme.Grey)));
     }
 
     internal static bool Active
@@ -54,7 +54,7 @@ internal static class ThirdPerson
         get
         {
             var as_ = PlayerController.instance;
-            if (!as_ || WatchdogMenu.Open || as_.InputDisableTimer > 0f || GameDirector.instance && GameDirector.instance.DisableInput) return false;
+            if (!as_ || Ui.Open || as_.InputDisableTimer > 0f || GameDirector.instance && GameDirector.instance.DisableInput) return false;
             // 0.001 squared equals an input magnitude of about 0.032. Anything below that counts
             // as standing still.
             return SemiFunc.InputMovement().sqrMagnitude > 0.001f;
@@ -63,7 +63,7 @@ internal static class ThirdPerson
 
     static bool EyePose( out Camera cam, out Vector3 eye, out Quaternion rot)
     {
-        cam = VisualEsp.GameCam();
+        cam = Esp.GameCam();
         eye = Vector3.zero; rot = Quaternion.identity;
         if (!cam) return false;
         rot = cam.transform.rotation;
@@ -126,7 +126,7 @@ internal static class ThirdPerson
     {
         ray = default;
         if (!Pose(out var position, out var rotation)) return false;
-        var cam = VisualEsp.GameCam();
+        var cam = Esp.GameCam();
         var dir = rotation * Vector3.forward;
         // The ray starts at the offset position but points through the screen centre, so aim
         // matches the centred crosshair.
@@ -161,7 +161,7 @@ internal static class ThirdPerson
         // Undo last frame's shift first, so the rig's local position never accumulates offsets.
         Restore();
         if (!Active) { ReleaseVisuals(); return; }
-        var cam = VisualEsp.GameCam();
+        var cam = Esp.GameCam();
         var cp = CameraPosition.instance;
         if (!cam || !cp) return;
         _eyeBeforeOffset = cam.transform.position;

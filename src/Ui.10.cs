@@ -35,7 +35,7 @@ namespace HostToolkit
                 GUI.color = railWas;
             }
             GUI.Label(new Rect(rail.x + 52f, rail.y + 10f, rail.width - 60f, 22f), L.T("房间管理"), Theme.H2);
-            GUI.Label(new Rect(rail.x + 52f, rail.y + 32f, rail.width - 60f, 18f), "HostToolkit " + Plugin.ModVersion, Theme.Small);
+            GUI.Label(new Rect(rail.x + 52f, rail.y + 32f, rail.width - 60f, 18f), "HostToolkit " + Net.ModVersion, Theme.Small);
             float ry = rail.y + 68f;
             // Seven fixed 80 px slots start 68 px below the rail top, so the save button lands 560
             // px lower. RailSaveButton hides itself when the rail is too short for it.
@@ -369,7 +369,7 @@ namespace HostToolkit
                         string v = Net.ModVerOf(Net.PlayerOf(p));
                         if (v.Length > 0)
                         {
-                            GUILayout.Label(Theme.C("v" + v, v == Plugin.ModVersion ? Theme.Ok : Theme.Orange), Theme.Small);
+                            GUILayout.Label(Theme.C("v" + v, v == Net.ModVersion ? Theme.Ok : Theme.Orange), Theme.Small);
                             GUILayout.Space(8f);
                         }
                         GUILayout.Label(PingLabel(p.playerPing), Theme.Small);

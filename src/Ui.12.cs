@@ -184,7 +184,7 @@ internal static partial class Ui
 
     private static void DrawRow(Row r, Rect rect, bool selected)
     {
-        if (r.Kind == Rk.Header)
+        if (r.Kind == Rk.Head)
         {
             WdText(new Rect(rect.x + 8f, rect.y + 4f, rect.width - 16f, 16f), r.Text, _wdSmall, WdDim);
             RFill(new Rect(rect.x + 8f + TextW(_wdSmall, r.Text) + 6f, rect.y + ColGap,

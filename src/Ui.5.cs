@@ -35,7 +35,7 @@ namespace HostToolkit
                     GUILayout.BeginVertical(Theme.Row);
                     HBegin();
                     // Level 2 shows the orange badge; every other level shows green.
-                    RoleBadge((Role)(g.Level == 2 ? Role.Orange : Role.Green));
+                    RoleBadge((Role)(g.Level == 2 ? Role.CoOwner : Role.Shared));
                     GUILayout.Label(g.Name, Theme.Body, GUILayout.MinWidth(100f), GUILayout.ExpandWidth(false));
                     GUILayout.Label(Store.ExpiryText(g.Expiry), Theme.Body);
                     GUILayout.FlexibleSpace();
@@ -238,7 +238,7 @@ namespace HostToolkit
             if (overlay && Btn(L.T("关闭"), Theme.BtnGhost, 56f)) Ai.CloseOverlay();
             HEnd();
             int perm = Theme.Chips(Ai.S.Perm, new[] { L.T("完全权限"), L.T("审核权限"), L.T("仅聊天") }, w - 30f,
-                Theme.ChipPurple, Theme.ChipGreen, Theme.ChipOn);
+                new[] { Theme.ChipPurple, Theme.ChipGreen, Theme.ChipOn });
             // Settings are marked dirty only on an actual change, not on every frame.
             if (perm != Ai.S.Perm) { Ai.S.Perm = perm; Ai.MarkSettings(); }
             GUILayout.Label(Theme.C(L.T(Ai.PermHint(Ai.S.Perm)), Theme.Sub) + "   " +

@@ -313,7 +313,7 @@ namespace HostToolkit
             _opsCache = false;
             if (Net.InRoom)
                 foreach (var p in PhotonNetwork.PlayerList)
-                    if (p != null && !p.IsLocal && (int)Net.RoleOf(Net.SidOf(p)) >= (int)E7Role.Operator)
+                    if (p != null && !p.IsLocal && (int)Net.RoleOf(Net.SidOf(p)) >= (int)Role.CoOwner)
                     { _opsCache = true; break; }
             return _opsCache;
         }
@@ -617,7 +617,7 @@ namespace HostToolkit
                 }
                 // 远程来源已离开或不再是操作员就收掉
                 if (s.Remote != null && (!Net.Multiplayer || Net.PlayerBySid(s.Remote) == null
-                    || Net.RoleOf(s.Remote) < E7Role.Operator)) { Release(s); _states.Remove(s.Key); continue; }
+                    || Net.RoleOf(s.Remote) < Role.CoOwner)) { Release(s); _states.Remove(s.Key); continue; }
                 // 远程输入超时就停掉方向 / 视角 / 念力
                 if (s.Remote != null && (s.CtrlDir || s.CtrlView || s.Psi) && Time.time - s.RAt > 2.5f) { s.CtrlDir = s.CtrlView = s.Psi = false; }
                 // Only locally driven enemies block the host's Interact and Grab keys. A remote
@@ -853,7 +853,7 @@ namespace HostToolkit
             // A sender whose avatar carries a different steamID than the one Net reports is
             // dropped. The role check then runs on that one agreed ID.
             if (string.IsNullOrEmpty(sid) || (av && !string.IsNullOrEmpty(av.steamID) && av.steamID != sid)) return;
-            if (Net.RoleOf(sid) < E7Role.Operator) return;
+            if (Net.RoleOf(sid) < Role.CoOwner) return;
 
             var a = ev.CustomData as object[];
             // The payload must be 2 to 8 entries long with a string key of at most 24 characters.

@@ -3,4 +3,4 @@ namespace HostToolkit;
 /// <summary>
 /// None is the default value zero.
 /// </summary>
-internal enum WdKind { None, Enemy, Player, Head, Valuable }
+internal enum WdKind { None, Enemy, Player, Head, Valuable, Item, Prop }

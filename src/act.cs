@@ -361,8 +361,8 @@ namespace HostToolkit
             // the two still rejects.
             if (string.IsNullOrEmpty(fsid) && favFun) fsid = favFun.steamID;
             if (string.IsNullOrEmpty(fsid) || (favFun && !string.IsNullOrEmpty(favFun.steamID) && favFun.steamID != fsid)) return;
-            // Requests below Vip are dropped before the payload is read.
-            if (Net.RoleOf(fsid) < Net.Role.Vip) return;     // H2 起；纯玩家来的请求直接丢掉
+            // Requests below Shared are dropped before the payload is read.
+            if (Net.RoleOf(fsid) < Role.Shared) return;     // H2 起；纯玩家来的请求直接丢掉
             if (!(ev.CustomData is object[] a)) return;
             Fun.OnRemote(fsid, a);
         }
@@ -385,7 +385,7 @@ namespace HostToolkit
             // The sender needs a non-empty sid. If its avatar reports a steamID, that ID must
             // match the sid. Unlike OnFunEvent, there is no fallback to the avatar's steamID here.
             if (string.IsNullOrEmpty(sid) || (av && !string.IsNullOrEmpty(av.steamID) && av.steamID != sid)) return;
-            if (Net.RoleOf(sid) < Net.Role.Vip) return;     // H2 起；纯玩家来的请求直接丢掉
+            if (Net.RoleOf(sid) < Role.Shared) return;     // H2 起；纯玩家来的请求直接丢掉
 
             var a = ev.CustomData as object[];
             // The payload must be [op, args] plus at most two extra entries, and the op name is
@@ -396,7 +396,7 @@ namespace HostToolkit
             var o = a[1] as object[] ?? new object[0];
             if (o.Length > 8) return;
 
-            if (Net.RoleOf(sid) >= Net.Role.Vip)
+            if (Net.RoleOf(sid) >= Role.Shared)
             {
                 var nm = av ? av.playerName : from.NickName;
                 ActLog.Add(sid, nm, opName);

@@ -1,0 +1,12 @@
+// Stand-in for the game's PlayerLocalCamera (the local player's eyes): follows the avatar at eye height; the aim transform is its own.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class PlayerLocalCamera : MonoBehaviour
+{
+    public PlayerAvatar playerAvatar;
+    public float eyeHeight = 1.5f;
+    void LateUpdate() { if (playerAvatar) transform.position = playerAvatar.transform.position + Vector3.up * eyeHeight; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Transform GetOverrideTransform() => transform;
+}

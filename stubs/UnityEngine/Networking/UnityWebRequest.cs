@@ -1,0 +1,233 @@
+// Stand-in for UnityEngine.Networking (Unity engine): UnityWebRequest doing real HTTP with HttpClient on a background task, completed on the frame loop; hosts in StandIn.Web.HostMap are rewritten to their loopback targets.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace UnityEngine.Networking
+{
+    public partial class UnityWebRequest : IDisposable
+    {
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE";
+        static readonly HttpClient http = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+        readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        readonly ConcurrentQueue<byte[]> chunks = new ConcurrentQueue<byte[]>();
+        Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        CancellationTokenSource cts;
+        UnityWebRequestAsyncOperation op;
+        volatile bool received;
+        volatile string failure;
+        Result failKind;
+        long code;
+        public string url { get; set; }
+        public string method { get; set; }
+        public int timeout { get; set; }
+        public int redirectLimit { get; set; } = 32;
+        public UploadHandler uploadHandler { get; set; }
+        public DownloadHandler downloadHandler { get; set; }
+        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
+        public bool disposeUploadHandlerOnDispose { get; set; } = true;
+        public long responseCode => Interlocked.Read(ref code);
+        public Result result { get; private set; } = Result.InProgress;
+        public string error { get; private set; }
+        public bool isDone { get; private set; }
+        public float downloadProgress => isDone ? 1f : 0f;
+        public float uploadProgress => isDone || received ? 1f : 0f;
+        public ulong downloadedBytes { get; private set; }
+
+        public UnityWebRequest() { method = kHttpVerbGET; }
+        public UnityWebRequest(string url) : this() { this.url = url; }
+        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
+        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) : this(url, method) { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
+
+        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
+        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
+        public static UnityWebRequest Put(string uri, byte[] bodyData) => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
+        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData));
+        public static UnityWebRequest Post(string uri, string postData, string contentType) => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData)) { contentType = contentType });
+        public static UnityWebRequest Post(string uri, List<IMultipartFormSection> multipartFormSections)
+        {
+            string boundary = "----StandInBoundary" + Guid.NewGuid().ToString("N");
+            var ms = new MemoryStream();
+            void W(string s) { var b = Encoding.UTF8.GetBytes(s); ms.Write(b, 0, b.Length); }
+            foreach (var s in multipartFormSections)
+            {
+                W("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + s.sectionName + "\"" + (s.fileName != null ? "; filename=\"" + s.fileName + "\"" : "") + "\r\n");
+                if (s.contentType != null) W("Content-Type: " + s.contentType + "\r\n");
+                W("\r\n"); ms.Write(s.sectionData ?? new byte[0]); W("\r\n");
+            }
+            W("--" + boundary + "--\r\n");
+            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(ms.ToArray()) { contentType = "multipart/form-data; boundary=" + boundary });
+        }
+
+        public void SetRequestHeader(string name, string value) => headers[name] = value;
+        public string GetRequestHeader(string name) => headers.TryGetValue(name, out var v) ? v : null;
+        public string GetResponseHeader(string name) { lock (responseHeaders) return responseHeaders.TryGetValue(name, out var v) ? v : null; }
+        public Dictionary<string, string> GetResponseHeaders() { lock (responseHeaders) return received ? new Dictionary<string, string>(responseHeaders) : null; }
+
+        // https://<mapped host>/path -> http://<target>/path
+        internal static string Map(string u)
+        {
+            if (!Uri.TryCreate(u, UriKind.Absolute, out var uri) || !StandIn.Web.HostMap.TryGetValue(uri.Host, out var target)) return u;
+            return "http://" + target + uri.PathAndQuery;
+        }
+
+        public UnityWebRequestAsyncOperation SendWebRequest()
+        {
+            if (op != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its field cannot be modified");
+            op = new UnityWebRequestAsyncOperation { webRequest = this };
+            cts = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
+            var msg = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), Map(url));
+            if (uploadHandler != null)
+            {
+                msg.Content = new ByteArrayContent(uploadHandler.data ?? new byte[0]);
+                string ct = GetRequestHeader("Content-Type") ?? uploadHandler.contentType ?? "application/octet-stream";
+                msg.Content.Headers.TryAddWithoutValidation("Content-Type", ct);
+            }
+            foreach (var kv in headers)
+                if (!kv.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase) && !msg.Headers.TryAddWithoutValidation(kv.Key, kv.Value)) msg.Content?.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
+            int size = downloadHandler is DownloadHandlerScript s && s.buffer != null && s.buffer.Length > 0 ? s.buffer.Length : 65536;
+            var task = Task.Run(() => Fetch(msg, size, cts.Token));
+            StandIn.Engine.pollers.Add(() => Pump(task));
+            return op;
+        }
+
+        async Task Fetch(HttpRequestMessage msg, int size, CancellationToken ct)
+        {
+            try
+            {
+                using var resp = await http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, ct);
+                lock (responseHeaders)
+                    foreach (var h in resp.Headers.Concat(resp.Content.Headers)) responseHeaders[h.Key] = string.Join(", ", h.Value);
+                Interlocked.Exchange(ref code, (long)resp.StatusCode);
+                received = true;
+                if ((int)resp.StatusCode >= 400) { failKind = Result.ProtocolError; failure = "HTTP/1.1 " + (int)resp.StatusCode + " " + resp.ReasonPhrase; }
+                using var stream = await resp.Content.ReadAsStreamAsync(ct);
+                var buf = new byte[size];
+                int n;
+                while ((n = await stream.ReadAsync(buf, 0, buf.Length, ct)) > 0) chunks.Enqueue(buf.AsSpan(0, n).ToArray());
+            }
+            catch (OperationCanceledException) { failKind = Result.ConnectionError; failure = aborted ? "Request aborted" : "Request timeout"; }
+            catch (HttpRequestException e) { failKind = Result.ConnectionError; failure = e.InnerException is System.Net.Sockets.SocketException se && se.SocketErrorCode == System.Net.Sockets.SocketError.HostNotFound ? "Cannot resolve destination host" : "Cannot connect to destination host"; }
+            catch (Exception e) { failKind = Result.ConnectionError; failure = e.Message; }
+        }
+        volatile bool aborted;
+
+        // On the frame loop: hand received chunks to the download handler; when the task is over, set the result. True when finished.
+        bool Pump(Task task)
+        {
+            if (isDone) return true;
+            while (chunks.TryDequeue(out var c))
+            {
+                downloadedBytes += (ulong)c.Length;
+                if (downloadHandler != null && !downloadHandler.Receive(c))
+                {
+                    aborted = true; cts.Cancel();
+                    Complete(Result.DataProcessingError, "Data Processing Error, see Download Handler error");
+                    return true;
+                }
+            }
+            if (!task.IsCompleted) return false;
+            if (!chunks.IsEmpty) return false;
+            if (failure != null) Complete(failKind, failure); else Complete(Result.Success, null);
+            return true;
+        }
+        void Complete(Result r, string err)
+        {
+            result = r; error = err; isDone = true;
+            downloadHandler?.Done();
+            op.Finish();
+        }
+
+        public void Abort() { if (op == null || isDone) return; aborted = true; cts?.Cancel(); }
+        public void Dispose()
+        {
+            if (!isDone && op != null) { aborted = true; cts?.Cancel(); isDone = true; result = Result.ConnectionError; error = "Request aborted"; }
+            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
+            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
+        }
+    }
+
+    public partial class UnityWebRequestAsyncOperation : AsyncOperation { public UnityWebRequest webRequest { get; internal set; } }
+
+    public partial class UploadHandler : IDisposable
+    {
+        public byte[] data { get; protected set; }
+        public string contentType { get; set; }
+        public void Dispose() { }
+    }
+    public partial class UploadHandlerRaw : UploadHandler { public UploadHandlerRaw(byte[] data) { this.data = data; } }
+
+    public partial class DownloadHandler : IDisposable
+    {
+        public bool isDone { get; private set; }
+        public byte[] data => GetData();
+        public string text => GetText();
+        public string error { get; protected set; }
+        protected virtual byte[] GetData() => null;
+        protected virtual string GetText() { var d = GetData(); return d == null ? null : Encoding.UTF8.GetString(d); }
+        internal virtual bool Receive(byte[] chunk) => true;
+        internal void Done() { if (isDone) return; isDone = true; Completed(); }
+        internal virtual void Completed() { }
+        public virtual void Dispose() { }
+    }
+    public partial class DownloadHandlerBuffer : DownloadHandler
+    {
+        readonly MemoryStream ms = new MemoryStream();
+        internal override bool Receive(byte[] chunk) { ms.Write(chunk, 0, chunk.Length); return true; }
+        protected override byte[] GetData() => ms.ToArray();
+    }
+    // Subclasses get each received chunk through ReceiveData on the frame loop (copied into the preallocated buffer if one was given, in pieces of its size).
+    public partial class DownloadHandlerScript : DownloadHandler
+    {
+        internal readonly byte[] buffer;
+        public DownloadHandlerScript() { }
+        public DownloadHandlerScript(byte[] preallocatedBuffer) { buffer = preallocatedBuffer; }
+        protected virtual bool ReceiveData(byte[] data, int dataLength) => true;
+        protected virtual void CompleteContent() { }
+        internal override bool Receive(byte[] chunk)
+        {
+            if (buffer == null || buffer.Length == 0) return ReceiveData(chunk, chunk.Length);
+            for (int i = 0; i < chunk.Length; i += buffer.Length)
+            {
+                int n = Math.Min(buffer.Length, chunk.Length - i);
+                Buffer.BlockCopy(chunk, i, buffer, 0, n);
+                if (!ReceiveData(buffer, n)) return false;
+            }
+            return true;
+        }
+        internal override void Completed() => CompleteContent();
+    }
+
+    public partial interface IMultipartFormSection
+    {
+        string sectionName { get; }
+        byte[] sectionData { get; }
+        string fileName { get; }
+        string contentType { get; }
+    }
+    public partial class MultipartFormDataSection : IMultipartFormSection
+    {
+        public MultipartFormDataSection(string name, string data) { sectionName = name; sectionData = Encoding.UTF8.GetBytes(data ?? ""); }
+        public MultipartFormDataSection(string data) : this(null, data) { }
+        public string sectionName { get; }
+        public byte[] sectionData { get; }
+        public string fileName => null;
+        public string contentType => null;
+    }
+    public partial class MultipartFormFileSection : IMultipartFormSection
+    {
+        public MultipartFormFileSection(string name, byte[] data, string fileName, string contentType) { sectionName = name; sectionData = data; this.fileName = fileName ?? "file.dat"; this.contentType = contentType ?? "application/octet-stream"; }
+        public string sectionName { get; }
+        public byte[] sectionData { get; }
+        public string fileName { get; }
+        public string contentType { get; }
+    }
+}
