@@ -228,13 +228,14 @@ namespace HostToolkit
                 if (t) return t;
             }
             var bi = Builtin();
-            if (bi.Count > 0)
+            var imgs = Images();
+            // An index past the embedded images picks a folder image when there is one.
+            if (bi.Count > 0 && (Ai.S.AvatarIndex < bi.Count || imgs.Count == 0))
             {
                 int i = Mathf.Clamp(Ai.S.AvatarIndex, 0, bi.Count - 1);
                 var t = LoadBuiltin(bi[i]);
                 if (t) return t;
             }
-            var imgs = Images();
             if (imgs.Count > 0)
             {
                 int i = Mathf.Clamp(Ai.S.AvatarIndex - bi.Count, 0, imgs.Count - 1);

@@ -39,7 +39,7 @@ namespace HostToolkit
                     if (a == null || a.isLocal) continue;
                     var m = Sync.RemoteOf(a);
                     // A remote player is ghosted only on the master client, only while their
-                    // synced Ghost flag is set, and only if their role is Admin or higher.
+                    // synced Ghost flag is set, and only if their role is CoOwner or higher.
                     Want(a, m != null && m.Ghost && Net.RoleOf(Net.SidOf(a)) >= Role.CoOwner && !a.deadSet);
                 }
             List<int> gone = null;

@@ -808,6 +808,7 @@ namespace HostToolkit
                     PlayerAvatar pa = av != null ? AvatarOf(av) : null;
                     ActLog.Add(ss, pa ? pa.playerName : (av != null ? av.NickName : "?"), tt);
                 }
+                else Watchdog.OnRemoteEvent(ev);   // 同号的看门狗同步 [key, flags, …]
                 return;
             }
             if (ev.Code == 151) { Act.OnFunEvent(ev); return; }

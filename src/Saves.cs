@@ -375,7 +375,6 @@ namespace HostToolkit
                 Plugin.Log.LogError("[HostToolkit] 读取存档失败: " + e);
                 return L.F("读取失败：{0}", e.Message);
             }
-            ResumeAuto();
             Level to;
             // loadLevel 1 goes to the first shop that still exists, 2 goes to the lobby, and
             // anything else picks a random level. If the list has no live levels, the current
@@ -562,7 +561,6 @@ namespace HostToolkit
                 _retryAt = Time.unscaledTime;
                 rm.ResetProgress();
                 sm.LoadGame(file, null);
-                ResumeAuto();
                 var err = Lvl.Go(lv, 0);
                 MarkDirty();
                 if (err != null)

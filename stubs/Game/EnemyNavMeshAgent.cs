@@ -24,5 +24,5 @@ public partial class EnemyNavMeshAgent : MonoBehaviour
     public void ResetPath() { if (Agent) Agent.ResetPath(); }
     public void SetDestination(Vector3 _position) { if (Agent) Agent.SetDestination(_position); }
     public void UpdateAgent(float _speed, float _acceleration) { if (Agent) { Agent.speed = _speed; Agent.acceleration = _acceleration; } }
-    public void Warp(Vector3 _position, bool _resetPath) { transform.position = _position; if (_resetPath) ResetPath(); }
+    public void Warp(Vector3 _position, bool _resetPath) { if (Agent) Agent.Warp(_position); else transform.position = _position; if (_resetPath) ResetPath(); }
 }

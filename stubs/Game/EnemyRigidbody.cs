@@ -1,4 +1,4 @@
-// Stand-in for the game's EnemyRigidbody: the enemy's physical body, which follows the enemy's transform unless told not to for a while.
+// Stand-in for the game's EnemyRigidbody: the enemy's physical body, which follows the enemy's transform unless told not to for a while (a stunned enemy follows its body instead).
 using UnityEngine;
 
 public partial class EnemyRigidbody : MonoBehaviour
@@ -16,6 +16,8 @@ public partial class EnemyRigidbody : MonoBehaviour
         followOff -= dt; rotationOff -= dt; idleTimer -= dt; rotationTimer -= dt; overrideFollowPositionTimer -= dt;
         if (gravityOff > 0f && (gravityOff -= dt) <= 0f && rb) rb.useGravity = true;
         if (!followTarget || !rb || followOff > 0f) return;
+        // A stunned enemy's body is loose: the enemy stands (on the ground) where its body is.
+        if (enemy && enemy.CurrentState == EnemyState.Stunned) { followTarget.position = new Vector3(rb.position.x, 0f, rb.position.z); return; }
         float speed = overrideFollowPositionTimer > 0f ? overrideFollowPositionSpeed : positionSpeedChase * (idleTimer > 0f ? 0.5f : 3f);
         rb.position = Vector3.MoveTowards(rb.position, followTarget.position + Vector3.up * yOffset, speed * dt);
         if (rotationOff <= 0f) transform.rotation = Quaternion.Slerp(transform.rotation, followTarget.rotation, Mathf.Clamp01((rotationTimer > 0f ? rotationSpeed : rotationSpeedChase) * dt));

@@ -18,7 +18,7 @@ namespace StandIn
         static readonly string[] Enemies = { "Duck", "Animal" };
         static readonly (string name, float min, float max)[] Valuables = { ("Valuable Boombox", 300f, 900f), ("Valuable Camera", 100f, 400f), ("Valuable Crystal Ball", 1000f, 3000f) };
         static readonly (string name, SemiFunc.itemType type)[] Items =
-            { ("Item Gun", SemiFunc.itemType.gun), ("Item Melee Inflatable Hammer", SemiFunc.itemType.melee), ("Item Grenade Explosive", SemiFunc.itemType.grenade),
+            { ("Item Gun Handgun", SemiFunc.itemType.gun), ("Item Melee Inflatable Hammer", SemiFunc.itemType.melee), ("Item Grenade Explosive", SemiFunc.itemType.grenade),
               ("Item Health Pack", SemiFunc.itemType.healthPack), ("Item Orb Zero Gravity", SemiFunc.itemType.orb) };
         static Dictionary<string, Item> items;
 
@@ -39,7 +39,7 @@ namespace StandIn
 
         static void Register()
         {
-            foreach (var n in Enemies) Prefabs.Add("Enemies/Enemy - " + n, () => MakeEnemy(n));
+            foreach (var n in Enemies.Append("Upscream")) Prefabs.Add("Enemies/Enemy - " + n, () => MakeEnemy(n));
             foreach (var v in Valuables) Prefabs.Add("Valuables/" + v.name, () => MakeValuable(v.name, v.min, v.max));
             foreach (var i in Items) Prefabs.Add("Items/" + i.name, () => MakeItem(i.name, i.type));
             foreach (SemiFunc.Rarity r in System.Enum.GetValues(typeof(SemiFunc.Rarity))) Prefabs.Add("Cosmetics/Cosmetic World Object " + r, () => MakeToken(r));
@@ -128,7 +128,7 @@ namespace StandIn
             Add<LevelGenerator>(gm);
             Add<RoundDirector>(gm);
             var ed = Add<EnemyDirector>(gm);
-            ed.enemiesDifficulty1.Add(Setup(Enemies[0])); ed.enemiesDifficulty2.Add(Setup(Enemies[1]));
+            ed.enemiesDifficulty1.Add(Setup(Enemies[0])); ed.enemiesDifficulty2.Add(Setup(Enemies[1])); ed.enemiesDifficulty3.Add(Setup("Upscream"));
             Add<ValuableDirector>(gm).cosmeticWorldObjectSetups = System.Enum.GetValues(typeof(SemiFunc.Rarity)).Cast<SemiFunc.Rarity>()
                 .Select(r => new ValuableDirector.CosmeticWorldObjectSetup { rarity = r, prefab = Ref("Cosmetics/Cosmetic World Object " + r) }).ToList();
             var mm = Add<MetaManager>(gm); mm.colors.AddRange(new[] { Color.red, Color.green, Color.blue, Color.yellow }); mm.colorsUIOrder.AddRange(mm.colors); mm.colorsEquipped = new[] { 0, 1 };
@@ -155,6 +155,7 @@ namespace StandIn
             a.physGrabber = Add<PhysGrabber>(go); a.physGrabber.playerAvatar = a;
             a.playerAvatarVisuals = Add<PlayerAvatarVisuals>(go); a.playerAvatarVisuals.playerAvatar = a;
             a.playerCosmetics = Add<PlayerCosmetics>(go);
+            a.tumbleWings = Child(go, "Tumble Wings", new Vector3(0f, 1.2f, -0.3f)); Add<MeshRenderer>(a.tumbleWings).material = new Material(Shader.Find("Standard")); Add<AudioSource>(a.tumbleWings); a.tumbleWings.SetActive(false);
             var vc = Add<PlayerVoiceChat>(go); vc.playerAvatar = a; vc.photonView = a.photonView; vc.recorder = Add<Recorder>(go); vc.localVoice = new LocalVoiceAudioShort();
             Add<WebRtcAudioDsp>(go);
             var ho = new GameObject("Death Head " + owner.NickName);
@@ -177,7 +178,14 @@ namespace StandIn
 
         public static PlayerAvatar AddRemote(string name, string steamId)
         {
-            var a = MakePlayer(Net.AddPlayer(name, steamId), false);
+            var owner = Net.AddPlayer(name, steamId);
+            return owner == null ? null : AddRemote(owner);   // null: the room is closed
+        }
+
+        // An avatar for a player already in the room (one joined through the relay).
+        public static PlayerAvatar AddRemote(Player owner)
+        {
+            var a = MakePlayer(owner, false);
             a.playerPing = 40;
             a.Spawn(TruckPoint() + Vector3.right * GameDirector.instance.PlayerList.Count, Quaternion.identity, false);
             if (StatsManager.instance) StatsManager.instance.PlayersAddAll();
@@ -186,7 +194,7 @@ namespace StandIn
 
         static Vector3 TruckPoint() => TruckSafetySpawnPoint.instance ? TruckSafetySpawnPoint.instance.transform.position : Vector3.zero;
 
-        // The current level's objects: truck and layout points always; enemies, valuables, extraction points, cart, item and token box in a level. Called by Create and when RunManager finishes a level change.
+        // The current level's objects: floor, truck and layout points always; enemies, valuables, extraction points, cart, item and token box in a level. Called by Create and when RunManager finishes a level change.
         public static void BuildLevel()
         {
             foreach (var o in levelObjects) Object.Destroy(o);
@@ -194,6 +202,7 @@ namespace StandIn
             var rd = RoundDirector.instance;
             rd.extractionPointList.Clear(); rd.cosmeticWorldObjects.Clear(); rd.extractionPointActive = rd.allExtractionPointsCompleted = false;
             rd.currentHaul = rd.extractionPointsCompleted = rd.extractionPoints = 0;
+            var floor = Keep(new GameObject("Floor")); floor.transform.position = Vector3.down * 0.5f; Add<BoxCollider>(floor).size = new Vector3(400f, 1f, 400f);
             var truck = Keep(new GameObject("Truck"));
             truck.transform.position = new Vector3(0f, 0f, -10f);
             var spawn = Child(truck, "Truck Safety Spawn Point", Vector3.zero); Add<TruckSafetySpawnPoint>(spawn);
@@ -224,6 +233,7 @@ namespace StandIn
                 if (p.deadSet) { p.Revive(false); p.playerHealth.health = p.playerHealth.maxHealth; }
                 p.Spawn(TruckPoint() + Vector3.right * n++, Quaternion.identity, false);
             }
+            RenderSettings.fog = true;   // each level scene comes with its fog
             LevelGenerator.Instance.Generated = LevelGenerator.Instance.NavMeshReady = true;
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's InputManager: game actions read from keys, with timed blocks on movement, aiming and given actions.
+// Stand-in for the game's InputManager: game actions read from keys (KeyHold raw; the game's own reads through SemiFunc honour the blocks), with timed blocks on movement, aiming and given actions.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -19,7 +19,9 @@ public partial class InputManager : MonoBehaviour
     public void DisableMovement(float _time) => movementUntil = Time.time + _time;
     public void DisableAiming(float _time) => aimingUntil = Time.time + _time;
     public void DisableControlsSpecific(float _time, List<InputKey> _keys) { foreach (var k in _keys) disabledUntil[k] = Time.time + _time; }
-    public bool KeyHold(InputKey _key) => keys.TryGetValue(_key, out var k) && Input.GetKey(k) && !(disabledUntil.TryGetValue(_key, out var t) && Time.time < t);
-    public float GetMovementX() => Time.time < movementUntil ? 0f : (KeyHold(InputKey.MoveRight) ? 1f : 0f) - (KeyHold(InputKey.MoveLeft) ? 1f : 0f);
-    public float GetMovementY() => Time.time < movementUntil ? 0f : (KeyHold(InputKey.MoveForward) ? 1f : 0f) - (KeyHold(InputKey.MoveBackward) ? 1f : 0f);
+    public bool KeyHold(InputKey _key) => keys.TryGetValue(_key, out var k) && Input.GetKey(k);
+    internal bool Blocked(InputKey _key) => disabledUntil.TryGetValue(_key, out var t) && Time.time < t;
+    internal bool Held(InputKey _key) => KeyHold(_key) && !Blocked(_key);
+    public float GetMovementX() => Time.time < movementUntil ? 0f : (Held(InputKey.MoveRight) ? 1f : 0f) - (Held(InputKey.MoveLeft) ? 1f : 0f);
+    public float GetMovementY() => Time.time < movementUntil ? 0f : (Held(InputKey.MoveForward) ? 1f : 0f) - (Held(InputKey.MoveBackward) ? 1f : 0f);
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's PhysGrabObject (anything players can grab): rigidbody, grab state, timed overrides.
+// Stand-in for the game's PhysGrabObject (anything players can grab): rigidbody, grab state, timed overrides, a plain physics step.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -34,14 +34,22 @@ public partial class PhysGrabObject : MonoBehaviour
         if (overrideMassTimer > 0f && (overrideMassTimer -= dt) <= 0f && rb) rb.mass = massOriginal;
         if (grabbedTimer <= 0f) lastPlayerGrabbing = null;
     }
+    // Plain physics step: a free body moves with its velocity, slowing down, above the ground plane (players move in PlayerController/PlayerTumble).
+    void FixedUpdate()
+    {
+        if (!rb || rb.isKinematic || isPlayer || rb.linearVelocity.sqrMagnitude < 1e-6f) return;
+        var p = rb.position + rb.linearVelocity * Time.deltaTime;
+        rb.position = new Vector3(p.x, Mathf.Max(p.y, 0f), p.z);
+        rb.linearVelocity *= 0.95f;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyPhysGrabObject() { if (SemiFunc.IsMultiplayer()) PhotonNetwork.Destroy(gameObject); else Destroy(gameObject); }
     public void NetworkTrackerOverride(float _time) => networkTrackerTimer = _time;
     public void OverrideGrabDisable(float _time) { overrideGrabDisableTimer = _time; foreach (var g in playerGrabbing.ToArray()) if (g) g.ReleaseObject(photonView ? photonView.ViewID : 0, _time); }
     public void OverrideIndestructible(float _time) => overrideIndestructibleTimer = _time;
-    public void OverrideKinematic(float _time) { overrideKinematicTimer = _time; if (rb) rb.isKinematic = isKinematic = true; }
+    public void OverrideKinematic(float _time) { overrideKinematicTimer = _time; if (rb) rb.isKinematic = isKinematic = _time > 0f; }
     public void OverrideMass(float _mass, float _time) { overrideMassTimer = _time; if (rb) rb.mass = _mass; }
-    public void OverrideZeroGravity(float _time) { overrideZeroGravityTimer = _time; if (rb) rb.useGravity = false; }
+    public void OverrideZeroGravity(float _time) { overrideZeroGravityTimer = _time; if (rb) rb.useGravity = _time <= 0f; }
     public void Teleport(Vector3 _position, Quaternion _rotation)
     {
         transform.position = targetPos = prevTargetPos = _position;

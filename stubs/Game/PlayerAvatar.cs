@@ -1,4 +1,4 @@
-// Stand-in for the game's PlayerAvatar (one per player): identity, state flags, links to its parts; death, revive, spawn.
+// Stand-in for the game's PlayerAvatar (one per player): identity, state flags, links to its parts; death, revive, spawn; tumble wings shown for a given time.
 using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
@@ -20,14 +20,15 @@ public partial class PlayerAvatar : MonoBehaviour
     public PlayerAvatarVisuals playerAvatarVisuals;
     public PlayerCosmetics playerCosmetics;
     public float pupilSizeOverride, pupilSizeOverrideTimer, tumbleWingsTimer;
-    public bool tumbleWings;
+    internal GameObject tumbleWings;   // the wings child (renderer, flap sound), shown while tumbleWingsTimer runs
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
         clientPositionCurrent = clientPosition = transform.position;
         if (localCamera) clientCameraRotation = localCamera.transform.rotation;
         if (pupilSizeOverrideTimer > 0f) pupilSizeOverrideTimer -= Time.deltaTime;
-        if (tumbleWingsTimer > 0f && (tumbleWingsTimer -= Time.deltaTime) <= 0f) tumbleWings = false;
+        if (tumbleWingsTimer > 0f) tumbleWingsTimer -= Time.deltaTime;
+        if (tumbleWings) tumbleWings.SetActive(tumbleWingsTimer > 0f);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerDeath(int _enemyIndex)
@@ -62,7 +63,7 @@ public partial class PlayerAvatar : MonoBehaviour
     public void OverridePupilSize(float _size, int _priority, float _springIn, float _dampIn, float _springOut, float _dampOut, float _time) { pupilSizeOverride = _size; pupilSizeOverrideTimer = _time; }
     [PunRPC]
     void OverridePupilSizeActivateRPC(bool _active, float _size, int _priority, float _springIn, float _dampIn, float _springOut, float _dampOut, float _time) { if (_active) OverridePupilSize(_size, _priority, _springIn, _dampIn, _springOut, _dampOut, _time); else pupilSizeOverrideTimer = 0f; }
-    public void OverrideTumbleWings(bool _active, float _time) { tumbleWings = _active; tumbleWingsTimer = _time; }
+    public void OverrideTumbleWings(bool _a0, float _time) { tumbleWingsTimer = _time; if (tumbleWings) tumbleWings.SetActive(true); }
 }
 
 // The avatar's visible body: where it is drawn and whether the local player sees their own body.

@@ -1,4 +1,4 @@
-// Stand-in for the game's RunManager: the level list and the current level; ChangeLevel counts the level and builds the next one a moment later.
+// Stand-in for the game's RunManager: the level list and the current level; ChangeLevel counts the level and builds the next one a moment later; a wipe goes to the arena, then to the lobby menu; leaving the room goes to the main menu, and the lobby menu joins the room the menu chose (lobbyJoin).
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -13,11 +13,13 @@ public partial class RunManager : MonoBehaviour
     public Level levelCurrent, levelLobby, levelLobbyMenu, levelMainMenu, levelRecording, levelSplashScreen, levelTutorial, debugLevel;
     public int levelsCompleted, loadLevel;
     public bool allPlayersDead, lobbyJoin, restarting;
-    public float restartTime = 0.5f, restartTimer;
+    public float restartTime = 0.5f, restartTimer, arenaTime = 5f, arenaTimer;
     void Awake() => instance = this;
     void Update()
     {
-        if (restarting) { if ((restartTimer -= Time.deltaTime) <= 0f) { restarting = false; StandIn.GameWorld.BuildLevel(); } return; }
+        if (restarting) { if ((restartTimer -= Time.deltaTime) <= 0f) { restarting = false; StandIn.GameWorld.BuildLevel(); if (lobbyJoin && SemiFunc.RunIsLobbyMenu() && !PhotonNetwork.InRoom) PhotonNetwork.JoinRoom(DataDirector.instance.networkJoinServerName); } return; }
+        // The arena after a wipe lasts arenaTime, then the run is over (ChangeLevel with _levelFailed from the arena).
+        if (SemiFunc.RunIsArena()) { if (SemiFunc.IsMasterClientOrSingleplayer() && (arenaTimer += Time.deltaTime) >= arenaTime) ChangeLevel(false, true, ChangeLevelType.Normal); return; }
         if (!SemiFunc.RunIsLevel() || !SemiFunc.LevelGenDone() || !SemiFunc.IsMasterClientOrSingleplayer() || !GameDirector.instance) return;
         var all = GameDirector.instance.PlayerList.Where(p => p).ToList();
         if (all.Count == 0 || all.Any(p => !p.deadSet)) return;
@@ -28,7 +30,9 @@ public partial class RunManager : MonoBehaviour
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType)
     {
         Level next;
-        if (_levelFailed) next = levelArena.FirstOrDefault() ?? levelLobby;
+        // A lost run leaves the arena for the lobby menu and its save is dropped (DataDirector.SaveDeleteCheck).
+        if (_levelFailed && SemiFunc.RunIsArena()) { next = levelLobbyMenu; if (DataDirector.instance) DataDirector.instance.SaveDeleteCheck(); }
+        else if (_levelFailed) next = levelArena.FirstOrDefault() ?? levelLobby;
         else if (debugLevel) next = debugLevel;
         else if (_changeLevelType == ChangeLevelType.LobbyMenu) next = levelLobbyMenu;
         else if (_changeLevelType == ChangeLevelType.MainMenu) next = levelMainMenu;
@@ -39,12 +43,12 @@ public partial class RunManager : MonoBehaviour
         if (!_levelFailed) allPlayersDead = false;
         levelCurrent = next;
         restarting = true;
-        restartTimer = restartTime;
+        restartTimer = restartTime; arenaTimer = 0f;
         if (LevelGenerator.Instance) LevelGenerator.Instance.Generated = false;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LeaveToMainMenu() => ChangeLevel(false, false, ChangeLevelType.MainMenu);
-    public void LeavePhotonRoom() { if (PhotonNetwork.InRoom) PhotonNetwork.LeaveRoom(); }
+    public void LeavePhotonRoom() { if (PhotonNetwork.InRoom) PhotonNetwork.LeaveRoom(); LeaveToMainMenu(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void OnApplicationQuit() { }
     public void ResetProgress()

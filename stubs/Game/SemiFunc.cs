@@ -27,8 +27,8 @@ public static partial class SemiFunc
     public static bool LevelGenDone() => LevelGenerator.Instance && LevelGenerator.Instance.Generated;
     public static List<LevelPoint> LevelPointsGetAll() => Object.FindObjectsByType<LevelPoint>(FindObjectsSortMode.None).ToList();
     public static int LayerMaskGetVisionObstruct() => LayerMask.GetMask("Default");
-    public static bool InputHold(InputKey _key) => InputManager.instance && InputManager.instance.KeyHold(_key);
-    public static Vector2 InputMovement() => InputManager.instance ? new Vector2(InputManager.instance.GetMovementX(), InputManager.instance.GetMovementY()) : Vector2.zero;
+    public static bool InputHold(InputKey _key) => InputManager.instance && InputManager.instance.Held(_key);
+    public static Vector2 InputMovement() => InputManager.instance && !InputManager.instance.Blocked(InputKey.Movement) ? new Vector2(InputManager.instance.GetMovementX(), InputManager.instance.GetMovementY()) : Vector2.zero;
     public static int PhotonViewIDPlayerAvatarLocal() => PlayerAvatar.instance && PlayerAvatar.instance.photonView ? PlayerAvatar.instance.photonView.ViewID : -1;
     static IEnumerable<PlayerAvatar> Players() => GameDirector.instance ? GameDirector.instance.PlayerList.Where(p => p) : Enumerable.Empty<PlayerAvatar>();
     public static PlayerAvatar PlayerAvatarGetFromPhotonPlayer(Player _player) => Players().FirstOrDefault(p => p.photonView && p.photonView.Owner == _player);

@@ -62,14 +62,15 @@ namespace Photon.Pun
             return true;
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool CreateRoom(string roomName, RoomOptions roomOptions = null, TypedLobby typedLobby = null, string[] expectedUsers = null) => Enter(roomName, roomOptions);
+        public static bool CreateRoom(string roomName, RoomOptions roomOptions = null, TypedLobby typedLobby = null, string[] expectedUsers = null) => Net.Lobby != null ? Net.Online(roomName ?? Guid.NewGuid().ToString("N"), roomOptions ?? new RoomOptions()) : Enter(roomName, roomOptions);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool JoinRandomOrCreateRoom(Hashtable expectedCustomRoomProperties = null, int expectedMaxPlayers = 0, MatchmakingMode matchingType = MatchmakingMode.FillRoom, TypedLobby typedLobby = null, string sqlLobbyFilter = null, string roomName = null, RoomOptions roomOptions = null, string[] expectedUsers = null) => Enter(roomName, roomOptions);
-        public static bool JoinRoom(string roomName, string[] expectedUsers = null) => Enter(roomName, null);
+        public static bool JoinRoom(string roomName, string[] expectedUsers = null) => Net.Lobby != null ? Net.Online(roomName, null) : Enter(roomName, null);
         public static bool LeaveRoom(bool becomeInactive = true)
         {
             if (!InRoom) return false;
             Net.Out("leave room");
+            Net.Leave();
             CurrentRoom = null;
             NetworkingClient.State = ClientState.ConnectedToMasterServer;
             return true;
@@ -80,13 +81,15 @@ namespace Photon.Pun
             if (!IsMasterClient || masterClientPlayer == null || CurrentRoom.GetPlayer(masterClientPlayer.ActorNumber) != masterClientPlayer) return false;
             Net.Out("master -> " + masterClientPlayer);
             Net.SetMaster(masterClientPlayer);
+            Net.RelayMaster(masterClientPlayer);
             return true;
         }
 
         public static bool CloseConnection(Player kickPlayer)
         {
-            if (!IsMasterClient || kickPlayer == null || kickPlayer.IsLocal) return false;
+            if (!IsMasterClient || kickPlayer == null || kickPlayer.IsLocal || CurrentRoom.GetPlayer(kickPlayer.ActorNumber) != kickPlayer) return false;
             Net.Out("close connection " + kickPlayer);
+            Net.RelayClose(kickPlayer);
             Net.RemovePlayer(kickPlayer);
             return true;
         }
@@ -100,6 +103,7 @@ namespace Photon.Pun
             if (o.TargetActors != null) { local = o.TargetActors.Contains(me); remote = o.TargetActors.Where(a => a != me).ToArray(); }
             else if (o.Receivers == ReceiverGroup.MasterClient) { local = IsMasterClient; remote = local ? new int[0] : new[] { CurrentRoom.MasterClientId }; }
             else { local = o.Receivers == ReceiverGroup.All; remote = PlayerListOthers.Select(p => p.ActorNumber).ToArray(); }
+            if (remote.Length > 0) Net.RelayEvent(eventCode, eventContent, remote);
             if (remote.Length > 0) Net.Add($"event {eventCode} -> #{string.Join(",#", remote)}{(sendOptions.Reliability ? "" : " (unreliable)")}: {Net.Fmt(eventContent)}");
             if (local) Net.Safe(() => NetworkingClient.OnEvent(new EventData { Code = eventCode, CustomData = eventContent, Sender = me }));
             return true;
@@ -114,7 +118,8 @@ namespace Photon.Pun
             go.transform.SetPositionAndRotation(position, rotation);
             var views = go.GetComponentsInChildren<PhotonView>(true);
             if (views.Length == 0) views = new[] { go.AddComponent<PhotonView>() };
-            foreach (var v in views) { v.ViewID = PhotonView.NextId(); v.OwnerActorNr = owner; v.InstantiationData = data; }
+            // A room object has the same view id in every client: the room counts them (the level is built alike in each host).
+            foreach (var v in views) { v.ViewID = owner == 0 ? ++CurrentRoom.RoomViews : PhotonView.NextId(); v.OwnerActorNr = owner; v.InstantiationData = data; }
             Net.Out($"instantiate {prefabName} view {views[0].ViewID} at {position}");
             return go;
         }

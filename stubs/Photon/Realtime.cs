@@ -1,4 +1,4 @@
-// Stand-in for Photon.Realtime: players, the room and its properties, and a LoadBalancingClient that connects to nothing (no server here yet).
+// Stand-in for Photon.Realtime: players, the room and its properties, and a LoadBalancingClient (its connection to a lobby: LobbyClient.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -36,6 +36,7 @@ namespace Photon.Realtime
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedValues = null, WebFlags webFlags = null)
         {
             Net.Merge(CustomProperties, propertiesToSet);
+            Net.RelayProps(ActorNumber, propertiesToSet);
             Net.Out($"props {this}: {Net.Fmt(propertiesToSet)}");
             return true;
         }
@@ -55,7 +56,7 @@ namespace Photon.Realtime
 
     public partial class Room : RoomInfo
     {
-        internal int NextActor = 1;
+        internal int NextActor = 1, RoomViews;
         public Room(string name, RoomOptions o)
         {
             Name = name; MaxPlayers = o?.MaxPlayers ?? 0; base.IsOpen = o?.IsOpen ?? true; base.IsVisible = o?.IsVisible ?? true;
@@ -72,6 +73,7 @@ namespace Photon.Realtime
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null, WebFlags webFlags = null)
         {
             Net.Merge(CustomProperties, propertiesToSet);
+            Net.RelayProps(0, propertiesToSet);
             Net.Out("room props: " + Net.Fmt(propertiesToSet));
             return true;
         }
@@ -136,7 +138,6 @@ namespace Photon.Realtime
         void OnLobbyStatisticsUpdate(List<TypedLobbyInfo> lobbyStatistics);
     }
 
-    // Connects to nothing: ConnectUsingSettings starts a connect that no server answers, so the state stays ConnectingToNameServer.
     public partial class LoadBalancingClient
     {
         protected readonly List<object> Targets = new List<object>();
@@ -151,14 +152,5 @@ namespace Photon.Realtime
         public virtual void OnEvent(EventData photonEvent) => EventReceived?.Invoke(photonEvent);
         public void AddCallbackTarget(object target) { if (!Targets.Contains(target)) Targets.Add(target); }
         public void RemoveCallbackTarget(object target) => Targets.Remove(target);
-        public bool ConnectUsingSettings(AppSettings appSettings) { State = ClientState.ConnectingToNameServer; return true; }
-        public bool OpJoinLobby(TypedLobby lobby) { if (State != ClientState.ConnectedToMasterServer) return false; State = ClientState.JoiningLobby; return true; }
-        public void Service() { }
-        public void Disconnect(DisconnectCause cause = DisconnectCause.DisconnectByClientLogic)
-        {
-            if (State == ClientState.Disconnected) return;
-            State = ClientState.Disconnected;
-            foreach (var c in Targets.OfType<IConnectionCallbacks>().ToList()) c.OnDisconnected(cause);
-        }
     }
 }

@@ -21,6 +21,7 @@ namespace StandIn
         public static Player AddPlayer(string nick, string userId)
         {
             var room = PhotonNetwork.CurrentRoom;
+            if (!room.IsOpen) return null;   // a closed room lets no one join
             var p = new Player(room.NextActor++, nick, userId, false);
             room.Players[p.ActorNumber] = p;
             return p;
@@ -30,6 +31,8 @@ namespace StandIn
         {
             var room = PhotonNetwork.CurrentRoom;
             if (room == null || !room.Players.Remove(p.ActorNumber)) return;
+            // Photon cleans up a leaving player's objects: every object whose view that player owned is destroyed.
+            foreach (var v in UnityEngine.Object.FindObjectsOfType<PhotonView>()) if (v.OwnerActorNr == p.ActorNumber) UnityEngine.Object.Destroy(v.gameObject);
             if (room.MasterClientId == p.ActorNumber && room.Players.Count > 0) SetMaster(room.Players[room.Players.Keys.Min()]);
         }
 
@@ -44,11 +47,15 @@ namespace StandIn
             }
         }
 
+        static int rooms;
         public static void Reset()
         {
+            Leave();
             lock (Sent) Sent.Clear();
             PhotonNetwork.LocalPlayer = new Player(1, SteamClient.Name, SteamClient.SteamId.ToString(), true);
-            PhotonNetwork.Enter("standin", null);
+            PhotonNetwork.Enter(++rooms == 1 ? "standin" : "standin-" + rooms, null);   // each reset is a new room, as the plug-in sees it
+            if (!string.IsNullOrEmpty(Relay))
+                try { Join(Relay); } catch (Exception e) { Console.Error.WriteLine("relay " + Relay + ": " + e.Message); }
         }
 
         internal static void Add(string line) { lock (Sent) Sent.Add(line); }

@@ -6,16 +6,14 @@ namespace UnityEngine
     public partial class AudioClip : Object
     {
         public delegate void PCMReaderCallback(float[] data);
-        public delegate void PCMSetPositionCallback(int position);
         float[] buf;
         internal PCMReaderCallback reader;
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null);
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback)
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("Length, channels and frequency must be greater than zero");
             var c = new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, buf = new float[lengthSamples * channels], reader = pcmreadercallback };
@@ -45,7 +43,6 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool ignoreListenerPause { get; set; }
         public bool isPlaying => playing && this && (loop || clip?.reader != null || Time.time < endAt);
@@ -68,8 +65,6 @@ namespace UnityEngine
             });
         }
         public void Stop() => playing = false;
-        public void Pause() => playing = false;
         public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 }

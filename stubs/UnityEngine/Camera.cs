@@ -4,22 +4,14 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point, Area }
 
     public partial class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
-        public float aspect => (float)Screen.width / Screen.height;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
+        float aspect => (float)Screen.width / Screen.height;
         // The enabled camera tagged MainCamera, else the first enabled one.
-        public static Camera main { get { var all = Object.Live<Camera>(false).Where(c => c.enabled).ToList(); return all.FirstOrDefault(c => c.CompareTag("MainCamera")) ?? all.FirstOrDefault(); } }
-        public static Camera current => main;
-        public static Camera[] allCameras => Object.Live<Camera>(false).Where(c => c.enabled).ToArray();
+        public static Camera main { get { var all = Object.Live<Camera>(false).Where(c => c.enabled).ToList(); return all.FirstOrDefault(c => c.gameObject.tag == "MainCamera") ?? all.FirstOrDefault(); } }
         // Viewport: (0,0) bottom-left to (1,1) top-right; z = distance in front of the camera along its forward axis.
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
@@ -28,15 +20,13 @@ namespace UnityEngine
             return new Vector3(0.5f + p.x / (z * t * aspect) * 0.5f, 0.5f + p.y / (z * t) * 0.5f, p.z);
         }
         public Vector3 WorldToScreenPoint(Vector3 position) { var v = WorldToViewportPoint(position); return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z); }
-        public Vector3 ViewportToWorldPoint(Vector3 v)
+        Vector3 ViewportToWorldPoint(Vector3 v)
         {
             float t = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             var local = new Vector3((v.x - 0.5f) * 2f * t * aspect * v.z, (v.y - 0.5f) * 2f * t * v.z, v.z);
             return transform.position + transform.rotation * local;
         }
-        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(ScreenToViewportPoint(p));
-        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / Screen.width, p.y / Screen.height, p.z);
-        public Vector3 ViewportToScreenPoint(Vector3 v) => new Vector3(v.x * Screen.width, v.y * Screen.height, v.z);
+        static Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / Screen.width, p.y / Screen.height, p.z);
         public Ray ViewportPointToRay(Vector3 pos) { var far = ViewportToWorldPoint(new Vector3(pos.x, pos.y, 1f)); return new Ray(transform.position, far - transform.position); }
         public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(ScreenToViewportPoint(pos));
     }
@@ -45,7 +35,5 @@ namespace UnityEngine
     {
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public LightType type { get; set; } = LightType.Point;
     }
 }

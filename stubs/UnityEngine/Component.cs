@@ -15,32 +15,25 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public override string name { get => go?.name ?? ""; set { if (go != null) go.name = value; } }
-        public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
     }
 
     public partial class Behaviour : Component
     {
         bool _enabled = true;
         public bool enabled { get => _enabled; set { if (_enabled == value) return; _enabled = value; StandIn.Engine.Enablement(this); } }
-        public bool isActiveAndEnabled => _enabled && go != null && go.activeInHierarchy;
     }
 
     public partial class MonoBehaviour : Behaviour
     {
         internal List<Coroutine> routines = new List<Coroutine>();
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -50,58 +43,31 @@ namespace UnityEngine
             c.Step(false);
             return c;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)GetType().GetMethod(methodName, StandIn.Engine.Any).Invoke(this, null));
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in routines.ToArray()) if (c.Root == routine) c.Stop(); }
         public void StopAllCoroutines() { foreach (var c in routines.ToArray()) c.Stop(); }
-        public void Invoke(string methodName, float time) => StandIn.Engine.Later(Time.time + time, () => { if (this) StandIn.Engine.Call(this, GetType().GetMethod(methodName, StandIn.Engine.Any)); });
-        public void CancelInvoke() { }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public partial class YieldInstruction { }
     public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
     public sealed partial class WaitForSeconds : YieldInstruction { internal float s; public WaitForSeconds(float seconds) { s = seconds; } }
-    public partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float until;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; until = -1; }
-        public override bool keepWaiting { get { if (until < 0) until = Time.realtimeSinceStartup + waitTime; if (Time.realtimeSinceStartup < until) return true; until = -1; return false; } }
-    }
-    public partial class WaitUntil : CustomYieldInstruction { readonly Func<bool> f; public WaitUntil(Func<bool> predicate) { f = predicate; } public override bool keepWaiting => !f(); }
-    public partial class WaitWhile : CustomYieldInstruction { readonly Func<bool> f; public WaitWhile(Func<bool> predicate) { f = predicate; } public override bool keepWaiting => f(); }
-    public abstract partial class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
     public partial class AsyncOperation : YieldInstruction
     {
         internal bool done;
         public bool isDone => done;
-        public float progress => done ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
-        internal void Finish() { if (done) return; done = true; completed?.Invoke(this); }
+        internal void Finish() => done = true;
     }
 
     // A running coroutine: a stack of enumerators and what the top one waits for.
     public sealed partial class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour Owner;
-        internal readonly IEnumerator Root;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         object wait;
         float until;
         int frame = -1;
         internal bool Done;
-        internal Coroutine(MonoBehaviour owner, IEnumerator root) { Owner = owner; Root = root; stack.Push(root); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator root) { Owner = owner; stack.Push(root); }
         internal void Stop() { Done = true; stack.Clear(); Owner.routines.Remove(this); }
-        internal bool EndOfFrameWait => wait is WaitForEndOfFrame;
 
         // Resume if what it waits for is over; endOfFrame: the pass after OnGUI, where only WaitForEndOfFrame resumes.
         internal void Step(bool endOfFrame)

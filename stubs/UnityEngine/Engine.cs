@@ -23,15 +23,13 @@ namespace StandIn
         internal static readonly List<Object> doomed = new List<Object>();
         internal static readonly List<Func<bool>> pollers = new List<Func<bool>>();
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
-        static readonly List<(float at, Action a)> later = new List<(float, Action)>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
 
         public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
         public static void Frame()
         {
-            Time.udt = Step; Time.dt = Step * Time.timeScale; Time.t += Time.dt; Time.ut += Step; Time.frames++;
-            foreach (var l in later.Where(l => l.at <= Time.t).ToArray()) { later.Remove(l); Try("Invoke", l.a); }
+            Time.dt = Step; Time.t += Step; Time.frames++;
             var all = behaviours.ToArray();
             foreach (var b in all) if (Live(b) && !b.started) { b.started = true; Call(b, "Start"); }
             Each(all, "Update");
@@ -54,8 +52,8 @@ namespace StandIn
         {
             Clear();
             lock (Object.loose) { foreach (var w in Object.loose) if (w.TryGetTarget(out var o)) o.destroyed = true; Object.loose.Clear(); }
-            later.Clear(); pollers.Clear();
-            Time.t = Time.ut = Time.dt = Time.udt = 0; Time.frames = 0; Time.timeScale = 1;
+            pollers.Clear();
+            Time.dt = 0;   // the clock runs on, as across a scene change: the plug-in's static timers stay valid
             InputFeed.Clear();
             Errors.Clear();
         }
@@ -100,7 +98,6 @@ namespace StandIn
             Console.Error.WriteLine(s);
         }
         static void Try(string where, Action a) { try { a(); } catch (Exception e) { Error(where, e); } }
-        internal static void Later(float at, Action a) => later.Add((at, a));
 
         internal static void Register(MonoBehaviour b)
         {

@@ -17,13 +17,9 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform => (Transform)comps[0];
-        public GameObject gameObject => this;
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; AddComponent(typeof(Transform)); all.Add(this); }
-        public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !asset && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -46,26 +42,22 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)comps.FirstOrDefault(c => c is T && c);
         public Component GetComponent(Type type) => comps.FirstOrDefault(c => type.IsInstanceOfType(c) && c);
-        public Component GetComponent(string type) => comps.FirstOrDefault(c => c.GetType().Name == type && c);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => comps.Where(c => c is T && c).Cast<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => InChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => InChildren<T>(false).ToArray();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => InChildren<T>(includeInactive).ToArray();
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => InParents<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => InParents<T>(includeInactive).ToArray();
+        public T GetComponentInParent<T>() => InParents<T>().FirstOrDefault();
         IEnumerable<T> InChildren<T>(bool inactive)
         {
             if (!inactive && !activeInHierarchy) yield break;
             foreach (var c in GetComponents<T>()) yield return c;
             foreach (var ch in transform.children.ToArray()) foreach (var c in ch.gameObject.InChildren<T>(inactive)) yield return c;
         }
-        IEnumerable<T> InParents<T>(bool inactive)
+        IEnumerable<T> InParents<T>()
         {
             for (var t = transform; t != null; t = t.parent)
-                if (inactive || t.gameObject.activeInHierarchy) foreach (var c in t.gameObject.GetComponents<T>()) yield return c;
+                if (t.gameObject.activeInHierarchy) foreach (var c in t.gameObject.GetComponents<T>()) yield return c;
         }
 
         public void SetActive(bool value)

@@ -25,21 +25,12 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => StandIn.InputFeed.held.Count > 0;
-        public static bool anyKeyDown => StandIn.InputFeed.down.Count > 0;
         public static Vector3 mousePosition => StandIn.InputFeed.MousePosition;
         public static Vector2 mouseScrollDelta => new Vector2(0, StandIn.InputFeed.Scroll);
         public static string inputString => StandIn.InputFeed.Typed ?? "";
         public static string compositionString => "";
         public static IMECompositionMode imeCompositionMode { get; set; }
-        public static float GetAxis(string axisName) => axisName switch
-        {
-            "Mouse ScrollWheel" => StandIn.InputFeed.Scroll / 10f,
-            "Horizontal" => (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1 : 0) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1 : 0),
-            "Vertical" => (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1 : 0) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1 : 0),
-            _ => 0f,
-        };
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+        public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? StandIn.InputFeed.Scroll : 0f;
     }
 
     public static partial class Cursor
@@ -52,48 +43,32 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
     }
 
     public static partial class Time
     {
-        internal static float t, ut, dt, udt;
+        internal static float t, dt;
         internal static int frames;
-        public static float timeScale { get; set; } = 1f;
         public static float time => t;
-        public static float unscaledTime => ut;
+        public static float unscaledTime => t;
         public static float deltaTime => dt;
-        public static float unscaledDeltaTime => udt;
+        public static float unscaledDeltaTime => dt;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => t;
-        public static float timeSinceLevelLoad => t;
         public static int frameCount => frames;
-        public static float realtimeSinceStartup => ut;
-        public static double realtimeSinceStartupAsDouble => ut;
-        public static double timeAsDouble => t;
-        public static double unscaledTimeAsDouble => ut;
+        public static float realtimeSinceStartup => t;
     }
 
     public static partial class Application
     {
         public static string persistentDataPath { get { var p = Path.Combine(StandIn.Setup.Root, "persistent"); Directory.CreateDirectory(p); return p; } }
-        public static string dataPath => Path.Combine(StandIn.Setup.Root, "data");
         public static string version => "1.0";
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static void OpenURL(string url) => Debug.Log("[Application.OpenURL] " + url);
-        public static void Quit() => StandIn.Engine.Quit();
     }
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
 
     public static partial class Debug
     {
         public static void Log(object message) => Console.Error.WriteLine(message);
         public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
 }

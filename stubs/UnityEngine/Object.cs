@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
 
     public partial class Object
     {
@@ -36,22 +35,17 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
 
         public static void Destroy(Object obj) { if (obj && !obj.doomed) { obj.doomed = true; StandIn.Engine.doomed.Add(obj); } }
-        public static void Destroy(Object obj, float t) { if (t <= 0) Destroy(obj); else StandIn.Engine.Later(Time.time + t, () => Destroy(obj)); }
-        public static void DestroyImmediate(Object obj) { if (obj) StandIn.Engine.Kill(obj); }
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, null, null, parent);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, position, rotation, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, position, rotation, parent);
-        static T Clone<T>(T original, Vector3? pos, Quaternion? rot, Transform parent) where T : Object
+        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, position, rotation);
+        static T Clone<T>(T original, Vector3? pos, Quaternion? rot) where T : Object
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
             if (src == null) { var c = (T)original.MemberwiseCopy(); c.destroyed = c.doomed = false; c.name = original.name + "(Clone)"; c.Cloned(); return c; }
             GameObject go = src.prefab != null ? StandIn.Prefabs.Make(src.prefab) : null;
-            if (go == null) go = GameObject.Copy(src, parent);
-            else if (parent) go.transform.SetParent(parent, false);
+            if (go == null) go = GameObject.Copy(src, null);
             if (pos.HasValue) go.transform.position = pos.Value;
             if (rot.HasValue) go.transform.rotation = rot.Value;
             if (original is GameObject) return (T)(Object)go;
@@ -60,13 +54,8 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object => Live<T>(false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Live<T>(includeInactive).ToArray();
-        public static Object[] FindObjectsOfType(Type type) => Live<Object>(false).Where(type.IsInstanceOfType).ToArray();
         public static T FindObjectOfType<T>() where T : Object => Live<T>(false).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Live<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Live<T>(inactive == FindObjectsInactive.Include).ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => Live<T>(false).FirstOrDefault();
 
         // Scene objects (GameObjects and their components, assets left out), then live non-scene objects (ScriptableObjects, materials …).
         internal static IEnumerable<T> Live<T>(bool inactive, bool assets = false) where T : Object

@@ -5,8 +5,6 @@ namespace UnityEngine.InputSystem
     {
         public static Keyboard current { get; } = new Keyboard();
         public bool imeEnabled;
-        public Vector2 imeCursorPosition;
         public void SetIMEEnabled(bool enabled) => imeEnabled = enabled;
-        public void SetIMECursorPosition(Vector2 position) => imeCursorPosition = position;
     }
 }

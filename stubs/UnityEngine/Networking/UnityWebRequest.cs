@@ -15,43 +15,28 @@ namespace UnityEngine.Networking
     public partial class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE";
         static readonly HttpClient http = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly ConcurrentQueue<byte[]> chunks = new ConcurrentQueue<byte[]>();
         Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         CancellationTokenSource cts;
         UnityWebRequestAsyncOperation op;
-        volatile bool received;
         volatile string failure;
         Result failKind;
         long code;
         public string url { get; set; }
         public string method { get; set; }
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public long responseCode => Interlocked.Read(ref code);
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone || received ? 1f : 0f;
-        public ulong downloadedBytes { get; private set; }
+        bool isDone;
 
-        public UnityWebRequest() { method = kHttpVerbGET; }
-        public UnityWebRequest(string url) : this() { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) : this(url, method) { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
 
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Put(string uri, byte[] bodyData) => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData));
-        public static UnityWebRequest Post(string uri, string postData, string contentType) => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData)) { contentType = contentType });
+        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
         public static UnityWebRequest Post(string uri, List<IMultipartFormSection> multipartFormSections)
         {
             string boundary = "----StandInBoundary" + Guid.NewGuid().ToString("N");
@@ -64,13 +49,11 @@ namespace UnityEngine.Networking
                 W("\r\n"); ms.Write(s.sectionData ?? new byte[0]); W("\r\n");
             }
             W("--" + boundary + "--\r\n");
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(ms.ToArray()) { contentType = "multipart/form-data; boundary=" + boundary });
+            return new UnityWebRequest(uri, "POST") { downloadHandler = new DownloadHandlerBuffer(), uploadHandler = new UploadHandlerRaw(ms.ToArray()) { contentType = "multipart/form-data; boundary=" + boundary } };
         }
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
-        public string GetRequestHeader(string name) => headers.TryGetValue(name, out var v) ? v : null;
         public string GetResponseHeader(string name) { lock (responseHeaders) return responseHeaders.TryGetValue(name, out var v) ? v : null; }
-        public Dictionary<string, string> GetResponseHeaders() { lock (responseHeaders) return received ? new Dictionary<string, string>(responseHeaders) : null; }
 
         // https://<mapped host>/path -> http://<target>/path
         internal static string Map(string u)
@@ -84,11 +67,11 @@ namespace UnityEngine.Networking
             if (op != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its field cannot be modified");
             op = new UnityWebRequestAsyncOperation { webRequest = this };
             cts = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
-            var msg = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), Map(url));
+            var msg = new HttpRequestMessage(new HttpMethod(method ?? "GET"), Map(url));
             if (uploadHandler != null)
             {
                 msg.Content = new ByteArrayContent(uploadHandler.data ?? new byte[0]);
-                string ct = GetRequestHeader("Content-Type") ?? uploadHandler.contentType ?? "application/octet-stream";
+                string ct = headers.TryGetValue("Content-Type", out var h) ? h : uploadHandler.contentType ?? "application/octet-stream";
                 msg.Content.Headers.TryAddWithoutValidation("Content-Type", ct);
             }
             foreach (var kv in headers)
@@ -107,7 +90,6 @@ namespace UnityEngine.Networking
                 lock (responseHeaders)
                     foreach (var h in resp.Headers.Concat(resp.Content.Headers)) responseHeaders[h.Key] = string.Join(", ", h.Value);
                 Interlocked.Exchange(ref code, (long)resp.StatusCode);
-                received = true;
                 if ((int)resp.StatusCode >= 400) { failKind = Result.ProtocolError; failure = "HTTP/1.1 " + (int)resp.StatusCode + " " + resp.ReasonPhrase; }
                 using var stream = await resp.Content.ReadAsStreamAsync(ct);
                 var buf = new byte[size];
@@ -126,7 +108,6 @@ namespace UnityEngine.Networking
             if (isDone) return true;
             while (chunks.TryDequeue(out var c))
             {
-                downloadedBytes += (ulong)c.Length;
                 if (downloadHandler != null && !downloadHandler.Receive(c))
                 {
                     aborted = true; cts.Cancel();
@@ -142,16 +123,14 @@ namespace UnityEngine.Networking
         void Complete(Result r, string err)
         {
             result = r; error = err; isDone = true;
-            downloadHandler?.Done();
             op.Finish();
         }
 
-        public void Abort() { if (op == null || isDone) return; aborted = true; cts?.Cancel(); }
         public void Dispose()
         {
-            if (!isDone && op != null) { aborted = true; cts?.Cancel(); isDone = true; result = Result.ConnectionError; error = "Request aborted"; }
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
+            if (!isDone && op != null) { aborted = true; cts?.Cancel(); Complete(Result.ConnectionError, "Request aborted"); }
+            downloadHandler?.Dispose();
+            uploadHandler?.Dispose();
         }
     }
 
@@ -167,15 +146,11 @@ namespace UnityEngine.Networking
 
     public partial class DownloadHandler : IDisposable
     {
-        public bool isDone { get; private set; }
         public byte[] data => GetData();
         public string text => GetText();
-        public string error { get; protected set; }
         protected virtual byte[] GetData() => null;
         protected virtual string GetText() { var d = GetData(); return d == null ? null : Encoding.UTF8.GetString(d); }
         internal virtual bool Receive(byte[] chunk) => true;
-        internal void Done() { if (isDone) return; isDone = true; Completed(); }
-        internal virtual void Completed() { }
         public virtual void Dispose() { }
     }
     public partial class DownloadHandlerBuffer : DownloadHandler
@@ -188,10 +163,8 @@ namespace UnityEngine.Networking
     public partial class DownloadHandlerScript : DownloadHandler
     {
         internal readonly byte[] buffer;
-        public DownloadHandlerScript() { }
         public DownloadHandlerScript(byte[] preallocatedBuffer) { buffer = preallocatedBuffer; }
         protected virtual bool ReceiveData(byte[] data, int dataLength) => true;
-        protected virtual void CompleteContent() { }
         internal override bool Receive(byte[] chunk)
         {
             if (buffer == null || buffer.Length == 0) return ReceiveData(chunk, chunk.Length);
@@ -203,7 +176,6 @@ namespace UnityEngine.Networking
             }
             return true;
         }
-        internal override void Completed() => CompleteContent();
     }
 
     public partial interface IMultipartFormSection
@@ -216,7 +188,6 @@ namespace UnityEngine.Networking
     public partial class MultipartFormDataSection : IMultipartFormSection
     {
         public MultipartFormDataSection(string name, string data) { sectionName = name; sectionData = Encoding.UTF8.GetBytes(data ?? ""); }
-        public MultipartFormDataSection(string data) : this(null, data) { }
         public string sectionName { get; }
         public byte[] sectionData { get; }
         public string fileName => null;
