@@ -15,7 +15,15 @@ namespace UnityEngine.Networking
     public partial class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        static readonly HttpClient http = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+        // Only loopback is reached (the stand-in servers): any other host fails as unresolved, with no look-up.
+        static readonly HttpClient http = new HttpClient(new SocketsHttpHandler { ConnectCallback = async (c, ct) =>
+        {
+            if (!System.Net.IPAddress.TryParse(c.DnsEndPoint.Host == "localhost" ? "127.0.0.1" : c.DnsEndPoint.Host, out var ip) || !System.Net.IPAddress.IsLoopback(ip))
+                throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.HostNotFound);
+            var sock = new System.Net.Sockets.Socket(ip.AddressFamily, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp) { NoDelay = true };
+            await sock.ConnectAsync(new System.Net.IPEndPoint(ip, c.DnsEndPoint.Port), ct);
+            return new System.Net.Sockets.NetworkStream(sock, true);
+        } }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         readonly Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly ConcurrentQueue<byte[]> chunks = new ConcurrentQueue<byte[]>();
         Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
