@@ -13,7 +13,7 @@ public class SavesTests : PluginTest
 {
     static StatsManager Sm => StatsManager.instance;
     static RunManager Rm => RunManager.instance;
-    const string Me = "76561190000000001";
+    const string Me = "76561190000000101";
 
     // Plug-in statics outlive a test while the stand-in clock restarts at 0.
     public SavesTests()

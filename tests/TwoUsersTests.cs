@@ -16,7 +16,7 @@ using Net = HostToolkit.Net;
 
 public class TwoUsersTests : PluginTest
 {
-    const string AnnId = "76561190000000002", MeId = "76561190000000001", BobId = "76561190000000003", CyId = "76561190000000004";
+    const string AnnId = "76561190000000002", MeId = "76561190000000101", BobId = "76561190000000003", CyId = "76561190000000004";
     Relay _relay;
     Peer _ann;
 

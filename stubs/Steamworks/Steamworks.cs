@@ -22,7 +22,7 @@ namespace Steamworks
     public static partial class SteamClient
     {
         public static bool IsValid { get; set; } = true;
-        public static SteamId SteamId { get; set; } = ulong.TryParse(Environment.GetEnvironmentVariable("STANDIN_STEAMID"), out var v) ? v : 76561190000000001UL;
+        public static SteamId SteamId { get; set; } = ulong.TryParse(Environment.GetEnvironmentVariable("STANDIN_STEAMID"), out var v) ? v : 76561190000000101UL;
         public static string Name { get; set; } = Environment.GetEnvironmentVariable("STANDIN_STEAMNAME") ?? "Host";
     }
 }
