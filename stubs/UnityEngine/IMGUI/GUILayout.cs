@@ -68,13 +68,13 @@ namespace UnityEngine
             if (st == null) g.sw = !o.Any(x => x.k == 0) && !o.Any(x => x.k == 4 && x.v == 0); else g.padding = st.padding ?? g.padding;
             return g;
         }
-        // Layout: add the entry to the open group. Other events: the next entry of the open group (a blank one if the controls differ from Layout).
-        static LayoutEntry Take(Func<LayoutEntry> make)
+        // Layout: add the entry to the open group. Other events: the next entry of the open group (a blank one if the controls run out or differ in kind from Layout).
+        static LayoutEntry Take(Func<LayoutEntry> make, Func<LayoutEntry, bool> fits = null)
         {
             var top = Top();
             if (layout) { var e = make(); top.kids.Add(e); return e; }
             var n = top.kids != null && top.cur < top.kids.Count ? top.kids[top.cur++] : null;
-            if (n == null) { n = make(); n.rect = new Rect(0, 0, Math.Max(n.prefW, n.optW), Math.Max(n.prefH, n.optH)); }
+            if (n == null || fits != null && !fits(n)) { n = make(); n.rect = new Rect(0, 0, Math.Max(n.prefW, n.optW), Math.Max(n.prefH, n.optH)); }
             return n;
         }
         internal static Rect Leaf(GUIStyle st, string text, float w, float h, GUILayoutOption[] o)
@@ -107,15 +107,15 @@ namespace UnityEngine
             if (layout && a != null) Solve(a, a.rect);
         }
         public static void BeginHorizontal(params GUILayoutOption[] options) => BeginHorizontal(null, options);
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Open(Take(() => Group(style, options, true)));
+        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Open(Take(() => Group(style, options, true), g => g.kids != null));
         public static void EndHorizontal() => Close();
         public static void BeginVertical(params GUILayoutOption[] options) => BeginVertical(null, options);
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Open(Take(() => Group(style, options, false)));
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Open(Take(() => Group(style, options, false), g => g.kids != null));
         public static void EndVertical() => Close();
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => BeginScrollView(scrollPosition, false, false, options);
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options)
         {
-            var v = Take(() => new LayoutEntry(GUI.skin.scrollView, options) { content = Group(null, null, false), sh = !options.Any(x => x.k == 1) });
+            var v = Take(() => new LayoutEntry(GUI.skin.scrollView, options) { content = Group(null, null, false), sh = !options.Any(x => x.k == 1) }, g => g.content != null);
             if (!layout)
             {
                 scrollPosition.x = Mathf.Clamp(scrollPosition.x, 0, Math.Max(0, v.content.rect.width - v.rect.width));
