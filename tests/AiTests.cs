@@ -129,6 +129,16 @@ public class AiTests : PluginTest
     }
 
     [Fact]
+    public void M5_SpeechStreamedOverChatIsSpokenToo()
+    {
+        Ai.Prov("mimo-tts").Url = _srv.Url + "/v1"; Ai.Prov("mimo-tts").Key = "sk-test";
+        Ai.S.Tts = new AiRoleCfg { Prov = "mimo-tts" };   // pcm16 in server-sent events (AiSseSink)
+        Ai.S.TtsOn = true;
+        string reply = Ask("hi");
+        Until(() => StandIn.Voice.Heard() == reply);
+    }
+
+    [Fact]
     public void M6_PersonaShapesTheReplyAndTheAvatarIsChosen()
     {
         Ai.S.Name = "阿福";

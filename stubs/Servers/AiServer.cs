@@ -113,6 +113,15 @@ namespace StandIn
         void OpenAi(Stream s, JsonObject j)
         {
             var msgs = j["messages"].AsArray();
+            if ((bool?)j["stream"] == true && j["audio"] != null)   // speech streamed as chat: the last message spoken, pcm16 in SSE deltas
+            {
+                var pcm = Pcm16(Text(msgs.Last()["content"]));
+                Head(s, 200, "text/event-stream");
+                for (int i = 0; i < pcm.Length; i += 4800)
+                    Write(s, Encoding.UTF8.GetBytes("data: " + new JsonObject { ["choices"] = new JsonArray(new JsonObject { ["delta"] = new JsonObject { ["audio"] = new JsonObject { ["data"] = Convert.ToBase64String(pcm, i, Math.Min(4800, pcm.Length - i)) } } }) }.ToJsonString() + "\n\n"));
+                Write(s, Encoding.UTF8.GetBytes("data: [DONE]\n\n"));
+                return;
+            }
             var last = msgs.Last();
             var results = (string)last["role"] == "tool" ? string.Join("; ", msgs.Reverse().TakeWhile(m => (string)m["role"] == "tool").Reverse().Select(m => Text(m["content"]))) : null;
             var tools = (j["tools"]?.AsArray() ?? new JsonArray()).ToDictionary(t => (string)t["function"]["name"], t => t["function"]["parameters"] as JsonObject);
@@ -147,9 +156,7 @@ namespace StandIn
         {
             string text = (string)(j["input"] ?? j["text"]) ?? "";
             if (text.Trim().Length == 0) { Send(s, 400, Err("input is empty", "invalid_request_error")); return; }
-            var pcm = Speech(text, 24000);
-            var bytes = new byte[pcm.Length * 2];
-            Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
+            var bytes = Pcm16(text);
             if ((string)(j["response_format"] ?? j["format"]) == "pcm")
             {
                 Head(s, 200, "audio/pcm");
@@ -182,6 +189,14 @@ namespace StandIn
             var pcm = new short[(wav.Length - data) / 2];
             Buffer.BlockCopy(wav, data, pcm, 0, pcm.Length * 2);
             Send(s, 200, new JsonObject { ["text"] = Hear(pcm, rate) });
+        }
+
+        static byte[] Pcm16(string text)
+        {
+            var pcm = Speech(text, 24000);
+            var bytes = new byte[pcm.Length * 2];
+            Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
+            return bytes;
         }
 
         public static short[] Speech(string text, int rate)
