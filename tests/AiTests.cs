@@ -138,6 +138,27 @@ public class AiTests : PluginTest
         Until(() => StandIn.Voice.Heard() == reply);
     }
 
+    // each provider kind's speech format, both ways: whole clips (the test buttons) and what the mic heard
+    [Theory]
+    [InlineData("mimo-tts", "mimo-stt")]
+    [InlineData("minimax-tts", "minimax-stt")]
+    [InlineData("deepseek-tts", "deepseek-stt")]
+    [InlineData("openai-tts", "openai-stt")]
+    public void SpeechFormatsOfEachProviderKind(string tts, string stt)
+    {
+        foreach (var p in new[] { tts, stt }) { Ai.Prov(p).Url = _srv.Url + "/v1"; Ai.Prov(p).Key = "sk-test"; }
+        Ai.S.Tts = new AiRoleCfg { Prov = tts, Model = "m", Voice = "v" };
+        Ai.S.Stt = new AiRoleCfg { Prov = stt, Model = "m" };
+        var spoken = new AiAudioRes();
+        Plugin.Instance.StartCoroutine(AiNet.Tts(spoken, "good day"));
+        Until(() => spoken.Done);
+        Assert.Equal("good day", AiServer.Hear(spoken.Pcm, spoken.Rate));
+        var heard = new AiAudioRes();
+        Plugin.Instance.StartCoroutine(AiNet.Stt(heard, AiAudio.MakeWav(AiServer.Speech("hello you", 16000), 16000)));
+        Until(() => heard.Done);
+        Assert.Equal("hello you", heard.Text);
+    }
+
     [Fact]
     public void M6_PersonaShapesTheReplyAndTheAvatarIsChosen()
     {

@@ -56,11 +56,12 @@ namespace StandIn
         void Route(Stream s, string path, Dictionary<string, string> h, byte[] body)
         {
             if (path.EndsWith("/models")) { Send(s, 200, new JsonObject { ["object"] = "list", ["data"] = new JsonArray(Models.Select(m => (JsonNode)new JsonObject { ["id"] = m, ["object"] = "model" }).ToArray()) }); return; }
-            if (path.EndsWith("/audio/transcriptions") || path.EndsWith("/tools/asr")) { Transcribe(s, h, body); return; }
+            if (path.EndsWith("/audio/transcriptions") || path.EndsWith("/tools/asr") || path.EndsWith("/speech_to_text")) { Transcribe(s, h, body); return; }
             var j = JsonNode.Parse(Encoding.UTF8.GetString(body)) as JsonObject;
             if (path.EndsWith("/chat/completions")) OpenAi(s, j);
             else if (path.EndsWith("/messages")) Anthropic(s, j);
             else if (path.EndsWith("/audio/speech") || path.EndsWith("/tools/tts")) Synthesize(s, j);
+            else if (path.EndsWith("/t2a_v2")) Send(s, 200, new JsonObject { ["data"] = new JsonObject { ["audio"] = Convert.ToHexString(Wav((string)j["text"] ?? "")) }, ["base_resp"] = new JsonObject { ["status_code"] = 0 } });
             else Send(s, 404, Err("no such endpoint: " + path, "not_found"));
         }
 
@@ -122,6 +123,15 @@ namespace StandIn
                 Write(s, Encoding.UTF8.GetBytes("data: [DONE]\n\n"));
                 return;
             }
+            // speech as chat: audio out is the last message spoken (a WAV); audio in is heard and answered with its words
+            var heard = (msgs.Last()["content"] as JsonArray)?.Select(p => (string)p["input_audio"]?["data"]).FirstOrDefault(d => d != null);
+            if (j["audio"] != null || heard != null)
+            {
+                var m = heard != null ? new JsonObject { ["role"] = "assistant", ["content"] = HearWav(Convert.FromBase64String(heard.Substring(heard.IndexOf(',') + 1))) }
+                    : new JsonObject { ["role"] = "assistant", ["audio"] = new JsonObject { ["data"] = Convert.ToBase64String(Wav(Text(msgs.Last()["content"]))) } };
+                Send(s, 200, new JsonObject { ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["message"] = m, ["finish_reason"] = "stop" }) });
+                return;
+            }
             var last = msgs.Last();
             var results = (string)last["role"] == "tool" ? string.Join("; ", msgs.Reverse().TakeWhile(m => (string)m["role"] == "tool").Reverse().Select(m => Text(m["content"]))) : null;
             var tools = (j["tools"]?.AsArray() ?? new JsonArray()).ToDictionary(t => (string)t["function"]["name"], t => t["function"]["parameters"] as JsonObject);
@@ -163,12 +173,7 @@ namespace StandIn
                 for (int i = 0; i < bytes.Length; i += 4800) Write(s, bytes.AsSpan(i, Math.Min(4800, bytes.Length - i)).ToArray());
                 return;
             }
-            var w = new MemoryStream();
-            var bw = new BinaryWriter(w);
-            bw.Write(Encoding.ASCII.GetBytes("RIFF")); bw.Write(36 + bytes.Length); bw.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-            bw.Write(16); bw.Write((short)1); bw.Write((short)1); bw.Write(24000); bw.Write(48000); bw.Write((short)2); bw.Write((short)16);
-            bw.Write(Encoding.ASCII.GetBytes("data")); bw.Write(bytes.Length); bw.Write(bytes);
-            Send(s, 200, w.ToArray(), "audio/wav");
+            Send(s, 200, Wav(text), "audio/wav");
         }
 
         void Transcribe(Stream s, Dictionary<string, string> h, byte[] body)
@@ -177,7 +182,14 @@ namespace StandIn
             int at = all.IndexOf("name=\"file\"");
             if (at < 0) { Send(s, 400, Err("no file in the form", "invalid_request_error")); return; }
             int from = all.IndexOf("\r\n\r\n", at) + 4, to = all.IndexOf("\r\n" + boundary, from);
-            var wav = body.AsSpan(from, to - from).ToArray();
+            var said = HearWav(body.AsSpan(from, to - from).ToArray());
+            if (said == null) { Send(s, 400, Err("the file is not a WAV", "invalid_request_error")); return; }
+            Send(s, 200, new JsonObject { ["text"] = said });
+        }
+
+        // the words in a WAV, null if it is not one
+        static string HearWav(byte[] wav)
+        {
             int rate = 16000, data = -1;
             for (int i = 12; i + 8 <= wav.Length; i += 8 + BitConverter.ToInt32(wav, i + 4))
             {
@@ -185,10 +197,21 @@ namespace StandIn
                 if (id == "fmt ") rate = BitConverter.ToInt32(wav, i + 12);
                 if (id == "data") { data = i + 8; break; }
             }
-            if (data < 0) { Send(s, 400, Err("the file is not a WAV", "invalid_request_error")); return; }
+            if (data < 0) return null;
             var pcm = new short[(wav.Length - data) / 2];
             Buffer.BlockCopy(wav, data, pcm, 0, pcm.Length * 2);
-            Send(s, 200, new JsonObject { ["text"] = Hear(pcm, rate) });
+            return Hear(pcm, rate);
+        }
+
+        static byte[] Wav(string text)
+        {
+            var bytes = Pcm16(text);
+            var w = new MemoryStream();
+            var bw = new BinaryWriter(w);
+            bw.Write(Encoding.ASCII.GetBytes("RIFF")); bw.Write(36 + bytes.Length); bw.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            bw.Write(16); bw.Write((short)1); bw.Write((short)1); bw.Write(24000); bw.Write(48000); bw.Write((short)2); bw.Write((short)16);
+            bw.Write(Encoding.ASCII.GetBytes("data")); bw.Write(bytes.Length); bw.Write(bytes);
+            return w.ToArray();
         }
 
         static byte[] Pcm16(string text)
