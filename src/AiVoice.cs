@@ -392,6 +392,7 @@ namespace HostToolkit
         {
             var raw = new List<string>();
             var sb = new StringBuilder();
+            bool sp = false;   // a space stood between the last piece and the next: the piece keeps one in front
             for (int i = 0; i < t.Length; i++)
             {
                 char ch = t[i];
@@ -406,11 +407,12 @@ namespace HostToolkit
                     || sb.Length >= 90)
                 {
                     string s = sb.ToString().Trim();
-                    if (s.Length > 0) raw.Add(s);
+                    sp |= sb[0] == ' ';
+                    if (s.Length > 0) { raw.Add(sp && raw.Count > 0 ? " " + s : s); sp = sb[sb.Length - 1] == ' '; }
                     sb.Length = 0;
                 }
             }
-            if (sb.Length > 0) { string s = sb.ToString().Trim(); if (s.Length > 0) raw.Add(s); }
+            if (sb.Length > 0) { string s = sb.ToString().Trim(); if (s.Length > 0) raw.Add((sp || sb[0] == ' ') && raw.Count > 0 ? " " + s : s); }
             // 把零碎短句攒回较长的段：首段约 14 字，之后约 160 字一段
             var outl = new List<string>();
             var buf = new StringBuilder();
@@ -422,7 +424,7 @@ namespace HostToolkit
                 // adding 8 would make 19, which is over 14, so 11 is emitted and the limit becomes
                 // 160.
                 if (buf.Length > 0 && buf.Length + s.Length > need) { outl.Add(buf.ToString()); buf.Length = 0; need = 160; }
-                buf.Append(s);
+                buf.Append(buf.Length > 0 ? s : s.TrimStart());
                 if (buf.Length >= need) { outl.Add(buf.ToString()); buf.Length = 0; need = 160; }
             }
             if (buf.Length > 0) outl.Add(buf.ToString());

@@ -355,9 +355,11 @@ namespace HostToolkit
                 if (uiBusy && ListOpen) CloseList();
                 // DisableControlsSpecific lasts 0.1 s and is renewed every frame while the list is
                 // open, so the blocked keys come back within 0.1 s of closing.
+                // Read before the list takes its click: the list is open only while nothing is
+                // locked, so a target it selects gets the panel's input from the next frame.
+                var s = LockedState;
                 if (ListOpen && !uiBusy) { Ui.WatchdogListInput(); if (InputManager.instance) InputManager.instance.DisableControlsSpecific(0.1f, _panelBlock); }
 
-                var s = LockedState;
                 if (s != null && !uiBusy)
                 {
                     Ui.WatchdogPanelInput(s);

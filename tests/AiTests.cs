@@ -123,8 +123,10 @@ public class AiTests : PluginTest
     [Fact]
     public void M5_TheReplyIsSpokenIntoTheVoiceStream()
     {
+        Ai.Prov("minimax-tts").Url = _srv.Url + "/v1"; Ai.Prov("minimax-tts").Key = "sk-test";
+        Ai.S.Tts = new AiRoleCfg { Prov = "minimax-tts", Model = "m", Voice = "v" };   // no stream: spoken in pieces, cut at spaces
         Ai.S.TtsOn = true;
-        string reply = Ask("hi");
+        string reply = Ask("hi, can you hear what I just told you");
         Until(() => StandIn.Voice.Heard() == reply);
     }
 

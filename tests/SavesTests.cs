@@ -1,4 +1,4 @@
-// Saves jobs (I1–I8): the Saves page lists, writes, loads, renames, backs up, restores and deletes the stand-in game's ES3 save files.
+// Saves jobs (I1–I7; I8 in TwoUsersTests): the Saves page lists, writes, loads, renames, backs up, restores and deletes the stand-in game's ES3 save files.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -130,38 +130,6 @@ public class SavesTests : PluginTest
         Rm.ChangeLevel(false, false, RunManager.ChangeLevelType.Normal); Seconds(11f); Rm.LeaveToMainMenu(); Engine.Frames(2);
         Assert.Equal((45, 1), (Money(Main()), ES3.Load("saveVersion", null, 0, S(Main()))));
         Assert.True(Shows("上次自动存档"));
-    }
-
-    [Fact]
-    public void ReturningOwnerReattachesTheSaveHePublished()
-    {
-        Seconds(6f);
-        GameWorld.AddRemote("Bob", "76561190000000002"); Seconds(1.5f);
-        var room = PhotonNetwork.CurrentRoom.CustomProperties;
-        Assert.Equal("SAVE_WORLD", room["hm.sv"]);
-        Assert.StartsWith("SAVE_WORLD|TEAM|", (string)room["hm.svm"]);
-        // Back as a client: no save of his own, then the master's stats arrive.
-        Sm.saveFileCurrent = ""; Sm.teamName = "R.E.P.O.";
-        PunManager.instance.ReceiveSyncData("{}", true); Seconds(1.5f);
-        Assert.Equal(("SAVE_WORLD", "TEAM"), (Sm.saveFileCurrent, Sm.teamName));
-    }
-
-    [Fact]
-    public void CoOwnerTakingOverKeepsTheOwnersSaveAsAStandIn()
-    {
-        // The owner's room, his grant and save summary; he handed the master over and left.
-        PhotonNetwork.JoinRoom("owners-room");
-        var room = PhotonNetwork.CurrentRoom.CustomProperties;
-        room["hm.o"] = "76561190000000009"; room["hm.g"] = Me + ",0,Host,2"; room["hm.svm"] = "OWNER_SAVE|Night Owls|1234|1";
-        Sm.saveFileCurrent = "";
-        PunManager.instance.ReceiveSyncData("{\"runStats\":{\"level\":2,\"currency\":30,\"save level\":0}}", true);
-        Open();
-        Assert.Equal("OWNER_SAVE_STANDIN", Sm.saveFileCurrent);
-        Assert.True(Shows("警示：你正在代存房主的存档"));
-        Click("立即保存当前存档");
-        var main = Main("OWNER_SAVE_STANDIN");
-        Assert.Equal(("Night Owls", 30), (ES3.Load("teamName", null, "", S(main)), Money(main)));
-        Assert.True(ES3.Load("timePlayed", null, 0f, S(main)) >= 1234f);
     }
 
     [Fact]

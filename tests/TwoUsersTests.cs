@@ -1,5 +1,5 @@
 // Two plug-in users in one room: this host and a second host process (dotnet Host.dll) joined to a relay on loopback;
-// requests to the master, commands back, synced roles and switches, hand-over, the watchdog from a non-host seat.
+// requests to the master, commands back, synced roles and switches, hand-over and the owner's save (I8), the watchdog from a non-host seat.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -74,6 +74,9 @@ public class TwoUsersTests : PluginTest
         _ann.Do("clickafter 全局零重力");
         Both(() => Net.LocalGod && Net.LocalStamina && Sync.Get(Sync.ZeroG) && Sync.Has(3, MeId), "god, stamina, the god list and zero-g from the master");
         Assert.True(PlayerAvatar.instance.playerHealth.godMode);
+        GameWorld.AddRemote("Cy", CyId);                      // a player added here gets a number no actor has: the master stays
+        Assert.Equal(new[] { "Ann", "Host", "Cy" }, PhotonNetwork.PlayerList.OrderBy(p => p.ActorNumber).Select(p => p.NickName));
+        Assert.Equal("Ann", PhotonNetwork.MasterClient.NickName);
     }
 
     [Fact]   // C3
@@ -102,6 +105,45 @@ public class TwoUsersTests : PluginTest
         Watchdog.Select("v:" + Watchdog.NetId(v));
         Watchdog.SetPriceUi(Watchdog.LockedState, 5000f);
         Both(() => _ann.World().Contains("Valuable Camera $5000 "), "the host repriced the valuable");
+    }
+
+    [Fact]   // I8
+    public void HeirKeepsTheOwnersSaveAsAStandInAndTheOwnerGetsHisBack()
+    {
+        var regions = Relay.Regions;
+        Relay.Regions = new[] { regions[0] };   // one region: the owner's browser lists the room wherever it measures best
+        try { Inherit(); }
+        finally { Relay.Regions = regions; StandIn.Net.Lobby = null; if (Ui.Open) Plugin.SetOpen(false); }
+    }
+
+    void Inherit()
+    {
+        _relay = Relay.Serve(0);
+        string ann = Path.Combine(Root, "ann");
+        _ann = new Peer(_relay.Port, ann, "STANDIN_LOBBY");
+        _ann.Do("host Owners", "seconds 2");
+        StandIn.Net.Lobby = "127.0.0.1:" + _relay.Port;
+        StatsManager.instance.teamName = "Mine";
+        Tap(KeyCode.F6); Click("工具"); Click("大厅");
+        LobbyBrowser.Refresh(Relay.Regions[0]);
+        Both(() => !LobbyBrowser.Busy && Shows("Owners"), "the owner's room is listed");
+        Click("加入"); Click("再点一次确认");
+        Both(() => PhotonNetwork.CurrentRoom?.Name == "Owners" && StatsManager.instance.statsSynced, "this host joined and has the master's stats (ReceiveSyncData over the relay)");
+        _ann.Menu("队伍", "转交房间");
+        Both(() => Net.HeirSid == MeId, "this host is the heir");
+        _ann.Do("quit");
+        for (int i = 0; i < 300 && StatsManager.instance.saveFileCurrent != "SAVE_WORLD_STANDIN"; i++) { Thread.Sleep(20); Engine.Frame(); }
+        Assert.Contains(Log(), l => l.Contains("在本机建立代存存档 SAVE_WORLD_STANDIN"));
+        Assert.Equal("TEAM", StatsManager.instance.teamName);   // the owner's team, from the save summary he published
+        Click("存档");
+        Assert.True(Shows("警示：你正在代存房主的存档"));
+        // The owner comes back through the lobby and gets his own save again.
+        _ann.Dispose();
+        _ann = new Peer(_relay.Port, ann, "STANDIN_LOBBY");
+        _ann.Menu("工具", "大厅");
+        Both(() => _ann.Screen().Contains("'Owners'"), "the owner sees his room");
+        _ann.Do("click 加入", "frames 2", "click 再点一次确认");
+        Both(() => _ann.Saw("房主回到房间，存档接回 SAVE_WORLD"), "the owner's save is attached again");
     }
 
     // A request as the relay hands it on: event 148 from that player's actor number.
@@ -159,17 +201,17 @@ public class TwoUsersTests : PluginTest
         readonly List<string> _out = new List<string>();
         int _syncs;
 
-        public Peer(int port, string data)
+        public Peer(int port, string data, string via = "STANDIN_RELAY")
         {
             var si = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --data \"{data}\"") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            si.Environment["STANDIN_RELAY"] = "127.0.0.1:" + port;
+            si.Environment[via] = "127.0.0.1:" + port;
             si.Environment["STANDIN_STEAMID"] = AnnId;
             si.Environment["STANDIN_STEAMNAME"] = "Ann";
             _p = Process.Start(si);
             _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.Add(e.Data); };
             _p.BeginOutputReadLine();
             Do("seconds 6");
-            Assert.True(Saw("进入房间 relay"), "the second host joined the relay");
+            Assert.True(via != "STANDIN_RELAY" || Saw("进入房间 relay"), "the second host joined the relay");
         }
 
         string[] Lines() { lock (_out) return _out.ToArray(); }
@@ -189,6 +231,7 @@ public class TwoUsersTests : PluginTest
         public void Menu(params string[] texts) => Do(texts.SelectMany(t => new[] { "frames 2", "click " + t }).Prepend("tap F6").ToArray());
 
         public string World() { int from = Lines().Length; Do("world"); return string.Join("\n", Lines().Skip(from)); }
+        public string Screen() { int from = Lines().Length; Do("screen"); return string.Join("\n", Lines().Skip(from)); }
 
         public void Dispose()
         {

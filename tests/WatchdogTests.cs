@@ -198,6 +198,7 @@ public class WatchdogTests : PluginTest
         Assert.True(!s.Freeze && s.Blind);
         Row("打开功能菜单");
         Assert.Same(s, Watchdog.LockedState);
+        Assert.True(!s.Freeze && s.Blind);                    // 点「打开功能菜单」的那一下不再落到面板第一行
         Tap(KeyCode.F);
         Tap(KeyCode.F6); Click("自己"); Click("看门狗");
         Assert.True(Shows("掠食系霸主") && Shows("致盲"));

@@ -250,12 +250,13 @@ public class WorldTests : PluginTest
     public void ClearsFogAndBrightensOnlyMyView()
     {
         OpenWorld();
-        var amb = RenderSettings.ambientLight.r;
         Switch("去雾"); Switch("提高地图亮度");
         Assert.False(RenderSettings.fog);
-        Assert.True(RenderSettings.ambientLight.r > amb);
+        Seconds(0.5f);                                        // 关卡每帧重设自己的环境光 0.2，1.5 倍提亮后一直是 0.36
+        Assert.Equal(0.36f, RenderSettings.ambientLight.r, 3);
         Assert.Contains("去雾 = true", System.IO.File.ReadAllText(Plugin.Instance.Config.ConfigFilePath));
-        Switch("去雾");
+        Switch("去雾"); Switch("提高地图亮度");
         Assert.True(RenderSettings.fog);
+        Assert.Equal(0.2f, RenderSettings.ambientLight.r, 3);
     }
 }

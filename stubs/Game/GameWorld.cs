@@ -136,7 +136,7 @@ namespace StandIn
             Add<InputManager>(gm); Add<DataDirector>(gm); Add<ChatManager>(gm); Add<DiscordManager>(gm); Add<CosmeticWorldObjectUI>(gm); Add<MenuManager>(gm);
             Add<NetworkManager>(gm); Add<Platforms.PlatformManager>(gm);
             Add<SteamLobbyManager>(gm).currentLobby = new Steamworks.Data.Lobby(109775240000000001UL) { Owner = new Steamworks.Friend(Steamworks.SteamClient.SteamId) };
-            var pun = new GameObject("Pun Manager"); Add<PhotonView>(pun); Add<PunManager>(pun);
+            var pun = new GameObject("Pun Manager"); Add<PhotonView>(pun).ViewID = 999; Add<PunManager>(pun);   // a scene view: the same id in every host
             MakePlayer(PhotonNetwork.LocalPlayer, true);
             sm.PlayersAddAll();
             sm.SaveFileCreate("SAVE_WORLD");
@@ -148,7 +148,7 @@ namespace StandIn
         static PlayerAvatar MakePlayer(Player owner, bool local)
         {
             var go = new GameObject(local ? "PlayerAvatar" : "PlayerAvatar " + owner.NickName);
-            var body = Body(go, new Vector3(0.6f, 1.8f, 0.6f), 2f); body.isPlayer = true; body.photonView.OwnerActorNr = owner.ActorNumber;
+            var body = Body(go, new Vector3(0.6f, 1.8f, 0.6f), 2f); body.isPlayer = true; body.photonView.OwnerActorNr = owner.ActorNumber; body.photonView.ViewID = PhotonView.PlayerId(owner.ActorNumber);
             var a = Add<PlayerAvatar>(go); a.isLocal = local; a.playerName = owner.NickName; a.steamID = owner.UserId; a.photonView = body.photonView;
             a.playerHealth = Add<PlayerHealth>(go); a.playerHealth.playerAvatar = a;
             a.tumble = Add<PlayerTumble>(go); a.tumble.playerAvatar = a; a.tumble.physGrabObject = body;
@@ -189,6 +189,7 @@ namespace StandIn
             a.playerPing = 40;
             a.Spawn(TruckPoint() + Vector3.right * GameDirector.instance.PlayerList.Count, Quaternion.identity, false);
             if (StatsManager.instance) StatsManager.instance.PlayersAddAll();
+            if (PhotonNetwork.IsMasterClient && PunManager.instance) PunManager.instance.SyncAllDictionaries();   // the host hands its stats to whoever arrives
             return a;
         }
 
@@ -248,6 +249,7 @@ namespace StandIn
             var rm = RunManager.instance;
             sb.AppendLine("level: " + (rm && rm.levelCurrent ? rm.levelCurrent.name : "-") + (rm ? " #" + (rm.levelsCompleted + 1) + (rm.restarting ? " (changing)" : "") : "") + (SemiFunc.LevelGenDone() ? "" : " (not generated)"));
             sb.AppendLine("money: $" + SemiFunc.StatGetRunCurrency());
+            sb.AppendLine("ambient light: " + RenderSettings.ambientLight.r.ToString("0.00", CultureInfo.InvariantCulture));
             sb.AppendLine("players:");
             foreach (var p in GameDirector.instance ? GameDirector.instance.PlayerList.Where(p => p) : Enumerable.Empty<PlayerAvatar>())
                 sb.AppendLine($"  {p.playerName} [{p.steamID}] {V(p.transform.position)} health {p.playerHealth.health}/{p.playerHealth.maxHealth}{(p.deadSet ? " dead" : "")}{(p.isTumbling ? " tumbling" : "")}{(p.isLocal ? " (local)" : "")}");

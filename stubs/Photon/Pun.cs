@@ -1,4 +1,4 @@
-// Stand-in for Photon.Pun: an offline room (the local player is master by default); events and RPCs reach the local client at once, what goes to others is kept in StandIn.Net.Sent.
+// Stand-in for Photon.Pun: an offline room (the local player is master by default); events and RPCs reach the local client at once, what goes to others is kept in StandIn.Net.Sent (and crosses the relay when one is joined).
 using System;
 using System.Linq;
 using System.Reflection;
@@ -137,6 +137,7 @@ namespace Photon.Pun
     {
         static int _lastId = 1000;
         internal static int NextId() => ++_lastId;
+        internal static int PlayerId(int actor) => actor * 1000000 + 1;   // a player's avatar: the same id in every host
         public int ViewID { get; set; }
         public int OwnerActorNr { get; set; }
         public object[] InstantiationData { get; set; }
@@ -151,6 +152,9 @@ namespace Photon.Pun
         {
             bool all = target == RpcTarget.All || target == RpcTarget.AllBuffered || target == RpcTarget.AllViaServer || target == RpcTarget.AllBufferedViaServer;
             bool local = all || target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient;
+            bool others = all || target == RpcTarget.Others || target == RpcTarget.OthersBuffered;
+            int[] remote = others ? PhotonNetwork.PlayerListOthers.Select(p => p.ActorNumber).ToArray() : local || !PhotonNetwork.InRoom ? new int[0] : new[] { PhotonNetwork.CurrentRoom.MasterClientId };
+            if (remote.Length > 0) Net.RelayRpc(ViewID, methodName, parameters ?? new object[0], remote);
             if (target != RpcTarget.MasterClient || !local) Net.Out($"rpc {methodName} view {ViewID} -> {target}: {Net.Fmt(parameters)}");
             if (local) Net.Safe(() => Execute(methodName, parameters ?? new object[0], PhotonNetwork.LocalPlayer));
         }

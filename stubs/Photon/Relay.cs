@@ -16,8 +16,8 @@ using UnityEngine;
 namespace StandIn
 {
     // The relay keeps the room: players (actor number, nick, user id, properties), room properties and the master.
-    // Client → relay: join, props (actor 0 = room), ev (to actors), master, close. Relay → client: joined, enter,
-    // left, props, ev (from), master. A leaving master is followed by the lowest actor number, on every side alike.
+    // Client → relay: join, props (actor 0 = room), ev and rpc (to actors), master, close. Relay → client: joined, enter,
+    // left, props, ev and rpc (from), master. A leaving master is followed by the lowest actor number, on every side alike.
     public sealed partial class Relay : IDisposable
     {
         sealed class Peer { public int Actor; public string Nick, Uid; public Hashtable Props; public TcpClient Tcp; public StreamWriter Out; }
@@ -72,6 +72,7 @@ namespace StandIn
                     Others(me, m);
                     break;
                 case "ev":
+                case "rpc":
                     var tos = m["to"] as int[] ?? new int[0];
                     m["from"] = me.Actor; m.Remove("to");
                     foreach (int to in tos) if (_peers.TryGetValue(to, out var r)) Tell(r, m);

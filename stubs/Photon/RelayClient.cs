@@ -1,6 +1,6 @@
 // Stand-in for Photon's client connection when a relay is set (env STANDIN_RELAY=127.0.0.1:PORT): the local player
 // joins the relay's room; what arrives is applied on the frame loop (players and their avatars, properties, events,
-// master switches).
+// RPCs, master switches).
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -25,6 +25,8 @@ namespace StandIn
         public static void Join(string address, string name = "relay", RoomOptions options = null)
         {
             Leave();
+            // Leaving a room takes the other players' objects with it, as Photon cleans up.
+            foreach (var v in UnityEngine.Object.FindObjectsOfType<PhotonView>()) if (v.OwnerActorNr > 0 && v.OwnerActorNr != PhotonNetwork.LocalPlayer.ActorNumber) UnityEngine.Object.Destroy(v.gameObject);
             int at = address.LastIndexOf(':');
             var tcp = new TcpClient();
             tcp.Connect(address.Substring(0, at), int.Parse(address.Substring(at + 1)));
@@ -44,7 +46,7 @@ namespace StandIn
             room.MasterClientId = (int)j["master"];
             PhotonNetwork.CurrentRoom = room;
             PhotonNetwork.NetworkingClient.State = ClientState.Joined;
-            foreach (var v in UnityEngine.Object.FindObjectsOfType<PhotonView>()) if (v.OwnerActorNr == old) v.OwnerActorNr = me.ActorNumber;
+            foreach (var v in UnityEngine.Object.FindObjectsOfType<PhotonView>()) if (v.OwnerActorNr == old) { v.OwnerActorNr = me.ActorNumber; if (v.ViewID == PhotonView.PlayerId(old)) v.ViewID = PhotonView.PlayerId(me.ActorNumber); }
             var q = _in = new ConcurrentQueue<Hashtable>();
             new Thread(() =>
             {
@@ -84,6 +86,11 @@ namespace StandIn
                 case "left": if (p != null) RemovePlayer(p); break;
                 case "props": Merge(a == 0 ? room.CustomProperties : p?.CustomProperties ?? new Hashtable(), m["set"] as Hashtable); break;
                 case "ev": PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = (byte)m["code"], CustomData = m["data"], Sender = (int)m["from"] }); break;
+                case "rpc":
+                    var v = PhotonView.Find((int)m["view"]);
+                    if (v) v.Execute((string)m["method"], (object[])m["args"], room.GetPlayer((int)m["from"]));
+                    else Debug.LogWarning($"RPC {m["method"]} for view {m["view"]}, which is not here");
+                    break;
                 case "master": if (p != null) SetMaster(p); break;
                 case "closed":   // the master closed our connection, or the relay went away
                     Leave();
@@ -95,6 +102,7 @@ namespace StandIn
 
         static void ToRelay(Hashtable m) { try { _out?.WriteLine(Wire.Write(m)); } catch (IOException) { } }
         internal static void RelayEvent(byte code, object content, int[] to) => ToRelay(new Hashtable { ["op"] = "ev", ["code"] = code, ["data"] = content, ["to"] = to });
+        internal static void RelayRpc(int view, string method, object[] args, int[] to) => ToRelay(new Hashtable { ["op"] = "rpc", ["view"] = view, ["method"] = method, ["args"] = args, ["to"] = to });
         internal static void RelayProps(int actor, Hashtable set) => ToRelay(new Hashtable { ["op"] = "props", ["actor"] = actor, ["set"] = set });
         internal static void RelayMaster(Player p) => ToRelay(new Hashtable { ["op"] = "master", ["actor"] = p.ActorNumber });
         internal static void RelayClose(Player p) => ToRelay(new Hashtable { ["op"] = "close", ["actor"] = p.ActorNumber });

@@ -22,6 +22,7 @@ namespace StandIn
         {
             var room = PhotonNetwork.CurrentRoom;
             if (!room.IsOpen) return null;   // a closed room lets no one join
+            while (room.Players.ContainsKey(room.NextActor)) room.NextActor++;   // a number no actor in the room has
             var p = new Player(room.NextActor++, nick, userId, false);
             room.Players[p.ActorNumber] = p;
             return p;
