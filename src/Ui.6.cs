@@ -410,13 +410,13 @@ namespace HostToolkit
                 if (ap != Ai.S.AvatarPath) { Ai.S.AvatarPath = ap; Ai.MarkSettings(); }
                 GUILayout.Label(L.T("也可以单独填一张图片的完整路径（png / jpg），会优先使用它；留空就用上面选中的头像。").C(Theme.Sub), Theme.Small);
 
-                float fl = SliderRow(L.T("菜单关闭时消息停留"), Ai.S.FlyLife, 1f, 15f, "{0:0} 秒", 5f);
+                float fl = SliderRow(L.T("菜单关闭时消息停留"), Ai.S.FlyLife, 1f, 15f, L.T("{0:0} 秒"), 5f);
                 if (!Mathf.Approximately(fl, Ai.S.FlyLife)) { Ai.S.FlyLife = fl; Ai.MarkSettings(); }
                 SwitchRow(L.T("显示 AI 头像悬浮球"), L.T("屏幕上的圆形悬浮球，显示 AI 头像，回复和动作以气泡贴在旁边；按住 Alt 放出鼠标可以拖动，轻点打开聊天窗；开启后右侧不再显示回复卡"),
                     Ai.S.Ball, v => { Ai.S.Ball = v; Ai.MarkSettings(); });
                 SwitchRow(L.T("悬浮球自动隐藏"), L.T("几秒没动作就滑到屏幕边缘、变成半透明，只露一半；鼠标移过去或来新消息自动出来"),
                     Ai.S.OverlayAutoHide, v => { Ai.S.OverlayAutoHide = v; Ai.MarkSettings(); });
-                float oi = SliderRow(L.T("隐藏前等待"), Ai.S.OverlayIdle, 1f, 20f, "{0:0} 秒", 4f);
+                float oi = SliderRow(L.T("隐藏前等待"), Ai.S.OverlayIdle, 1f, 20f, L.T("{0:0} 秒"), 4f);
                 if (!Mathf.Approximately(oi, Ai.S.OverlayIdle)) { Ai.S.OverlayIdle = oi; Ai.MarkSettings(); }
                 CardEnd();
             });
