@@ -353,11 +353,11 @@ namespace HostToolkit
                 UpdateHover(uiBusy);
                 HandleKey(uiBusy);
                 if (uiBusy && ListOpen) CloseList();
-                // DisableControlsSpecific lasts 0.1 s and is renewed every frame while the list is
-                // open, so the blocked keys come back within 0.1 s of closing.
                 // Read before the list takes its click: the list is open only while nothing is
                 // locked, so a target it selects gets the panel's input from the next frame.
                 var s = LockedState;
+                // DisableControlsSpecific lasts 0.1 s and is renewed every frame while the list is
+                // open, so the blocked keys come back within 0.1 s of closing.
                 if (ListOpen && !uiBusy) { Ui.WatchdogListInput(); if (InputManager.instance) InputManager.instance.DisableControlsSpecific(0.1f, _panelBlock); }
 
                 if (s != null && !uiBusy)

@@ -31,5 +31,8 @@ public abstract class PluginTest : IDisposable
     protected static void Seconds(float s) => Engine.Frames((int)(s / Engine.Step));
     protected static void Tap(UnityEngine.KeyCode k) { InputFeed.Tap(k); Engine.Frames(2); }
     protected static void Click(string text, int nth = 0) { Assert.True(Gui.Click(text, nth), "not on screen: " + text); Engine.Frames(2); }
+    // A second host process (dotnet Host.dll) on its own data folder, read and fed through standard output and input.
+    internal static System.Diagnostics.ProcessStartInfo HostProcess(string data) =>
+        new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --data \"{data}\"") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
     protected static bool Shows(string text) => Gui.Screen.Any(d => d.Text != null && d.Text.Contains(text));
 }

@@ -89,7 +89,7 @@ public class LobbyTests : PluginTest
     public void LobbyListsAnotherHostsRoomWithDetailsAndJoinsIt()
     {
         _relay = Relay.Serve(0);
-        var si = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --data \"{Path.Combine(Root, "ann")}\"") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        var si = HostProcess(Path.Combine(Root, "ann"));
         si.Environment["STANDIN_LOBBY"] = "127.0.0.1:" + _relay.Port;
         si.Environment["STANDIN_STEAMID"] = "76561190000000002";
         si.Environment["STANDIN_STEAMNAME"] = "Ann";

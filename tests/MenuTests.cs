@@ -34,18 +34,20 @@ public class MenuTests : PluginTest
         Assert.False(Ui.Open);
     }
 
+    // The rail groups and their sub-pages, as the menu lists them.
+    internal static readonly (string g, string[] pages)[] Groups =
+    {
+        ("概览", new string[0]), ("自己", new[] { "角色", "代币与服装", "看门狗", "异能" }), ("队伍", new[] { "玩家", "控制", "惩罚" }),
+        ("世界", new[] { "世界", "生成", "局内", "关卡" }), ("工具", new[] { "透视", "名单", "存档", "大厅", "扩展", "日志" }),
+        ("设置", new string[0]), ("AI", new[] { "聊天", "接口配置", "语音", "记忆与权限" }),
+    };
+
     [Fact]
     public void EachRailGroupAndSubPageOpensItsPage()
     {
-        var groups = new (string g, string[] pages)[]
-        {
-            ("概览", new string[0]), ("自己", new[] { "角色", "代币与服装", "看门狗", "异能" }), ("队伍", new[] { "玩家", "控制", "惩罚" }),
-            ("世界", new[] { "世界", "生成", "局内", "关卡" }), ("工具", new[] { "透视", "名单", "存档", "大厅", "扩展", "日志" }),
-            ("设置", new string[0]), ("AI", new[] { "聊天", "接口配置", "语音", "记忆与权限" }),
-        };
         Tap(KeyCode.F6);
         var seen = new HashSet<string>();
-        foreach (var (g, pages) in groups)
+        foreach (var (g, pages) in Groups)
         {
             Click(g);
             for (int i = 0; i < System.Math.Max(1, pages.Length); i++)

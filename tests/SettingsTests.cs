@@ -46,21 +46,14 @@ public class SettingsTests : PluginTest
     [Fact]
     public void EveryPageInEnglishDrawsNoChinese()
     {
-        var groups = new (string g, string[] pages)[]
-        {
-            ("概览", new string[0]), ("自己", new[] { "角色", "代币与服装", "看门狗", "异能" }), ("队伍", new[] { "玩家", "控制", "惩罚" }),
-            ("世界", new[] { "世界", "生成", "局内", "关卡" }), ("工具", new[] { "透视", "名单", "存档", "大厅", "扩展", "日志" }),
-            ("设置", new string[0]), ("AI", new[] { "聊天", "接口配置", "语音", "记忆与权限" }),
-        };
         L.Set(1);
         var script = new System.Collections.Generic.List<string> { "seconds 6", "tap F6", "click 设置", "click English" };
-        foreach (var (g, pages) in groups)
+        foreach (var (g, pages) in MenuTests.Groups)
             foreach (var p in pages.Skip(1).Prepend(g)) script.AddRange(new[] { "click " + L.T(p), "seconds 0.5", "screen" });
         string last = "'" + L.T("记忆与权限") + "'", freeze = "'" + L.T("冻结") + "'";
         L.Set(0);
         script.AddRange(new[] { "tap F6", "aim -3 0.8 15", "frames 30", "tap F", "screen", "mouse 0 down", "mouse 0 up", "frames 3", "screen", "tap F", "tap Y", "frames 3", "screen", "quit" });
-        var si = new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{Path.Combine(System.AppContext.BaseDirectory, "Host.dll")}\" --data \"{Path.Combine(Root, "en")}\"") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        using var host = System.Diagnostics.Process.Start(si);
+        using var host = System.Diagnostics.Process.Start(HostProcess(Path.Combine(Root, "en")));
         host.StandardInput.Write(string.Join("\n", script) + "\n");
         var lines = host.StandardOutput.ReadToEnd().Split('\n');
         host.WaitForExit();

@@ -203,7 +203,7 @@ public class TwoUsersTests : PluginTest
 
         public Peer(int port, string data, string via = "STANDIN_RELAY")
         {
-            var si = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" --data \"{data}\"") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            var si = HostProcess(data);
             si.Environment[via] = "127.0.0.1:" + port;
             si.Environment["STANDIN_STEAMID"] = AnnId;
             si.Environment["STANDIN_STEAMNAME"] = "Ann";
