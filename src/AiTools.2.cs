@@ -670,10 +670,14 @@ namespace HostToolkit
                 }
                 case "token":
                 {
-                    // A bare number such as "2" is read as the rarity and clamped to 0..3. The
+                    // A bare number such as "2", or the leading number of a catalog name such as
+                    // "2 rare token box", is read as the rarity and clamped to 0..3. The
                     // word checks below run only when the name starts with a non-digit: "ultra"
                     // gives 3, "rare" without "un" gives 2, "uncommon" gives 1, anything else 0.
-                    int rarity = Mathf.Clamp(Int(a, "name", 0), 0, 3);
+                    int lead;
+                    int rarity = Int(a, "name", -1);
+                    if (rarity < 0 && int.TryParse(new string(name.TakeWhile(char.IsDigit).ToArray()), out lead)) rarity = lead;
+                    rarity = Mathf.Clamp(rarity, 0, 3);
                     if (!string.IsNullOrEmpty(name) && !char.IsDigit(name[0]))
                         rarity = name.ToLowerInvariant().Contains("ultra") ? 3 : (name.ToLowerInvariant().Contains("rare") && !name.ToLowerInvariant().Contains("un")) ? 2 : name.ToLowerInvariant().Contains("uncommon") ? 1 : 0;
                     for (int i = 0; i < count; i++) Act.SpawnToken(rarity, Admin.Scatter(pos, i, count));

@@ -69,6 +69,7 @@ public class AiTests : PluginTest
         Me.health = 40;
         Assert.Equal("Done: ok: healed local player to full", Ask("heal target=me"));
         Assert.Equal(100, Me.health);
+        Assert.StartsWith("Done: ok: spawned 1 token box(es) rarity 2 at", Ask("spawn kind=token name=\"2 rare token box\" count=1 destination=me"));
 
         Ai.S.Perm = 1;
         Me.health = 40;
