@@ -153,9 +153,9 @@ namespace HostToolkit
                     // A destroyed renderer drops the whole cache entry so it gets rebuilt.
                     Renderer r0 = eyes[i]; if (!r0) { EyeCache.Remove(id); break; }
                     Color c = l;
-                    // With several eye renderers, the side is picked by world x relative to the
-                    // avatar.
-                    if (eyes.Count > 1) c = r0.transform.position.x <= a.transform.position.x ? l : r;
+                    // With several eye renderers, the side is picked by x in the avatar's local
+                    // space.
+                    if (eyes.Count > 1) c = a.transform.InverseTransformPoint(r0.transform.position).x <= 0f ? l : r;
                     try
                     {
                         Material m = r0.material; if (!m) continue;
