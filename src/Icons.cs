@@ -409,7 +409,7 @@ namespace HostToolkit
                     break;
                 case Lock:
                     RoundedRect(a, 7f * k, 14f * k, 18f * k, 13f * k, 3f * k, th);
-                    Arc(a, 16f * k, 14f * k, 6f * k, 0f, 180f, th);
+                    Arc(a, 16f * k, 14f * k, 6f * k, 180f, 360f, th);
                     Ring(a, 16f * k, 20f * k, 1.8f * k, th);
                     break;
                 case Star:
