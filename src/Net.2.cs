@@ -151,11 +151,12 @@ internal static class Net
     public static string SidOf(Player p)
     {
         if (p == null) return "";
+        // 先认化身上的 steamID，化身还没有时才退到本人写入的属性
+        var a = AvatarOf(p);
+        if (a && !string.IsNullOrEmpty(a.steamID)) return a.steamID;
         if (p.CustomProperties.TryGetValue(KSid, out var v) && v is string s && !string.IsNullOrEmpty(s))
             return s;
-        // 没装 mod 的人退到化身上的 steamID
-        var a = AvatarOf(p);
-        return a ? (a.steamID ?? "") : "";
+        return "";
     }
 
     public static string SidOf(PlayerAvatar a)
