@@ -325,12 +325,14 @@ namespace HostToolkit
         private static bool InWorld { get { return SemiFunc.RunIsLevel() || SemiFunc.RunIsShop() || SemiFunc.RunIsLobby() || SemiFunc.RunIsArena(); } }
 
         private static bool _fogTouched, _fogWas;
+        private static bool _ambTouched;
+        private static Color _ambWas;
 
         internal static void Apply()
         {
-            // Leaving the world forgets the captured fog state, so the next scene's own setting is
-            // recorded fresh.
-            if (!InWorld) { _fogTouched = false; return; }
+            // Leaving the world forgets the captured fog and ambient state, so the next scene's own
+            // settings are recorded fresh.
+            if (!InWorld) { _fogTouched = false; _ambTouched = false; return; }
 
             if (NoFog.Value)
             {
@@ -354,11 +356,17 @@ namespace HostToolkit
             {
                 // 用环境光打亮，再往上叠一点。
                 float k = Mathf.Clamp(Bright.Value, 1f, 6f);
-                Color amb = RenderSettings.ambientLight;
+                if (!_ambTouched) { _ambWas = RenderSettings.ambientLight; _ambTouched = true; }
+                Color amb = _ambWas;
                 // With k = 1.5, lift = 0.06, so an ambient channel of 0.2 becomes 0.36. Results
                 // are clamped to 0..1 and alpha is kept.
                 float lift = (k - 1f) * 0.12f;
                 RenderSettings.ambientLight = new Color(Mathf.Clamp01(amb.r * k + lift), Mathf.Clamp01(amb.g * k + lift), Mathf.Clamp01(amb.b * k + lift), amb.a);
+            }
+            else if (_ambTouched)
+            {
+                RenderSettings.ambientLight = _ambWas;
+                _ambTouched = false;
             }
         }
     }
