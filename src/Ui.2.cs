@@ -9,6 +9,9 @@ namespace HostToolkit
 {
 internal static partial class Ui
 {
+    // Hex text being edited for each eye, and the colour that text was last taken from.
+    static string _eyeHexL, _eyeHexR;
+    static Color _eyeSyncL, _eyeSyncR;
     // ================================================================== 自己 ==================================================================
 
     static void TabSelf()
@@ -178,15 +181,18 @@ internal static partial class Ui
                             if (pr >= 0) Self.EyeColorR = EyePaletteCols[pr];
                             GUILayout.Label(Theme.C(L.T("左眼 / 右眼颜色（RRGGBB）"), Theme.Sub), Theme.Small);
                             HBegin();
-                            string cl = ColorUtility.ToHtmlStringRGB(Self.EyeColorL), cr = ColorUtility.ToHtmlStringRGB(Self.EyeColorR);
+                            if (_eyeHexL == null || Self.EyeColorL != _eyeSyncL) { _eyeHexL = ColorUtility.ToHtmlStringRGB(Self.EyeColorL); _eyeSyncL = Self.EyeColorL; }
+                            if (_eyeHexR == null || Self.EyeColorR != _eyeSyncR) { _eyeHexR = ColorUtility.ToHtmlStringRGB(Self.EyeColorR); _eyeSyncR = Self.EyeColorR; }
+                            string cl = _eyeHexL, cr = _eyeHexR;
                             string ncl = GUILayout.TextField(cl, 6, GUILayout.Width(Ui.FieldW(80f)));
                             string ncr = GUILayout.TextField(cr, 6, GUILayout.Width(Ui.FieldW(80f)));
                             // Parse only when the text actually changed. Writing the hex back
                             // every frame would round the stored float colour to 8 bits per
                             // channel. Partial input shorter than 6 characters is ignored, and "#"
                             // is added because TryParseHtmlString needs it.
-                            if (ncl != cl && ncl.Length == 6 && ColorUtility.TryParseHtmlString("#" + ncl, out Color eyl)) Self.EyeColorL = eyl;
-                            if (ncr != cr && ncr.Length == 6 && ColorUtility.TryParseHtmlString("#" + ncr, out Color eyr)) Self.EyeColorR = eyr;
+                            if (ncl != cl && ncl.Length == 6 && ColorUtility.TryParseHtmlString("#" + ncl, out Color eyl)) { Self.EyeColorL = eyl; _eyeSyncL = eyl; }
+                            if (ncr != cr && ncr.Length == 6 && ColorUtility.TryParseHtmlString("#" + ncr, out Color eyr)) { Self.EyeColorR = eyr; _eyeSyncR = eyr; }
+                            _eyeHexL = ncl; _eyeHexR = ncr;
                             HEnd();
                         }
                         GUILayout.Label(Theme.C(L.T("自定义颜色只对装了模组的人生效；游戏的眼睛是一整块模型，多数情况下两只眼睛一起变色。"), Theme.Sub), Theme.Small);

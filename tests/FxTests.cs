@@ -42,6 +42,18 @@ public class FxTests : PluginTest
     }
 
     [Fact]
+    public void EyeHexFieldKeepsAPartlyTypedColourAndTakesSixDigits()
+    {
+        Open("自己");
+        Switch("眼睛变色"); Click("自定义"); Seconds(0.5f);
+        Click("738CFF");
+        Gui.Type("73"); Engine.Frames(3);
+        Assert.Contains(Gui.Screen, d => d.Kind == "TextField" && d.Text == "73");
+        Gui.Type("73FF00"); Engine.Frames(3);
+        Assert.Equal(new Color(0x73 / 255f, 1f, 0f), Self.EyeColorL);
+    }
+
+    [Fact]
     public void ZeroGLookTakesGravityOffMyBodyUntilSwitchedOff()
     {
         Open("自己");
