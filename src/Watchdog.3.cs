@@ -1234,9 +1234,9 @@ internal static partial class Watchdog
 
         if (!s.PFreeze)
         {
-            // Turning player freeze off runs the full Release, which also ends psi and every other
-            // applied effect on this state.
-            if (s.PFrozenApplied) Release(s);
+            // Turning player freeze off runs the full Release, which also ends every other applied
+            // effect on this state. Psi started on the frozen player only drops the freeze mark.
+            if (s.PFrozenApplied) { if (s.Psi) s.PFrozenApplied = false; else Release(s); }
             return;
         }
 

@@ -1862,7 +1862,7 @@ namespace HostToolkit
         {
             var p = PlayerBySid(s.Key.Substring(2));
             if (!p) return;
-            if (!s.PFreeze) { if (s.PFrozenApplied) Release(s); return; }
+            if (!s.PFreeze) { if (s.PFrozenApplied) { if (s.Psi) s.PFrozenApplied = false; else Release(s); } return; }
             if (Time.time < s.NextSlow) return;
             s.NextSlow = Time.time + 0.12f;
             if (p.deadSet || !p.tumble) return;

@@ -127,6 +127,10 @@ public class WatchdogTests : PluginTest
         Assert.Contains(StandIn.Net.Sent, l => l.Contains("[wdf, True]"));
         Row("冻结"); Seconds(0.5f);
         Assert.False(bob.isTumbling);
+        Row("冻结"); Seconds(0.5f);
+        Row("念力控制"); Seconds(0.5f);
+        Assert.True(Watchdog.PsiRunning);
+        Tap(KeyCode.F);
         bob.playerHealth.health = 40;
         Row("回血");
         Assert.Equal(100, bob.playerHealth.health);
