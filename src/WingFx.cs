@@ -10,7 +10,7 @@ namespace HostToolkit;
 /// </summary>
 internal static class WingFx
 {
-    // 顺序和 AiTools.2.cs set_wings 的英文名一致：original, pink, red, blue, green, purple, gold, cyan, rainbow
+    // 顺序和 AiTools.cs set_wings 的英文名一致：original, pink, red, blue, green, purple, gold, cyan, rainbow
     internal static readonly string[] Names = { "原版", "粉", "红", "蓝", "绿", "紫", "金", "青", "彩虹" };
     static readonly Color[] Cols = { Color.white, new(1f, 0.55f, 0.8f), new(1f, 0.2f, 0.2f), new(0.3f, 0.5f, 1f), new(0.3f, 1f, 0.4f), new(0.7f, 0.35f, 1f), new(1f, 0.8f, 0.2f), new(0.3f, 1f, 1f) };
     static PlayerAvatar _av;
