@@ -1,4 +1,4 @@
-// Fire, wing and zero-g looks, FOV and no-fog (issue 6) through the plug-in in the stand-in level.
+// Fire, wing, eye colour and zero-g looks, FOV and no-fog through the plug-in in the stand-in level.
 using HostToolkit;
 using StandIn;
 using UnityEngine;
