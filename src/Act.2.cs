@@ -55,13 +55,13 @@ namespace HostToolkit
             else Send("tp", Net.SidOf(p), pos);
         }
 
-        public static void Kill(PlayerAvatar p) => Player1("kill", p, Admin.Kill);
+        public static void Kill(PlayerAvatar p) => PlayerOp("kill", p, Admin.Kill);
 
-        public static void Revive(PlayerAvatar p) => Player1("revive", p, Admin.Revive);
+        public static void Revive(PlayerAvatar p) => PlayerOp("revive", p, Admin.Revive);
 
-        public static void Heal(PlayerAvatar p) => Player1("heal", p, Admin.HealFull);
+        public static void Heal(PlayerAvatar p) => PlayerOp("heal", p, Admin.HealFull);
 
-        private static void Player1(string op, PlayerAvatar p, Action<PlayerAvatar> fn)
+        private static void PlayerOp(string op, PlayerAvatar p, Action<PlayerAvatar> fn)
         {
             if (!CanTarget(p)) return;
             if (Local) fn(p);
@@ -234,16 +234,16 @@ namespace HostToolkit
             else if (ViewOf(p) != 0) Send("odestroy", ViewOf(p));
         }
 
-        public static void MoveEnemy(EnemyParent ep, Vector3 pos) => Enemy1("emove", ep, pos);
+        public static void MoveEnemy(EnemyParent ep, Vector3 pos) => EnemyOp("emove", ep, pos);
 
         /// <summary>
         /// Kill and remove ignore the position, so zero is only a placeholder argument.
         /// </summary>
-        public static void KillEnemy(EnemyParent ep) => Enemy1("ekill", ep, Vector3.zero);
+        public static void KillEnemy(EnemyParent ep) => EnemyOp("ekill", ep, Vector3.zero);
 
-        public static void RemoveEnemy(EnemyParent ep) => Enemy1("eremove", ep, Vector3.zero);
+        public static void RemoveEnemy(EnemyParent ep) => EnemyOp("eremove", ep, Vector3.zero);
 
-        private static void Enemy1(string op, EnemyParent ep, Vector3 pos)
+        private static void EnemyOp(string op, EnemyParent ep, Vector3 pos)
         {
             if (!ep) return;
             if (Local) RunEnemy(op, ep, pos);

@@ -70,7 +70,7 @@ namespace HostToolkit
         }
 
         public static void Kill(PlayerAvatar p)
-            => Player1("kill", p, Admin.Kill);
+            => PlayerOp("kill", p, Admin.Kill);
 
         /// 复活/回血：房主本人永远可以。
         public static bool CanAid(PlayerAvatar p)
@@ -84,22 +84,22 @@ namespace HostToolkit
         {
             // In multiplayer, self-revive needs OwnerCanAct. Healing self below has no such check.
             if (p && p.isLocal && Net.Multiplayer && !Net.OwnerCanAct) return;
-            Aid1("revive", p, Admin.Revive);
+            AidOp("revive", p, Admin.Revive);
         }
         public static void Heal(PlayerAvatar p)
         {
             // Self-heal runs locally even for a non-host and skips CanAid.
             if (p && p.isLocal) { Admin.HealFull(p); return; }           // 自己回血，不发网络
-            Aid1("heal", p, Admin.HealFull);
+            AidOp("heal", p, Admin.HealFull);
         }
-        private static void Aid1(string op, PlayerAvatar p, Action<PlayerAvatar> fn)
+        private static void AidOp(string op, PlayerAvatar p, Action<PlayerAvatar> fn)
         {
             if (!CanAid(p)) return;
             if (Local) fn(p);
             else Send(op, Net.SidOf(p));
         }
 
-        private static void Player1(string op, PlayerAvatar p, Action<PlayerAvatar> fn)
+        private static void PlayerOp(string op, PlayerAvatar p, Action<PlayerAvatar> fn)
         {
             if (!CanTarget(p)) return;
             if (Local) fn(p);
@@ -310,11 +310,11 @@ namespace HostToolkit
             else if (ViewOf(p) != 0) Send("odestroy", ViewOf(p));
         }
 
-        public static void MoveEnemy(EnemyParent ep, Vector3 pos) => Enemy1("emove", ep, pos);
-        public static void KillEnemy(EnemyParent ep)             => Enemy1("ekill", ep, Vector3.zero);
-        public static void RemoveEnemy(EnemyParent ep)            => Enemy1("eremove", ep, Vector3.zero);
+        public static void MoveEnemy(EnemyParent ep, Vector3 pos) => EnemyOp("emove", ep, pos);
+        public static void KillEnemy(EnemyParent ep)             => EnemyOp("ekill", ep, Vector3.zero);
+        public static void RemoveEnemy(EnemyParent ep)            => EnemyOp("eremove", ep, Vector3.zero);
 
-        private static void Enemy1(string op, EnemyParent ep, Vector3 pos)
+        private static void EnemyOp(string op, EnemyParent ep, Vector3 pos)
         {
             // A null enemy is ignored on both paths.
             if (!ep) return;
@@ -356,11 +356,11 @@ namespace HostToolkit
             if (from == null || from.IsLocal) return;
             // 发送方身份的两个来源必须一致
             var fsid = Net.SidOf(from);
-            var favFun = Net.AvatarOf(from);
+            var fromAvatar = Net.AvatarOf(from);
             // If the player sid is empty, the avatar's steamID stands in, but a mismatch between
             // the two still rejects.
-            if (string.IsNullOrEmpty(fsid) && favFun) fsid = favFun.steamID;
-            if (string.IsNullOrEmpty(fsid) || (favFun && !string.IsNullOrEmpty(favFun.steamID) && favFun.steamID != fsid)) return;
+            if (string.IsNullOrEmpty(fsid) && fromAvatar) fsid = fromAvatar.steamID;
+            if (string.IsNullOrEmpty(fsid) || (fromAvatar && !string.IsNullOrEmpty(fromAvatar.steamID) && fromAvatar.steamID != fsid)) return;
             // Requests below Shared are dropped before the payload is read.
             if (Net.RoleOf(fsid) < Role.Shared) return;     // H2 起；纯玩家来的请求直接丢掉
             if (!(ev.CustomData is object[] a)) return;
