@@ -547,9 +547,9 @@ namespace HostToolkit
         // 把聊天记录变成发给模型的消息列表。
         // 历史里只有「玩家 / AI / 动作」几种条目，连续的会并到一起，
         // 否则有的提供方不接受同一个角色连着出现。
-        private static List<NMsg> BuildMsgs()
+        private static List<AiMsg> BuildMsgs()
         {
-            List<NMsg> msgs = new List<NMsg>();
+            List<AiMsg> msgs = new List<AiMsg>();
             for (int i = Mem.CtxStart; i < Items.Count; i++)
             {
                 AiItem it = Items[i];
@@ -570,7 +570,7 @@ namespace HostToolkit
                 // text, so they merge with the AI replies around them.
                 if (msgs.Count > 0 && msgs[msgs.Count - 1].Role == role)
                     msgs[msgs.Count - 1].Text += "\n" + text;
-                else msgs.Add(new NMsg { Role = role, Text = text });
+                else msgs.Add(new AiMsg { Role = role, Text = text });
             }
             // 第一条必须是玩家的话，有的提供方不接受一上来就是助手
             while (msgs.Count > 0 && msgs[0].Role != "user") msgs.RemoveAt(0);
@@ -637,7 +637,7 @@ namespace HostToolkit
             if (!Net.RoomOk)
                 where += "\n\n[Room-level tools are not available to this player: " + (Net.OwnerCanAct ? "the host does not have HostToolkit" : "they are not the room owner or a co-owner") + ". Never offer, suggest or ask about room-level actions.]";
             string system = AiPersona.Build(ctx + where);
-            List<NMsg> msgs = BuildMsgs();
+            List<AiMsg> msgs = BuildMsgs();
             List<AiToolSpec> specs = Specs(S.Perm == 2);
             AiChatRes lastRes = null;
             float lastMs = 0f;
@@ -671,7 +671,7 @@ namespace HostToolkit
 
                 // The assistant message that carries the calls goes in before their results. Each
                 // tool message below refers back to it by CallId.
-                msgs.Add(new NMsg { Role = "assistant", Text = res.Text, Calls = res.Calls, Raw = res.Raw });
+                msgs.Add(new AiMsg { Role = "assistant", Text = res.Text, Calls = res.Calls, Raw = res.Raw });
                 // 做之前先把这句话写进记录，即使工具没有返回文字也不会把这段话吃掉。
                 // 做的途中陪一句，别让人面对两分钟的空白
                 if (!string.IsNullOrWhiteSpace(res.Text))
@@ -691,7 +691,7 @@ namespace HostToolkit
                     think.Title = tdef != null ? L.T(tdef.Title) : c.Name;
                     yield return ExecCall(c, box);
                     // 把实际返回的结果给模型：它知道做成没有，才不会重复执行
-                    msgs.Add(new NMsg { Role = "tool", CallId = c.Id, Text = box.V });
+                    msgs.Add(new AiMsg { Role = "tool", CallId = c.Id, Text = box.V });
                     logStep((box.V.StartsWith("ok", StringComparison.OrdinalIgnoreCase) ? "✓ " : "✕ ") + (tdef != null ? L.T(tdef.Title) : c.Name));
                     // This leaves only the calls loop. The check at the top of the next step, or
                     // the loop bound, ends the outer loop, and the cancel branch below runs ahead
@@ -863,9 +863,9 @@ namespace HostToolkit
                 else if (it.Role == "act") sb.Append("(AI action: ").Append(it.Text).Append(it.Ok ? " ok)" : " failed)").AppendLine();
             }
             AiChatRes res = new AiChatRes();
-            List<NMsg> one = new List<NMsg>
+            List<AiMsg> one = new List<AiMsg>
             {
-                new NMsg { Role = "user", Text = AiPersona.CompressPrompt(sb.ToString(), Mem.Summary) }
+                new AiMsg { Role = "user", Text = AiPersona.CompressPrompt(sb.ToString(), Mem.Summary) }
             };
             Status = L.T("正在整理记忆…");
             // No tools are passed, so the summary request cannot run actions.

@@ -395,7 +395,7 @@ namespace HostToolkit
         public JObject Args = new JObject();
     }
 
-    internal sealed class NMsg
+    internal sealed class AiMsg
     {
         public JToken Raw;          // 上一轮助手消息原样带回下一轮 —— 保证各家推理/思考块不丢
         public string Role = "user";

@@ -125,7 +125,7 @@ internal static class AiNet
 
     /// <param name="system">系统提示词（人格设定）</param>
     /// <param name="tools">工具定义；空则不开工具</param>
-    internal static IEnumerator Chat(AiChatRes res, List<NMsg> msgs, string system, List<AiToolSpec> tools)
+    internal static IEnumerator Chat(AiChatRes res, List<AiMsg> msgs, string system, List<AiToolSpec> tools)
     {
         var p = AiProviders.Find(Ai.S.Chat.Prov);
         var model = ModelOf(Ai.S.Chat, p);
@@ -173,7 +173,7 @@ internal static class AiNet
     }
 
     // ---- Chat Completions ----
-    private static string BuildOpenAi(string model, List<NMsg> msgs, string system, List<AiToolSpec> tools)
+    private static string BuildOpenAi(string model, List<AiMsg> msgs, string system, List<AiToolSpec> tools)
     {
         var arr = new JArray();
         if (!string.IsNullOrEmpty(system)) arr.Add(new JObject { ["role"] = "system", ["content"] = system });
@@ -300,7 +300,7 @@ internal static class AiNet
     }
 
     // ---- Anthropic Messages ----
-    private static string BuildAnthropic(string model, List<NMsg> msgs, string system, List<AiToolSpec> tools)
+    private static string BuildAnthropic(string model, List<AiMsg> msgs, string system, List<AiToolSpec> tools)
     {
         var arr = new JArray();
         // Anthropic 要求 tool_result 紧跟在发起它的 assistant 之后；连续的多个工具结果并进同一条 user 消息
@@ -724,7 +724,7 @@ internal static class AiNet
     // ---------- 自检 ----------
     internal static IEnumerator TestChat(AiChatRes res)
     {
-        var msgs = new List<NMsg> { new NMsg { Role = "user", Text = "Reply with the single word: ok" } };
+        var msgs = new List<AiMsg> { new AiMsg { Role = "user", Text = "Reply with the single word: ok" } };
         yield return Chat(res, msgs, "You are a connectivity test. Reply with one short word.", null);
     }
 
