@@ -11,7 +11,7 @@ namespace HostToolkit
     static class Names
     {
         // Collapse line breaks, tabs and repeated spaces into single spaces.
-        public static string Clean2(string s)
+        public static string CollapseSpaces(string s)
         {
             // Null and empty input come back unchanged, so callers can still get null.
             if (string.IsNullOrEmpty(s)) return s;
@@ -22,7 +22,7 @@ namespace HostToolkit
 
         public static string Pretty(string raw)
         {
-            var s = Clean2(raw);
+            var s = CollapseSpaces(raw);
             if (string.IsNullOrEmpty(s)) return s;
             // Already Chinese: nothing to translate.
             if (ContainsCjk(s)) return s;
@@ -69,15 +69,15 @@ namespace HostToolkit
         {
             if (o == null) return null;
             // An empty string is treated as absent and becomes null.
-            if (o is string str) return string.IsNullOrEmpty(str) ? null : Clean2(str);
+            if (o is string str) return string.IsNullOrEmpty(str) ? null : CollapseSpaces(str);
             // Localized<string>.GetLocalizedString() reads the *current* lang table, so it
             // tracks the menu picker even before InGameLocalization has copied anything
             // into the field.
             var g = ReflectionHelper.Call(o, "GetLocalizedString") as string;
-            if (g != null && g.Length > 0) return Clean2(g);
+            if (g != null && g.Length > 0) return CollapseSpaces(g);
             // If the call gives nothing, the object's m_Localized field is used instead.
             var m = ReflectionHelper.Get(o, "m_Localized") as string;
-            if (m != null && m.Length > 0) return Clean2(m);
+            if (m != null && m.Length > 0) return CollapseSpaces(m);
             return null;
         }
 
@@ -125,7 +125,7 @@ namespace HostToolkit
             if (Localizer.Lang != 0)
                 return NonEmpty(TranslationLookup.GetL(ReflectionHelper.Get(ep, "enemyName") as string),
                                 TranslationLookup.GetL(ReflectionHelper.Clean(ep.gameObject.name)),
-                                Clean2(ReflectionHelper.Get(ep, "enemyName") as string),
+                                CollapseSpaces(ReflectionHelper.Get(ep, "enemyName") as string),
                                 Pretty(ReflectionHelper.Clean(ep.gameObject.name)));
             // For Chinese the order is: official name, then the localized asset if it holds
             // Chinese, then TranslationLookup, then the tables, and only then non-Chinese text.
@@ -144,7 +144,7 @@ namespace HostToolkit
             if (e != null) return e;
             // Localized text without Chinese is used only after every Chinese source has failed.
             if (!string.IsNullOrEmpty(locAsset)) return locAsset;
-            if (!string.IsNullOrEmpty(skey)) return Clean2(skey);
+            if (!string.IsNullOrEmpty(skey)) return CollapseSpaces(skey);
             return Pretty(dropped);
         }
 
@@ -154,7 +154,7 @@ namespace HostToolkit
             if (Localizer.Lang != 0)
                 return NonEmpty(TranslationLookup.GetL(ReflectionHelper.Clean(c.gameObject.name)),
                                 TranslationLookup.GetL(ReflectionHelper.Get(c, "itemName") as string),
-                                Clean2(ReflectionHelper.Get(c, "itemName") as string),
+                                CollapseSpaces(ReflectionHelper.Get(c, "itemName") as string),
                                 Pretty(ReflectionHelper.Clean(c.gameObject.name)));
             // Unlike Enemy, the object name is tried before itemName here.
             string official = TranslationLookup.OfficialZh(ReflectionHelper.Clean(c.gameObject.name))
@@ -184,11 +184,11 @@ namespace HostToolkit
             string fb2 = Lookup(ValuableCn2, go) ?? Lookup(EquipCn, go) ?? Lookup(ValuableCn, go);
             if (fb2 != null) return fb2;
             // A non-Chinese localized name is preferred over the raw field values below.
-            if (!string.IsNullOrEmpty(loc)) return Clean2(loc);
+            if (!string.IsNullOrEmpty(loc)) return CollapseSpaces(loc);
             foreach (var fld in new[] { "itemName", "displayName" })
             {
                 var fv = ReflectionHelper.Get(c, fld) as string;
-                if (!string.IsNullOrEmpty(fv)) return Clean2(fv);
+                if (!string.IsNullOrEmpty(fv)) return CollapseSpaces(fv);
             }
             return Pretty(go);
         }
@@ -233,7 +233,7 @@ namespace HostToolkit
             string r;
             if (Localizer.Lang != 0)
                 r = NonEmpty(TranslationLookup.GetL(it.name), TranslationLookup.GetL(it.itemName),
-                             Clean2(it.itemName), Pretty(ReflectionHelper.Clean(it.name)), it.name);
+                             CollapseSpaces(it.itemName), Pretty(ReflectionHelper.Clean(it.name)), it.name);
             else if (TranslationLookup.OfficialZh(it.name) != null || TranslationLookup.OfficialZh(it.itemName) != null)
                 r = TranslationLookup.OfficialZh(it.name) ?? TranslationLookup.OfficialZh(it.itemName);
             else if (ContainsCjk(loc))
@@ -252,7 +252,7 @@ namespace HostToolkit
             if (s == null) return "?";
             string ck = "e:" + s.name;
             if (_cache.TryGetValue(ck, out string hit)) return hit;
-            string veg = null;
+            string display = null;
             try
             {
                 // Only for language 0: the first spawned prefab whose EnemyParent resolves to
@@ -265,24 +265,24 @@ namespace HostToolkit
                         var ep = go ? go.GetComponent<EnemyParent>() : null;
                         if (ep == null) continue;
                         var v = Enemy(ep);
-                        if (ContainsCjk(v)) { veg = v; break; }
+                        if (ContainsCjk(v)) { display = v; break; }
                     }
             }
             catch { }
             // Strips a leading "Enemy" with an optional hyphen and spaces: "Enemy - Duck" becomes
             // "Duck".
             string dropped = Regex.Replace(s.name, @"^Enemy\s*-?\s*", "");
-            if (veg == null)
+            if (display == null)
             {
-                veg = Localizer.Lang == 0
+                display = Localizer.Lang == 0
                     ? TranslationLookup.Get(dropped) ?? Lookup(EnemyCn, dropped)
                       ?? Lookup(EnemyCn, s.name) ?? Pretty(dropped)
                     : TranslationLookup.GetL(dropped) ?? Pretty(dropped);
             }
             // A blank result falls back to the stripped name, then to "?".
-            veg = NonEmpty(veg, dropped);
-            _cache[ck] = veg;
-            return veg;
+            display = NonEmpty(display, dropped);
+            _cache[ck] = display;
+            return display;
         }
 
         // Keyed by Key(): prefix dropped, letters and digits only.
