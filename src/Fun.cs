@@ -38,7 +38,7 @@ namespace HostToolkit
         internal static WdCand SwapTarget;
         private static bool _actPrev, _pullPrev;
         private static float _nextGhostApply;
-        private static Vector3 _ff;
+        private static Vector3 _extrapVel;
         private static List<Item> _meleeItems;
         private static List<Item> _grenadeItems;
         private static float _ghostAt;
@@ -105,10 +105,10 @@ namespace HostToolkit
             VoidR.Value = 10f;
         }
 
-        internal static bool IsOwnerSafe(PlayerAvatar p) => p && BodiesOf(Net.SidOf(p));
+        internal static bool IsOwnerSafe(PlayerAvatar p) => p && HasBodies(Net.SidOf(p));
         // 附身体的真相是房主算出来的 FunState.Guns/Melee/Throw，不是玩家自称。
         // _bodySids 仅供客户端：由房主广播的 funfx 刷新。
-        private static bool BodiesOf(string sid)
+        private static bool HasBodies(string sid)
         {
             if (string.IsNullOrEmpty(sid)) return false;
             if (_states.TryGetValue(sid, out var s) && (s.Guns.Count > 0 || s.Melee.Count > 0 || s.Throw.Count > 0)) return true;
@@ -120,7 +120,7 @@ namespace HostToolkit
             string sv = Net.SidOf(src);
             // Damage is blocked only while the source has bodies out and is not allowed to target
             // the victim.
-            return BodiesOf(sv) && !Net.CanTarget(sv, Net.SidOf(victim));
+            return HasBodies(sv) && !Net.CanTarget(sv, Net.SidOf(victim));
         }
         internal static bool IsBody(PhysGrabObject p) => p && _bodies.Contains(p);
         // 娱乐这几把键在菜单、捕获改键和打字时不算数。
@@ -646,7 +646,7 @@ namespace HostToolkit
                 if ((s.OpPos - pos).sqrMagnitude < 64f) pos = s.OpPos;
             }
             // 远程房客按上行速度外推，随包龄衰减。
-            _ff = !s.Local
+            _extrapVel = !s.Local
                 ? Vector3.ClampMagnitude(s.OpVel, 12f) * Mathf.Clamp01(1f - (Time.time - s.OpAt) / 0.25f)
                 : Vector3.zero;
 
@@ -705,9 +705,9 @@ namespace HostToolkit
             // This must stay after every reader of s.Edges in this method. Moving it earlier would
             // drop the fire, push and act edges for this frame.
             s.Edges = 0;   // 边沿单帧有效，消费完必须清
-            // _ff is read inside Drive. Clearing it here keeps the next state's extrapolation from
+            // _extrapVel is read inside Drive. Clearing it here keeps the next state's extrapolation from
             // leaking into Drive calls for another player.
-            _ff = Vector3.zero;
+            _extrapVel = Vector3.zero;
             SendFx(s, false);
         }
 
@@ -875,7 +875,7 @@ namespace HostToolkit
                 p.Teleport(goal, rot ?? rb.rotation);
                 return;
             }
-            rb.linearVelocity = Vector3.ClampMagnitude(delta * gain, max) + _ff;
+            rb.linearVelocity = Vector3.ClampMagnitude(delta * gain, max) + _extrapVel;
             if (rot.HasValue)
             {
                 rb.angularVelocity = Vector3.zero;

@@ -455,8 +455,8 @@ namespace HostToolkit
             int played = Mathf.RoundToInt(s.timePlayed);
             string meta = name + "|" + team.Replace("|", " ") + "|" + played.ToString()
                 + "|" + (s.teamNameChanged ? "1" : "0");  // 第四段：队名是否改过
-            bool haveName = InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(KSave, out object cur3) && cur3 is string cm3 && cm3 == name;
-            bool haveMeta = InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(KSaveMeta, out object cur4) && cur4 is string cm4 && (cm4 == meta || UnityEngine.Time.unscaledTime - _metaSent < 30f);
+            bool haveName = InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(KSave, out object curSave) && curSave is string roomSave && roomSave == name;
+            bool haveMeta = InRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(KSaveMeta, out object curMeta) && curMeta is string roomMeta && (roomMeta == meta || UnityEngine.Time.unscaledTime - _metaSent < 30f);
             if (haveName && haveMeta) return;
             _metaSent = UnityEngine.Time.unscaledTime;
             Room room = PhotonNetwork.CurrentRoom;

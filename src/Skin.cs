@@ -269,11 +269,11 @@ namespace HostToolkit
             // next quote as the opening of the value. For ..."version_number":"1.3.2" this yields
             // "1.3.2". Anything other than digits and dots yields "", which callers treat as a
             // failed check.
-            int colon = json.IndexOf('"', vi + "\"version_number\"".Length + 1);
-            if (colon < 0) return "";
-            int end = json.IndexOf('"', colon + 1);
+            int quote = json.IndexOf('"', vi + "\"version_number\"".Length + 1);
+            if (quote < 0) return "";
+            int end = json.IndexOf('"', quote + 1);
             if (end < 0) return "";
-            string v = json.Substring(colon + 1, end - colon - 1).Trim();
+            string v = json.Substring(quote + 1, end - quote - 1).Trim();
             foreach (char ch in v) if (!char.IsDigit(ch) && ch != '.') return "";
             return v;
         }

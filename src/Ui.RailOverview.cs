@@ -390,12 +390,12 @@ namespace HostToolkit
             string sid = Net.SidOf(p);
             Role r = Net.RoleOf(sid);
             bool prev = GUI.enabled;
-            bool had = prev && Net.RoomOk;
-            bool aboveMe = had && Act.CanTarget(p);
-            bool aid = had && Act.CanAid(p);
+            bool roomOk = prev && Net.RoomOk;
+            bool canTarget = roomOk && Act.CanTarget(p);
+            bool aid = roomOk && Act.CanAid(p);
             // Kick and ban require a target that is not Owner and has a non-empty sid. The sid is
             // part of the confirm keys, so each player keeps a separate pending confirmation.
-            bool hateOwner = aboveMe && r != Role.Owner && !string.IsNullOrEmpty(sid);
+            bool canKick = canTarget && r != Role.Owner && !string.IsNullOrEmpty(sid);
             HBegin();
             // 复活：对方死着才能点
             GUI.enabled = aid && p.deadSet;
@@ -403,7 +403,7 @@ namespace HostToolkit
             {
                 Act.Revive(p);
             }
-            GUI.enabled = aboveMe;
+            GUI.enabled = canTarget;
             if (Btn(L.T("杀死"), Theme.BtnS, 56f))
             {
                 Act.Kill(p);
@@ -413,7 +413,7 @@ namespace HostToolkit
             {
                 Act.Heal(p);
             }
-            GUI.enabled = hateOwner;
+            GUI.enabled = canKick;
             if (Confirm("ov-kick-" + sid, L.T("踢出"), Theme.BtnS, 56f))
             {
                 Act.Kick(p);

@@ -138,11 +138,11 @@ internal static partial class Ui
                 SelfRow(L.T("翅膀常显"), L.T("翻滚翅膀一直显示，所有人都能看到（没装模组的人也行）"), ref Self.Wings);
                 if (Self.Wings)
                 {
-                    string[] wc = new string[WingFx.Names.Length];      // 名称走 L.T，换语言即生效
-                    for (int i = 0; i < wc.Length; i++) wc[i] = L.T(WingFx.Names[i]);
+                    string[] wingNames = new string[WingFx.Names.Length];      // 名称走 L.T，换语言即生效
+                    for (int i = 0; i < wingNames.Length; i++) wingNames[i] = L.T(WingFx.Names[i]);
                     GUILayout.Label(Theme.C(L.T("翅膀颜色"), Theme.Sub), Theme.Small);
-                    int wc2 = Theme.Chips(Mathf.Clamp(Self.WingColor, 0, wc.Length - 1), wc, ContentW - 30f);
-                    if (wc2 != Self.WingColor) Self.WingColor = wc2;
+                    int wingPick = Theme.Chips(Mathf.Clamp(Self.WingColor, 0, wingNames.Length - 1), wingNames, ContentW - 30f);
+                    if (wingPick != Self.WingColor) Self.WingColor = wingPick;
                     Self.WingSize = SliderRow(L.T("翅膀大小"), Self.WingSize, 0.3f, 3f, "{0:0.00}x", 1f);
                     Self.WingFlap = SliderRow(L.T("扇动速度"), Self.WingFlap, 0.2f, 4f, "{0:0.00}x", 1f);
                     SelfRow(L.T("翅膀声音"), L.T("翻滚时翅膀的呼呼声"), ref Self.WingSound);

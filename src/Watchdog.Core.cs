@@ -49,7 +49,7 @@ internal static partial class Watchdog
         InputKey.Slam, InputKey.Jump, InputKey.PocketAbility, InputKey.Crouch, InputKey.CrouchToggle
     ];
 
-    private static readonly EnemyState[] _chasey = [];
+    private static readonly EnemyState[] _chaseStates = [];
 
     internal static void Init(ConfigFile cfg)
     {
@@ -685,7 +685,7 @@ internal static partial class Watchdog
     {
         if (en.HasVision) en.Vision.DisableVision(0.35f);
         en.DisableChase(0.35f);
-        if (System.Array.IndexOf(_chasey, en.CurrentState) >= 0) en.CurrentState = EnemyState.Roaming;
+        if (System.Array.IndexOf(_chaseStates, en.CurrentState) >= 0) en.CurrentState = EnemyState.Roaming;
     }
 
     private static void ForceChase(Enemy en, PlayerAvatar p)

@@ -72,7 +72,7 @@ namespace HostToolkit
         static readonly List<InputKey> _psiBlock = new List<InputKey> { InputKey.Push, InputKey.Pull, InputKey.Grab };
 
         // 致盲时要打断的追击状态
-        static readonly EnemyState[] _chasey = { EnemyState.ChaseBegin, EnemyState.Chase, EnemyState.ChaseSlow };
+        static readonly EnemyState[] _chaseStates = { EnemyState.ChaseBegin, EnemyState.Chase, EnemyState.ChaseSlow };
         static readonly RaycastHit[] _psiHits = new RaycastHit[32];
 
         // =============================== init / 配置 ===============================
@@ -750,12 +750,12 @@ namespace HostToolkit
                 Input.GetKey(KeyCode.LeftArrow) || Input.GetKey(KeyCode.Keypad4),
                 Input.GetKey(KeyCode.RightArrow) || Input.GetKey(KeyCode.Keypad6));
             // 方向控制用方向键、视角控制用 WASD
-            var mv2 = ReadDir(Input.GetKey(KeyCode.W), Input.GetKey(KeyCode.S),
+            var viewMove = ReadDir(Input.GetKey(KeyCode.W), Input.GetKey(KeyCode.S),
                 Input.GetKey(KeyCode.A), Input.GetKey(KeyCode.D));
             bool boost = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
             foreach (WdState s in _states.Values)
                 if (s.CtrlDir || s.CtrlView || s.Psi)
-                    SendRemoteInput(s, ray, s.CtrlDir ? move : mv2, boost);
+                    SendRemoteInput(s, ray, s.CtrlDir ? move : viewMove, boost);
         }
 
         // =============================== 远程开关的同步收发 ===============================
@@ -1144,7 +1144,7 @@ namespace HostToolkit
             en.DisableChase(0.35f);
             // The chase flags alone do not end a chase that is already running, so a chasing state
             // is forced to Roaming.
-            if (Array.IndexOf(_chasey, en.CurrentState) >= 0) en.CurrentState = EnemyState.Roaming;
+            if (Array.IndexOf(_chaseStates, en.CurrentState) >= 0) en.CurrentState = EnemyState.Roaming;
         }
 
         // 让怪物去追某个玩家：视觉触发置满 + 目标写进 TargetPlayer，再切到追击状态
@@ -2070,11 +2070,11 @@ namespace HostToolkit
                     { var pp = p; list.Add(new WdDest { Name = L.T("玩家") + " · " + p.playerName, Pos = () => pp ? Admin.FrontOf(pp, 1.5f) : Vector3.zero }); }
                 }
             }
-            var tru = Admin.TruckPos();
-            if (tru.HasValue) { var tv = tru.Value + (val ? Vector3.up * 0.8f : Vector3.zero); list.Add(new WdDest { Name = L.T("卡车"), Pos = () => tv }); }
+            var truck = Admin.TruckPos();
+            if (truck.HasValue) { var tv = truck.Value + (val ? Vector3.up * 0.8f : Vector3.zero); list.Add(new WdDest { Name = L.T("卡车"), Pos = () => tv }); }
             // Carts and extraction points are numbered from 1 in the order Admin returns them.
-            int CWi = 1; foreach (var c in Admin.Carts()) { var ck = c; var st = s; list.Add(new WdDest { Name = L.F("推车 {0}", CWi++) + (val ? L.T("（车内）") : ""), Pos = () => val && st.Val ? CartInside(ck, st.Val) : Admin.CartSide(ck) }); }
-            int Ei = 1; foreach (var ep in Admin.Extractions()) { var ek = ep; list.Add(new WdDest { Name = L.F("提交点 {0}", Ei++) + (val ? L.T("（点内）") : ""), Pos = () => val ? (ek.extractionArea ? ek.extractionArea.transform.position : ek.transform.position) + Vector3.up * 0.7f : Admin.ExtractionFront(ek) }); }
+            int cartNo = 1; foreach (var c in Admin.Carts()) { var ck = c; var st = s; list.Add(new WdDest { Name = L.F("推车 {0}", cartNo++) + (val ? L.T("（车内）") : ""), Pos = () => val && st.Val ? CartInside(ck, st.Val) : Admin.CartSide(ck) }); }
+            int pointNo = 1; foreach (var ep in Admin.Extractions()) { var ek = ep; list.Add(new WdDest { Name = L.F("提交点 {0}", pointNo++) + (val ? L.T("（点内）") : ""), Pos = () => val ? (ek.extractionArea ? ek.extractionArea.transform.position : ek.transform.position) + Vector3.up * 0.7f : Admin.ExtractionFront(ek) }); }
             _destCache = list;
             return list;
         }
