@@ -238,10 +238,10 @@ namespace HostToolkit
         /// </summary>
         class Hit { public string Name, Alias; public int Tab; public int Sub = -1; }
         // 行类型决定画什么、怎么计高：一个芯片 / 一个按钮 / 一个滑块 / 一行字（Q58）
-        enum Rk { Head, Toggle, Btn, Nav, Slider, Text, Pick }
+        enum RowKind { Head, Toggle, Btn, Nav, Slider, Text, Pick }
         class Row
         {
-            public Rk Kind;
+            public RowKind Kind;
             public string Text;          // 行标题 / 芯片字 / 按钮字
             public bool On;              // 芯片：开没开
             public bool Danger;          // 芯片：着重色要用粉红

@@ -184,24 +184,24 @@ internal static partial class Ui
 
     private static void DrawRow(Row r, Rect rect, bool selected)
     {
-        if (r.Kind == Rk.Head)
+        if (r.Kind == RowKind.Head)
         {
             WdText(new Rect(rect.x + 8f, rect.y + 4f, rect.width - 16f, 16f), r.Text, _wdSmall, WdDim);
             RFill(new Rect(rect.x + 8f + TextW(_wdSmall, r.Text) + 6f, rect.y + ColGap,
                 Mathf.Max(0f, rect.width - TextW(_wdSmall, r.Text) - 30f), 1f), new Color(1, 1, 1, 0.1f), 1);
             return;
         }
-        if (r.Kind == Rk.Text)
+        if (r.Kind == RowKind.Text)
         {
             WdText(new Rect(rect.x + 6f, rect.y, rect.width - ColGap, rect.height), r.Text, _wdWrap, WdDim);
             return;
         }
         // Back rows are recognised only by a leading "‹" in their text.
-        bool back = r.Kind == Rk.Nav && r.Text.StartsWith("‹");
+        bool back = r.Kind == RowKind.Nav && r.Text.StartsWith("‹");
         Color bg;
         if (selected)
-            bg = r.Danger ? Alpha(Theme.Danger, 0.85f) : Alpha(Theme.Accent, _wdAdjust && r.Kind == Rk.Slider ? 0.95f : 0.82f);
-        else if (r.Kind == Rk.Pick && r.On)
+            bg = r.Danger ? Alpha(Theme.Danger, 0.85f) : Alpha(Theme.Accent, _wdAdjust && r.Kind == RowKind.Slider ? 0.95f : 0.82f);
+        else if (r.Kind == RowKind.Pick && r.On)
             bg = Alpha(Theme.Accent, 0.22f);
         else
             bg = new Color(1, 1, 1, 0.06f);
@@ -221,7 +221,7 @@ internal static partial class Ui
         bool dot = r.Text.Contains("●");
         // Reserves right-hand space for the switch (46 px) or the chevron, cross or dot (30 px); a
         // badge adds its own width.
-        float reserve = r.Kind == Rk.Toggle ? 46f : r.Kind == Rk.Nav || r.Kind == Rk.Btn || r.Kind == Rk.Pick ? 30f : ColGap;
+        float reserve = r.Kind == RowKind.Toggle ? 46f : r.Kind == RowKind.Nav || r.Kind == RowKind.Btn || r.Kind == RowKind.Pick ? 30f : ColGap;
         if (!string.IsNullOrEmpty(r.Badge)) reserve += TextW(_wdSmall, r.Badge) + 18f;
         if (back)
         {
@@ -229,17 +229,17 @@ internal static partial class Ui
             tx += ColGap;
         }
         // A slider label uses the raw text at full width above the track.
-        if (r.Kind == Rk.Slider)
+        if (r.Kind == RowKind.Slider)
             WdText(new Rect(rect.x + 4f, rect.y - 1f, rect.width - 8f, 16f), r.Text, _wdLabel, ink);
         else
             WdText(new Rect(tx - 8f, rect.y, rect.xMax - tx - reserve + 8f, rect.height), label, _wdLabel, ink);
         float mid = rect.y + rect.height / 2f;
         switch (r.Kind)
         {
-            case Rk.Toggle:
+            case RowKind.Toggle:
                 PillSwitch(new Rect(rect.xMax - 40f, mid - 8f, 30f, 16f), r.On, selected);
                 break;
-            case Rk.Nav:
+            case RowKind.Nav:
                 if (back) break;
                 if (dot)
                     RFill(new Rect(rect.xMax - 34f, mid - 3f, 6f, 6f), Alpha(Theme.Ok, 1f), 3);
@@ -252,15 +252,15 @@ internal static partial class Ui
                 }
                 Chevron(new Vector2(rect.xMax - 16f, mid), true, selected ? Color.white : WdDim);
                 break;
-            case Rk.Btn:
+            case RowKind.Btn:
                 if (r.Text.Contains("✕"))
                     Cross(new Vector2(rect.xMax - 18f, mid), selected ? Color.white : new Color(1f, 0.5f, 0.46f));
                 break;
-            case Rk.Pick:
+            case RowKind.Pick:
                 if (r.On)
                     RFill(new Rect(rect.xMax - WdRow, mid - 5f, 10f, 10f), Alpha(Theme.Ok, 1f), 5);
                 break;
-            case Rk.Slider:
+            case RowKind.Slider:
                 var track = new Rect(rect.x + ColGap, rect.yMax - 11f, rect.width - WdRow, 4f);
                 RFill(track, new Color(1, 1, 1, selected ? 0.3f : 0.15f), 2);
                 // The fill never drops below 4 px, so a zero value still shows. r.V is read as a

@@ -215,16 +215,16 @@ internal static partial class Ui
     }
 
     // ---- panel rows --------------------------------------------------------
-    static bool Selectable(Row r) => r.Kind != Rk.Head && r.Kind != Rk.Text;
+    static bool Selectable(Row r) => r.Kind != RowKind.Head && r.Kind != RowKind.Text;
 
     /// <summary>
     /// The row is appended to _rows and returned, so callers can set Key, Badge, Tint or the slider
     /// fields.
     /// </summary>
-    static Row R(Rk k, string text, System.Action? click = null, bool on = false, bool danger = false)
+    static Row R(RowKind k, string text, System.Action? click = null, bool on = false, bool danger = false)
     { var r = new Row { Kind = k, Text = text, Click = click, On = on, Danger = danger }; _rows.Add(r); return r; }
 
-    static void Back() => R(Rk.Nav, "‹ " + L.T("返回"), () => Watchdog.GoPage(0));
+    static void Back() => R(RowKind.Nav, "‹ " + L.T("返回"), () => Watchdog.GoPage(0));
 
     static void BuildRows(WdState s)
     {
@@ -244,27 +244,27 @@ internal static partial class Ui
         {
             case 1:
                 Back();
-                R(Rk.Toggle, L.T("方向控制"), () => Watchdog.SetControl(s, true, !s.CtrlDir), s.CtrlDir);
-                R(Rk.Text, L.T("小键盘 ↑↓←→ 移动"));
-                R(Rk.Toggle, L.T("视角控制"), () => Watchdog.SetControl(s, false, !s.CtrlView), s.CtrlView);
-                R(Rk.Text, L.T("进入怪物视角，WASD 移动，U 退出"));
-                R(Rk.Toggle, L.T("念力控制"), () => Watchdog.SetPsi(s, !s.Psi), s.Psi);
-                R(Rk.Text, L.T("怪物变零重力，跟着准星飘，滚轮调前后；开启后面板收起，再按锁定键取消"));
+                R(RowKind.Toggle, L.T("方向控制"), () => Watchdog.SetControl(s, true, !s.CtrlDir), s.CtrlDir);
+                R(RowKind.Text, L.T("小键盘 ↑↓←→ 移动"));
+                R(RowKind.Toggle, L.T("视角控制"), () => Watchdog.SetControl(s, false, !s.CtrlView), s.CtrlView);
+                R(RowKind.Text, L.T("进入怪物视角，WASD 移动，U 退出"));
+                R(RowKind.Toggle, L.T("念力控制"), () => Watchdog.SetPsi(s, !s.Psi), s.Psi);
+                R(RowKind.Text, L.T("怪物变零重力，跟着准星飘，滚轮调前后；开启后面板收起，再按锁定键取消"));
                 break;
             case 2:
                 Back();
-                R(Rk.Btn, L.T("取消锁定"), () => { s.Lock = null; });
-                R(Rk.Head, L.T("玩家"));
+                R(RowKind.Btn, L.T("取消锁定"), () => { s.Lock = null; });
+                R(RowKind.Head, L.T("玩家"));
                 foreach (var p in Watchdog.Players().Where(x => x && !x.deadSet && !x.isDisabled && Act.CanTarget(x)))
                 {
                     var k = "p:" + Net.SidOf(p);
-                    R(Rk.Pick, p.playerName, () => s.Lock = k, s.Lock == k);
+                    R(RowKind.Pick, p.playerName, () => s.Lock = k, s.Lock == k);
                 }
-                R(Rk.Head, L.T("怪物"));
+                R(RowKind.Head, L.T("怪物"));
                 foreach (var c in Watchdog.EnemyCands(s.Key))
                 {
                     var k = c.Key;
-                    R(Rk.Pick, c.Name, () => s.Lock = k, s.Lock == k);
+                    R(RowKind.Pick, c.Name, () => s.Lock = k, s.Lock == k);
                 }
                 break;
             case 3:
@@ -272,14 +272,14 @@ internal static partial class Ui
                 TeleportRows(s, p => Watchdog.TeleportEnemy(s, p));
                 break;
             default:
-                R(Rk.Toggle, L.T("冻结"), () => s.Freeze = !s.Freeze, s.Freeze);
-                R(Rk.Btn, L.T("杀死"), () => Watchdog.KillEnemy(s), danger: true);
-                R(Rk.Toggle, L.T("致盲"), () => s.Blind = !s.Blind, s.Blind);
-                R(Rk.Toggle, L.T("无敌"), () => s.Invincible = !s.Invincible, s.Invincible);
-                R(Rk.Nav, L.T("控制") + (s.CtrlDir || s.CtrlView || s.Psi ? "  ●" : "") + "  ›", () => Watchdog.GoPage(1));
-                R(Rk.Nav, L.T("锁定") + (s.Lock != null ? "  " + Watchdog.LockName(s.Lock!) : "") + "  ›", () => Watchdog.GoPage(2));
-                R(Rk.Toggle, L.T("驯化"), () => s.Tame = !s.Tame, s.Tame);
-                R(Rk.Nav, L.T("传送") + "  ›", () => Watchdog.GoPage(3));
+                R(RowKind.Toggle, L.T("冻结"), () => s.Freeze = !s.Freeze, s.Freeze);
+                R(RowKind.Btn, L.T("杀死"), () => Watchdog.KillEnemy(s), danger: true);
+                R(RowKind.Toggle, L.T("致盲"), () => s.Blind = !s.Blind, s.Blind);
+                R(RowKind.Toggle, L.T("无敌"), () => s.Invincible = !s.Invincible, s.Invincible);
+                R(RowKind.Nav, L.T("控制") + (s.CtrlDir || s.CtrlView || s.Psi ? "  ●" : "") + "  ›", () => Watchdog.GoPage(1));
+                R(RowKind.Nav, L.T("锁定") + (s.Lock != null ? "  " + Watchdog.LockName(s.Lock!) : "") + "  ›", () => Watchdog.GoPage(2));
+                R(RowKind.Toggle, L.T("驯化"), () => s.Tame = !s.Tame, s.Tame);
+                R(RowKind.Nav, L.T("传送") + "  ›", () => Watchdog.GoPage(3));
                 break;
         }
     }
@@ -287,8 +287,8 @@ internal static partial class Ui
     static void TeleportRows(WdState s, System.Action<Vector3> go)
     {
         var list = Watchdog.Dests(s);
-        if (list.Count == 0) { R(Rk.Text, L.T("进入关卡后可用")); return; }
-        foreach (var d in list) { var dd = d; R(Rk.Btn, dd.Name, () => go(dd.Pos())); }
+        if (list.Count == 0) { R(RowKind.Text, L.T("进入关卡后可用")); return; }
+        foreach (var d in list) { var dd = d; R(RowKind.Btn, dd.Name, () => go(dd.Pos())); }
     }
 
     static void PlayerRows(WdState s)
@@ -311,20 +311,20 @@ internal static partial class Ui
                     // without it every toggle's lambda would see the final i. The On argument can
                     // use i directly because it is read right away.
                     int idx = i;
-                    R(Rk.Toggle, L.T(Watchdog.PunishNames[i]), () => Watchdog.SetPunish(p, idx, !Watchdog.PunishOn(p, idx)), Watchdog.PunishOn(p, i));
+                    R(RowKind.Toggle, L.T(Watchdog.PunishNames[i]), () => Watchdog.SetPunish(p, idx, !Watchdog.PunishOn(p, idx)), Watchdog.PunishOn(p, i));
                 }
                 // The state is read while the rows are built, and the click toggles from that
                 // snapshot.
                 var scr = Sync.Has(7, sid);
-                R(Rk.Toggle, L.T("尖啸者锁定"), () => Act.Screamer(p, !scr), scr);
+                R(RowKind.Toggle, L.T("尖啸者锁定"), () => Act.Screamer(p, !scr), scr);
                 break;
             default:
-                R(Rk.Toggle, L.T("冻结"), () => s.PFreeze = !s.PFreeze, s.PFreeze);
-                R(Rk.Toggle, L.T("念力控制"), () => Watchdog.SetPsi(s, !s.Psi), s.Psi);
-                R(Rk.Btn, L.T("杀死"), () => Watchdog.Kill(p), danger: true);
-                R(Rk.Btn, L.T("回血"), () => Watchdog.Heal(p));
-                R(Rk.Nav, L.T("传送") + "  ›", () => Watchdog.GoPage(1));
-                R(Rk.Nav, L.T("惩罚") + "  ›", () => Watchdog.GoPage(2));
+                R(RowKind.Toggle, L.T("冻结"), () => s.PFreeze = !s.PFreeze, s.PFreeze);
+                R(RowKind.Toggle, L.T("念力控制"), () => Watchdog.SetPsi(s, !s.Psi), s.Psi);
+                R(RowKind.Btn, L.T("杀死"), () => Watchdog.Kill(p), danger: true);
+                R(RowKind.Btn, L.T("回血"), () => Watchdog.Heal(p));
+                R(RowKind.Nav, L.T("传送") + "  ›", () => Watchdog.GoPage(1));
+                R(RowKind.Nav, L.T("惩罚") + "  ›", () => Watchdog.GoPage(2));
                 break;
         }
     }
@@ -332,7 +332,7 @@ internal static partial class Ui
     static void HeadRows(WdState s)
     {
         var p = Watchdog.PlayerBySid(s.Key[2..]); if (!p) return;
-        R(Rk.Btn, L.T("复活并回满血"), () => Watchdog.Revive(p));
+        R(RowKind.Btn, L.T("复活并回满血"), () => Watchdog.Revive(p));
     }
 
     static void ValuableRows(WdState s)
@@ -343,12 +343,12 @@ internal static partial class Ui
             TeleportRows(s, p => Watchdog.TeleportValuable(s, p));
             return;
         }
-        R(Rk.Toggle, L.T("冻结"), () => s.VFreeze = !s.VFreeze, s.VFreeze);
-        R(Rk.Toggle, L.T("念力控制"), () => Watchdog.SetPsi(s, !s.Psi), s.Psi);
+        R(RowKind.Toggle, L.T("冻结"), () => s.VFreeze = !s.VFreeze, s.VFreeze);
+        R(RowKind.Toggle, L.T("念力控制"), () => Watchdog.SetPsi(s, !s.Psi), s.Psi);
         // The shown price is the override when PriceOn is set, otherwise the valuable's current
         // value, or 0 without one.
         var shown = s.PriceOn ? s.Price : (s.Val ? s.Val.dollarValueCurrent : 0f);
-        var pr = R(Rk.Slider, L.T("价格") + "  " + Theme.C("$" + Mathf.RoundToInt(shown), s.PriceOn ? Theme.Gold : Theme.Grey));
+        var pr = R(RowKind.Slider, L.T("价格") + "  " + Theme.C("$" + Mathf.RoundToInt(shown), s.PriceOn ? Theme.Gold : Theme.Grey));
         // The slider is logarithmic: V = log base 10000 of (price / 100). So $100 gives 0, $10,000
         // gives 0.5 and $1,000,000 gives 1. Prices under $100 sit at 0.
         pr.V = Mathf.Clamp01(Mathf.Log(Mathf.Max(shown, 100f) / 100f, 10000f));
@@ -356,9 +356,9 @@ internal static partial class Ui
         // 0.25 gives 100 * 10 = $1,000. Near the low end one 0.03 wheel step can round back to the
         // same price.
         pr.SetV = t => Watchdog.SetPriceUi(s, Mathf.Round(100f * Mathf.Pow(10000f, t) / 100f) * 100f);
-        R(Rk.Btn, L.T("恢复原价"), () => Watchdog.RestorePrice(s));
-        R(Rk.Btn, L.T("摧毁"), () => Watchdog.DestroyValuable(s), danger: true);
-        R(Rk.Nav, L.T("传送") + "  ›", () => Watchdog.GoPage(1));
+        R(RowKind.Btn, L.T("恢复原价"), () => Watchdog.RestorePrice(s));
+        R(RowKind.Btn, L.T("摧毁"), () => Watchdog.DestroyValuable(s), danger: true);
+        R(RowKind.Nav, L.T("传送") + "  ›", () => Watchdog.GoPage(1));
     }
 
     // ---- panel menu: layout is computed from rows, draw lives in DrawMenu below;
@@ -398,7 +398,7 @@ internal static partial class Ui
         var cur = _rows[_wdCur];
 
         float d = Input.mouseScrollDelta.y;
-        if (_wdAdjust && cur.Kind == Rk.Slider)
+        if (_wdAdjust && cur.Kind == RowKind.Slider)
         {
             // Each wheel event moves the slider by a fixed 0.03, whatever the delta size.
             if (Mathf.Abs(d) > 0.01f) cur.SetV(Mathf.Clamp01(cur.V + Mathf.Sign(d) * 0.03f));
@@ -407,7 +407,7 @@ internal static partial class Ui
 
         if (Input.GetMouseButtonDown(0))
         {
-            if (cur.Kind == Rk.Slider) _wdAdjust = !_wdAdjust;
+            if (cur.Kind == RowKind.Slider) _wdAdjust = !_wdAdjust;
             else if (cur.Click != null)
             {
                 int pageBefore = page;
@@ -457,20 +457,20 @@ internal static partial class Ui
         if (active != null)
         {
             var e = active;
-            R(Rk.Nav, "‹ " + L.T("返回"), () => Watchdog.ListTarget = null).Key = e.Key;
-            R(Rk.Head, e.Name).Key = e.Key;
-            foreach (var ch in e.Chips) { var c = ch; R(Rk.Btn, c.Label + "   ✕", () => c.Cancel()).Key = e.Key; }
-            R(Rk.Btn, L.T("全部取消"), () => Watchdog.CancelAll(e), danger: true).Key = e.Key;
+            R(RowKind.Nav, "‹ " + L.T("返回"), () => Watchdog.ListTarget = null).Key = e.Key;
+            R(RowKind.Head, e.Name).Key = e.Key;
+            foreach (var ch in e.Chips) { var c = ch; R(RowKind.Btn, c.Label + "   ✕", () => c.Cancel()).Key = e.Key; }
+            R(RowKind.Btn, L.T("全部取消"), () => Watchdog.CancelAll(e), danger: true).Key = e.Key;
             // For players, the feature menu is offered only while they still have a candidate.
             if (e.Kind != WdKind.Player || Watchdog.CandOf(e.Key) != null)
-                R(Rk.Nav, L.T("打开功能菜单") + "  ›", () => Watchdog.Select(e.Key)).Key = e.Key;
+                R(RowKind.Nav, L.T("打开功能菜单") + "  ›", () => Watchdog.Select(e.Key)).Key = e.Key;
         }
         else
         {
-            if (list.Count == 0) { R(Rk.Text, L.T("当前没有目标开着功能")); return; }
+            if (list.Count == 0) { R(RowKind.Text, L.T("当前没有目标开着功能")); return; }
             foreach (var e in list)
             {
-                var ee = e; var row = R(Rk.Nav, ee.Name, () => Watchdog.ListTarget = ee.Key);
+                var ee = e; var row = R(RowKind.Nav, ee.Name, () => Watchdog.ListTarget = ee.Key);
                 row.Key = ee.Key; row.Badge = ee.Chips.Count.ToString(); row.Tint = KindColor(ee.Kind);
             }
         }
@@ -478,9 +478,9 @@ internal static partial class Ui
 
     static float RowH(Row r) => r.Kind switch
     {
-        Rk.Head => WdRow,
-        Rk.Text => 6f + Mathf.Max(1, Mathf.CeilToInt(TextW(_wdSmall, r.Text) / 212f)) * 14f,
-        Rk.Slider => 30f,
+        RowKind.Head => WdRow,
+        RowKind.Text => 6f + Mathf.Max(1, Mathf.CeilToInt(TextW(_wdSmall, r.Text) / 212f)) * 14f,
+        RowKind.Slider => 30f,
         _ => 30f,
     };
 
