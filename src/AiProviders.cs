@@ -189,9 +189,8 @@ namespace HostToolkit
 
         internal static string KeyOf(AiProvider p)
         {
-            AiProvCfg c = Ai.Prov(p.Id);
             // A null key becomes "", and surrounding whitespace is removed before the key is sent.
-            return (c.Key ?? "").Trim();
+            return (Ai.Prov(p.Id).Key ?? "").Trim();
         }
     }
 }

@@ -261,7 +261,7 @@ namespace HostToolkit
                     foreach (var pr in s.spawnObjects)
                     {
                         // The Unity bool check also rejects destroyed prefabs.
-                        var go = pr?.Prefab as GameObject;
+                        var go = pr?.Prefab;
                         var ep = go ? go.GetComponent<EnemyParent>() : null;
                         if (ep == null) continue;
                         var v = Enemy(ep);

@@ -504,7 +504,7 @@ namespace HostToolkit
             Card = p.Card; CardHi = p.Row; Btn = p.Btn;
             // Light themes darken on hover and press, and dark themes lighten: 8% and 16% toward
             // black or white.
-            var hoverMix = (Color) (p.Light ? Color.black : Color.white);
+            var hoverMix = p.Light ? Color.black : Color.white;
             BtnHover = Mix(p.Btn, hoverMix, 0.08f);
             BtnDown = Mix(p.Btn, hoverMix, 0.16f);
             Accent = p.Accent; AccentHover = Mix(p.Accent, Color.white, 0.15f); Pick = p.Pick;

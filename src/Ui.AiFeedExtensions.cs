@@ -217,7 +217,7 @@ namespace HostToolkit
         {
             var info = Ext.Find(m.Guid);
             bool inst = info != null;
-            var plugin = inst ? info.Instance as BepInEx.BaseUnityPlugin : null;
+            var plugin = inst ? info.Instance : null;
             string cur = inst ? info.Metadata.Version.ToString() : "";
             // A null Guid is keyed as the empty string, the same key the toggle below writes.
             bool open; bool isOpen = _extOpen.TryGetValue(m.Guid ?? "", out open) && open;
@@ -450,8 +450,7 @@ namespace HostToolkit
                 // Only AcceptableValueList<T> counts. For a non-string T the cast below gives
                 // null, so the list is refused.
                 if (!t.IsGenericType || t.GetGenericTypeDefinition() != typeof(BepInEx.Configuration.AcceptableValueList<>)) return false;
-                var prop = t.GetProperty("AcceptableValues");
-                var arr = prop.GetValue(av, null) as string[];
+                var arr = t.GetProperty("AcceptableValues").GetValue(av, null) as string[];
                 if (arr == null) return false;
                 list = arr; return true;
             }
@@ -515,7 +514,7 @@ namespace HostToolkit
             for (int i = 0; i < items.Count; i++) { n[i] = Names.ItemOf(items[i]); if (items[i].name == current) ix = i; }
             // The item's name is returned, not the index, so the stored value doesn't shift when
             // the list order changes.
-            int j = Theme.Chips(ix, n, ContentW - 30f); return items[j].name;
+            return items[Theme.Chips(ix, n, ContentW - 30f)].name;
         }
     }
 }

@@ -113,7 +113,7 @@ internal static partial class Ui
                 // Rounded to whole degrees. The slider's default is the game's own FOV, not a
                 // fixed number.
                 Fov.Value.Value = Mathf.Round(SliderRow(L.T("视野"), Fov.Value.Value, 30f, 120f, "{0:0}°", def));
-                GUILayout.Label(L.F("游戏原版默认 {0}°，点「默认」会回到这个值", (int)Mathf.RoundToInt(def)), Theme.Small);
+                GUILayout.Label(L.F("游戏原版默认 {0}°，点「默认」会回到这个值", Mathf.RoundToInt(def)), Theme.Small);
                 CardEnd();
             }),
             (Ui.SrW, delegate
