@@ -160,8 +160,8 @@ namespace HostToolkit
         public static void Global(int bit, bool on)
         {
             // Bits 1 and 2 also switch the local Self state before syncing. Other bits only sync.
-            if (bit == 1) Self.ZeroG = on;
-            else if (bit == 2) Self.InfEnergy = on;
+            if (bit == Sync.ZeroG) Self.ZeroG = on;
+            else if (bit == Sync.InfEnergy) Self.InfEnergy = on;
             if (Local) Sync.SetFlag(bit, on);
             else Send("g", bit, on);
         }
@@ -680,7 +680,7 @@ namespace HostToolkit
         {
             if (!PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient) return;
             // Event 149 tells every other client the sid and op. Only the master client sends it.
-            PhotonNetwork.RaiseEvent(149, new object[] { sid ?? "", op ?? "" },
+            PhotonNetwork.RaiseEvent(Net.EvLog, new object[] { sid ?? "", op ?? "" },
                 new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
         }
 

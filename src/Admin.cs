@@ -72,8 +72,8 @@ namespace HostToolkit
         /// </summary>
         public static int IndexOf(HashSet<string> set)
         {
-            for (int i = 0; i < 12; i++)
-                if (i != 7 && SetAt(i) == set) return i;
+            for (int i = 0; i < Sync.SetCount; i++)
+                if (i != Sync.ScreamerSet && SetAt(i) == set) return i;
             return -1;
         }
 
@@ -257,8 +257,7 @@ namespace HostToolkit
             var t = TruckPos();
             // 120 m below the truck, or below the local player, or below the world origin when
             // neither exists.
-            var p = (t ?? (Me ? Me.transform.position : UnityEngine.Vector3.zero)) + UnityEngine.Vector3.down * 120f;
-            return p;
+            return (t ?? (Me ? Me.transform.position : UnityEngine.Vector3.zero)) + UnityEngine.Vector3.down * 120f;
         }
 
         // 必须走 PhysGrabObject.Teleport，只改 transform.position 刚体不跟，碰一下就弹回来
@@ -541,7 +540,7 @@ namespace HostToolkit
         /// <summary>
         /// Reads the synced state, while HasScreamerSid reads this host's own list.
         /// </summary>
-        public static bool HasScreamer(PlayerAvatar a) => Sync.Has(7, Net.SidOf(a));
+        public static bool HasScreamer(PlayerAvatar a) => Sync.Has(Sync.ScreamerSet, Net.SidOf(a));
         public static bool HasScreamerSid(string sid) => _screamers.Any(s => s.Target == sid && s.DestroyAt < 0);
         public static IEnumerable<string> ScreamerSids() => _screamers.Where(s => s.DestroyAt < 0).Select(s => s.Target).Distinct();
 

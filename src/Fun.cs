@@ -78,7 +78,7 @@ namespace HostToolkit
             OnPush = cfg.Bind("7.娱乐", "启用神罗天征", false, "");
             OnRepel = cfg.Bind("7.娱乐", "启用无下限", false, "");
             OnVoid = cfg.Bind("7.娱乐", "启用无量空处", false, "");
-            GunKind = cfg.Bind("7.娱乐", "附身的远程武器", 0, new ConfigDescription("Fire.Names 里的编号", new AcceptableValueRange<int>(0, 9)));
+            GunKind = cfg.Bind("7.娱乐", "附身的远程武器", 0, new ConfigDescription("Fire.Names 里的编号", new AcceptableValueRange<int>(0, GunMax)));
             MeleeName = cfg.Bind("7.娱乐", "附身的近战武器", "", "道具名，空 = 第一把");
             ThrowName = cfg.Bind("7.娱乐", "附身的投掷物", "", "道具名，空 = 第一个");
             RepelR = cfg.Bind("7.娱乐", "无下限半径", 3f, new ConfigDescription("米", new AcceptableValueRange<float>(1f, 10f)));
@@ -308,7 +308,7 @@ namespace HostToolkit
             // The clamp repeats the config range, so a value edited outside it still stays within
             // 5 to 100m.
             float maxD = Mathf.Clamp(DrillR.Value, 5f, 100f);
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int mask = SemiFunc.LayerMaskGetVisionObstruct();
             Vector3 hitPt;
             if (Physics.Raycast(ray.origin, ray.direction, out var h, maxD, mask, QueryTriggerInteraction.Ignore))
                 hitPt = h.point + h.normal * 0.5f;
@@ -714,7 +714,7 @@ namespace HostToolkit
         // 视线射线命中的最近静态点（墙/地面）；没命中就退回固定射程。
         private static Vector3 AimPoint(FunState s, float maxDist, Vector3 from)
         {
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int mask = SemiFunc.LayerMaskGetVisionObstruct();
             float hitDist = maxDist;
             if (Physics.Raycast(from, s.AimD, out var hit, maxDist, mask, QueryTriggerInteraction.Ignore))
                 hitDist = hit.distance;
@@ -1198,7 +1198,7 @@ namespace HostToolkit
                 s.NextHoldFire = Time.time + 0.3f;
                 ThrowLaunch(s, av, aim, center);
             }
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Default", "PhysGrabObject", "Player", "Enemy");
+            int mask = SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Default", "PhysGrabObject", "Player", "Enemy");
             foreach (var b in s.Throw)
             {
                 if (!b.Pgo || b.Phase != 1) continue;

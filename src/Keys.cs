@@ -39,8 +39,8 @@ namespace HostToolkit
             Add(cfg, "Ghost", "幽灵", "自身", () => Self.Ghost, v => Self.Ghost = v, SelfCan, KeyCode.N);
             Add(cfg, "MoveCustom", "启用自定义速度", "自身", () => Self.MoveCustom, v => Self.MoveCustom = v, SelfCan);
             // —— 世界 ——
-            Add(cfg, "ZeroG", "全局零重力", "世界", () => Sync.Get(1), v => Act.Global(1, v), SelfCan);
-            Add(cfg, "InfEnergy", "全局无限能量", "世界", () => Sync.Get(2), v => Act.Global(2, v), SelfCan);
+            Add(cfg, "ZeroG", "全局零重力", "世界", () => Sync.Get(Sync.ZeroG), v => Act.Global(Sync.ZeroG, v), SelfCan);
+            Add(cfg, "InfEnergy", "全局无限能量", "世界", () => Sync.Get(Sync.InfEnergy), v => Act.Global(Sync.InfEnergy, v), SelfCan);
             Add(cfg, "NoRecoil", "无后座", "自身", () => Self.NoRecoil, v => Self.NoRecoil = v, SelfCan);
             Add(cfg, "NoShake", "无抖动", "自身", () => Self.NoShake, v => Self.NoShake = v, SelfCan);
             Add(cfg, "AutoFire", "连发", "自身", () => Self.AutoFire, v => Self.AutoFire = v, SelfCan);
@@ -54,8 +54,8 @@ namespace HostToolkit
             Add(cfg, "RoomLock", "锁定房间", "卡车与房间", () => Net.InRoom && !PhotonNetwork.CurrentRoom.IsOpen,
                 v => Act.RoomOpen(!v), () => Net.OwnerCanAct && Net.InRoom);
             // —— 贵重物品 ——
-            Add(cfg, "ValWeightless", "贵重物品无重量", "贵重物品", () => Admin.ValuablesWeightless, v => Act.Global(4, v), OwnerCan);
-            Add(cfg, "ValIndestructible", "贵重物品无敌", "贵重物品", () => Admin.ValuablesIndestructible, v => Act.Global(8, v), OwnerCan);
+            Add(cfg, "ValWeightless", "贵重物品无重量", "贵重物品", () => Admin.ValuablesWeightless, v => Act.Global(Sync.ValWeightless, v), OwnerCan);
+            Add(cfg, "ValIndestructible", "贵重物品无敌", "贵重物品", () => Admin.ValuablesIndestructible, v => Act.Global(Sync.ValIndestructible, v), OwnerCan);
             // —— 透视：唯一可绑定的就是总开关。各显示项在透视标签页里开关，开着就显示，无需也不能单独绑定 ——
             Add(cfg, "Esp", "总开关", "透视", () => Plugin.EspOn.Value, v => Plugin.EspOn.Value = v, AnyCan);
         }

@@ -69,8 +69,7 @@ namespace HostToolkit
                     {
                         if (SteamClient.IsValid)
                         {
-                            SteamId mine = SteamClient.SteamId;
-                            _mySid = mine.Value.ToString();
+                            _mySid = SteamClient.SteamId.Value.ToString();
                         }
                     }
                     catch { }
@@ -498,8 +497,7 @@ namespace HostToolkit
             if (!Multiplayer) { TruckLockedSp = on; return; }
             if (InRoom)
             {
-                Room room = PhotonNetwork.CurrentRoom;
-                room.SetCustomProperties(new Hashtable { { KTruck, on } });
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { KTruck, on } });
             }
         }
 
@@ -557,8 +555,7 @@ namespace HostToolkit
             Photon.Realtime.Player tp = PlayerBySid(sid);
             if (tp == null || !HasMod(tp)) { Ui.Toast(L.F("{0} 没装本模组，不能给权限", name)); return; }
             if (RoleOf(sid) < Role.CoOwner) GrantShared(sid, name, 0, 2);
-            Room room = PhotonNetwork.CurrentRoom;
-            room.SetCustomProperties(new Hashtable { { KHeir, sid } });
+            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { KHeir, sid } });
             SendCmd(tp, "toastf", new[] { "房主把房间转交给你：房主退出后你会接管主机和房主权限" });
             Ui.Toast(L.F("已把房间转交给 {0}：你退出后他会接管主机和房主权限", name));
             Plugin.Log.LogInfo("[HostToolkit] 转交房间给 " + name + " " + sid);
@@ -567,8 +564,7 @@ namespace HostToolkit
         public static void CancelTransfer()
         {
             if (!IsRoomOwner || !InRoom || string.IsNullOrEmpty(HeirSid)) return;
-            Room room = PhotonNetwork.CurrentRoom;
-            room.SetCustomProperties(new Hashtable { { KHeir, "" } });
+            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { KHeir, "" } });
             Ui.Toast(L.T("已取消转交，你退出时房间会解散"));
             Plugin.Log.LogInfo("[HostToolkit] 取消转交房间");
         }
@@ -610,8 +606,7 @@ namespace HostToolkit
             RoomGrants.Remove(sid);
             if (InRoom)
             {
-                Room room = PhotonNetwork.CurrentRoom;
-                room.SetCustomProperties(new Hashtable { { KBans, Store.EncodeBans(RoomBans.Values) } });
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { KBans, Store.EncodeBans(RoomBans.Values) } });
             }
             Photon.Realtime.Player p = PlayerBySid(sid);
             if (p != null) Kick(p);
@@ -676,8 +671,7 @@ namespace HostToolkit
         {
             if (InRoom && HeirSid == sid)
             {
-                Room room = PhotonNetwork.CurrentRoom;
-                room.SetCustomProperties(new Hashtable { { KHeir, "" } });
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { KHeir, "" } });
             }
         }
 
@@ -798,7 +792,7 @@ namespace HostToolkit
         /// </summary>
         public static void OnEvent(EventData ev)
         {
-            if (ev.Code == 148) { Act.OnEvent(ev); return; }
+            if (ev.Code == Act.EvReq) { Act.OnEvent(ev); return; }
             // 操作记录回传：[操作人 SID, 记录文本]，按本机看到的名字入账
             if (ev.Code == EvLog)
             {
@@ -811,8 +805,8 @@ namespace HostToolkit
                 else Watchdog.OnRemoteEvent(ev);   // 同号的看门狗同步 [key, flags, …]
                 return;
             }
-            if (ev.Code == 151) { Act.OnFunEvent(ev); return; }
-            if (ev.Code == 150) { Watchdog.OnRemoteEvent(ev); return; }
+            if (ev.Code == Act.EvFun) { Act.OnFunEvent(ev); return; }
+            if (ev.Code == Watchdog.EvInput) { Watchdog.OnRemoteEvent(ev); return; }
             if (ev.Code != EvCmd || !InRoom) return;
             Photon.Realtime.Player sender = PhotonNetwork.CurrentRoom.GetPlayer(ev.Sender);
             if (sender == null || !sender.IsMasterClient || RoleOf(SidOf(sender)) < Role.Shared) return;

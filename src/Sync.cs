@@ -26,7 +26,7 @@ namespace HostToolkit
         /// This set comes from Admin.ScreamerSids rather than SetAt, and decoding never writes it
         /// back into Admin.
         /// </summary>
-        private const int ScreamerSet = 7;
+        internal const int ScreamerSet = 7;
 
         /// <summary>
         /// These are bits combined in one int, so each value must be a distinct power of two.

@@ -53,10 +53,10 @@ internal static partial class Ui
                 UnityEngine.GUILayout.Label(L.T("附身的武器"), Theme.Small);
                 var zn = new string[10];
                 // Copies the first ten names, so Fire.Names must hold at least ten entries.
-                for (var gi = 0; gi <= 9; gi++) zn[gi] = Fire.Names[gi];
+                for (var gi = 0; gi <= Fun.GunMax; gi++) zn[gi] = Fire.Names[gi];
                 // An out-of-range stored value is clamped to 0..9 for the chips, and the chosen
                 // index is written back.
-                Fun.GunKind.Value = Theme.Chips(UnityEngine.Mathf.Clamp(Fun.GunKind.Value, 0, 9), L.TA(zn),
+                Fun.GunKind.Value = Theme.Chips(UnityEngine.Mathf.Clamp(Fun.GunKind.Value, 0, Fun.GunMax), L.TA(zn),
                     ContentW - 30f);
             }
             FunSwitch(L.T("近战武器附身"), L.T("左右各三把同一种近战武器，穿透一切；按一下派一把去准星处（最远 10 米）抡几下再回来，连按一把一把上，按住全部上"), Fun.OnMelee);

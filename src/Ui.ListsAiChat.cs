@@ -35,7 +35,7 @@ namespace HostToolkit
                     GUILayout.BeginVertical(Theme.Row);
                     HBegin();
                     // Level 2 shows the orange badge; every other level shows green.
-                    RoleBadge((Role)(g.Level == 2 ? Role.CoOwner : Role.Shared));
+                    RoleBadge(g.Level == 2 ? Role.CoOwner : Role.Shared);
                     GUILayout.Label(g.Name, Theme.Body, GUILayout.MinWidth(100f), GUILayout.ExpandWidth(false));
                     GUILayout.Label(Store.ExpiryText(g.Expiry), Theme.Body);
                     GUILayout.FlexibleSpace();
@@ -123,7 +123,7 @@ namespace HostToolkit
         {
             // Seven groups are walked, so GrpTabs, GrpSubs and GrpNames need at least seven
             // entries.
-            for (int gr = 0; gr < 7; gr++)
+            for (int gr = 0; gr < GrpCount; gr++)
                 for (int i = 0; i < GrpTabs[gr].Length; i++)
                 {
                     // A negative Sub matches any sub-page of the tab, so the first group in order
@@ -404,7 +404,7 @@ namespace HostToolkit
             bool inInput = GUI.GetNameOfFocusedControl() == "ai.input";
             // Enter is caught here, before the text field is drawn, so the field never sees the
             // key. Both Return and the second key code count as Enter.
-            bool enterDown = ev.type == EventType.KeyDown && (ev.keyCode == KeyCode.Return || (int)ev.keyCode == 271);
+            bool enterDown = ev.type == EventType.KeyDown && (ev.keyCode == KeyCode.Return || ev.keyCode == KeyCode.KeypadEnter);
             // 不判 compositionString 的话，中文 IME 候选窗上的确认键会把没拼完的半截当整句发出去
             if (enterDown && inInput && string.IsNullOrEmpty(Input.compositionString))
             {

@@ -39,7 +39,7 @@ namespace HostToolkit
             float ry = rail.y + 68f;
             // Seven fixed 80 px slots start 68 px below the rail top, so the save button lands 560
             // px lower. RailSaveButton hides itself when the rail is too short for it.
-            for (int g = 0; g < 7; g++)
+            for (int g = 0; g < GrpCount; g++)
             {
                 RailItem(new Rect(rail.x + ColGap - 4f, ry, rail.width - 16f, 76f), g);
                 ry += 80f;

@@ -178,7 +178,7 @@ namespace HostToolkit
         /// gives each page its own tab (3, 4, 5, 6, 7, 10).
         /// </summary>
         static readonly int[][] GrpTabs = {
-            new[] { -1 },
+            new[] { OverviewTab },
             new int[4], new[] { 1, 1, 1 }, new[] { 2, 2, 2, 2 }, new[] { 3, 4, 5, 6, 7, 10 }, new[] { 8 }, new[] { 9, 9, 9, 9 },
         };
         /// <summary>

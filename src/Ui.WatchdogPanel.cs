@@ -315,7 +315,7 @@ internal static partial class Ui
                 }
                 // The state is read while the rows are built, and the click toggles from that
                 // snapshot.
-                var scr = Sync.Has(7, sid);
+                var scr = Sync.Has(Sync.ScreamerSet, sid);
                 R(RowKind.Toggle, L.T("尖啸者锁定"), () => Act.Screamer(p, !scr), scr);
                 break;
             default:

@@ -484,7 +484,7 @@ namespace HostToolkit
         internal static WdCand Pick(List<WdCand> list, Ray ray)
         {
             float maxD = Range.Value;
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int mask = SemiFunc.LayerMaskGetVisionObstruct();
             float best = float.MaxValue;
             WdCand bestC = null;
             foreach (var c in list)
@@ -527,7 +527,7 @@ namespace HostToolkit
             Ray ray;
             if (uiBusy || Locked != null || ListOpen || !AimRay(out ray)) return;
             float maxD = Range.Value;
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int mask = SemiFunc.LayerMaskGetVisionObstruct();
             float best = float.MaxValue;
             foreach (var c in _cands)
             {
@@ -656,10 +656,10 @@ namespace HostToolkit
             // The three freeze flags share bit 1 on the wire; the host splits it back by target
             // kind in ApplyRemoteSync, so the bit values here must stay equal to FFreeze, FBlind,
             // FInv and FTame.
-            if (s.Freeze || s.PFreeze || s.VFreeze) f |= 1;
-            if (s.Blind) f |= 2;
-            if (s.Invincible) f |= 4;
-            if (s.Tame) f |= 8;
+            if (s.Freeze || s.PFreeze || s.VFreeze) f |= FFreeze;
+            if (s.Blind) f |= FBlind;
+            if (s.Invincible) f |= FInv;
+            if (s.Tame) f |= FTame;
             if (s.CtrlDir) f |= FCtrlDir;
             if (s.CtrlView) f |= FCtrlView;
             if (s.Psi) f |= FPsi;
@@ -891,13 +891,13 @@ namespace HostToolkit
             bool oldPsi = s.Psi;
             s.Remote = actor;
             s.RAt = Time.time;
-            bool fz = (flags & 1) != 0;
+            bool fz = (flags & FFreeze) != 0;
             s.Freeze = c.Kind == WdKind.Enemy && fz;
             s.PFreeze = (c.Kind == WdKind.Player || c.Kind == WdKind.Head) && fz;
             s.VFreeze = c.Kind == WdKind.Valuable && fz;
-            s.Blind = (flags & 2) != 0;
-            s.Invincible = (flags & 4) != 0;
-            s.Tame = (flags & 8) != 0;
+            s.Blind = (flags & FBlind) != 0;
+            s.Invincible = (flags & FInv) != 0;
+            s.Tame = (flags & FTame) != 0;
             s.CtrlDir = (flags & FCtrlDir) != 0;
             s.CtrlView = (flags & FCtrlView) != 0;
             s.Psi = (flags & FPsi) != 0;
@@ -1238,10 +1238,10 @@ namespace HostToolkit
             // A NavMesh point more than 1.5 m above or below the current height is ignored, so the
             // enemy does not snap onto another floor. The fallback ray then checks 0.8 m above
             // down to 2.2 m below.
-            if (NavMesh.SamplePosition(p, out h, 1.2f, -1) && Mathf.Abs(h.position.y - fallback) < 1.5f)
+            if (NavMesh.SamplePosition(p, out h, 1.2f, NavMesh.AllAreas) && Mathf.Abs(h.position.y - fallback) < 1.5f)
                 return h.position.y;
             RaycastHit hit;
-            if (Physics.Raycast(p + Vector3.up * 0.8f, Vector3.down, out hit, 3f, (int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(p + Vector3.up * 0.8f, Vector3.down, out hit, 3f, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore))
                 return hit.point.y;
             return fallback;
         }
@@ -1378,8 +1378,8 @@ namespace HostToolkit
                 s.PathGoal = goal;
                 var p = new NavMeshPath();
                 NavMeshHit a, b;
-                if (NavMesh.SamplePosition(body, out a, 3f, -1) && NavMesh.SamplePosition(goal, out b, 4f, -1)
-                    && NavMesh.CalculatePath(a.position, b.position, -1, p) && p.corners.Length > 0)
+                if (NavMesh.SamplePosition(body, out a, 3f, NavMesh.AllAreas) && NavMesh.SamplePosition(goal, out b, 4f, NavMesh.AllAreas)
+                    && NavMesh.CalculatePath(a.position, b.position, NavMesh.AllAreas, p) && p.corners.Length > 0)
                 {
                     s.Corners = p.corners;
                     // Corner 0 is the start point, so walking begins at corner 1 unless the path
@@ -1541,7 +1541,7 @@ namespace HostToolkit
             }
             float dist = s.PsiDist;
             goal = ray.origin + ray.direction * dist;
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int mask = SemiFunc.LayerMaskGetVisionObstruct();
             // Hits past the 32 slots of _psiHits are ignored. RaycastNonAlloc does not sort, so
             // the nearest hit is searched for below.
             int nHits = Physics.RaycastNonAlloc(ray, _psiHits, dist, mask, QueryTriggerInteraction.Ignore);
@@ -2138,7 +2138,7 @@ namespace HostToolkit
                 for (int i = 0; i < PunishIdx.Length; i++)
                     if (PunishOn(p, i))
                     { int idx = i; e.Chips.Add(Chip(L.T(PunishNames[i]), () => SetPunish(pp, idx, false))); }
-                if (Sync.Has(7, sid)) e.Chips.Add(Chip(L.T("尖啸者锁定"), () => Act.Screamer(pp, false)));
+                if (Sync.Has(Sync.ScreamerSet, sid)) e.Chips.Add(Chip(L.T("尖啸者锁定"), () => Act.Screamer(pp, false)));
                 if (e.Chips.Count > 0) list.Add(e);
             }
             _entCache = list;

@@ -26,7 +26,7 @@ internal static class World
     // Zero gravity for the local player and every grabbable object while flag 1 is on.
     private static void ZeroGTick(PlayerController pc)
     {
-        if (!Sync.Get(1)) return;
+        if (!Sync.Get(Sync.ZeroG)) return;
         if (pc) pc.AntiGravity(0.3f);
         if (Time.time >= _nextZg)
         {
@@ -97,7 +97,7 @@ internal static class World
     private static void OrbTick()
     {
         // Only while a level is running and in a multiplayer session.
-        if (!Sync.Get(1) || !SemiFunc.IsMultiplayer() || !Net.InRoom || !SemiFunc.RunIsLevel())
+        if (!Sync.Get(Sync.ZeroG) || !SemiFunc.IsMultiplayer() || !Net.InRoom || !SemiFunc.RunIsLevel())
         {
             if (_orbs.Count > 0) ClearOrbs();
             return;
@@ -181,7 +181,7 @@ internal static class World
 
     private static void EnergyTick()
     {
-        if (!Sync.Get(2) || Time.time < _nextEnergy) return;
+        if (!Sync.Get(Sync.InfEnergy) || Time.time < _nextEnergy) return;
         _nextEnergy = Time.time + 0.3f;
         if (Time.time > _batT) { _batT = Time.time + 2f; _bats = UnityEngine.Object.FindObjectsByType<ItemBattery>(FindObjectsSortMode.None).ToList(); }
         // Batteries below 95 are refilled to 100 every 0.3 s. The list is refreshed every 2 s.
