@@ -120,7 +120,7 @@ internal static partial class Ui
 
         GUILayout.EndArea();
         // 有控件接住了这次按下（按钮、开关、侧栏…）才响一声
-        if (click && e.type == EventType.Used && !_dragging && !_resizing) Fx2.Sound();
+        if (click && e.type == EventType.Used && !_dragging && !_resizing) UiFx.Sound();
         GUI.enabled = was;
         GUI.color = col;
     }

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace HostToolkit
 {
     /// <summary>给界面用的零碎效果：按键音合成一小段正弦衰减音。</summary>
-    internal static class Fx2
+    internal static class UiFx
     {
         static AudioSource _src;
         static bool _triedAudio;
