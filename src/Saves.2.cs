@@ -250,7 +250,6 @@ namespace HostToolkit
                 Plugin.Log.LogError("[HostToolkit] 读取存档失败: " + e);
                 return Localizer.Format("读取失败：{0}", e.Message);
             }
-            ResumeAuto();
             Level lv;
             // loadLevel 1 picks the first live shop level, 2 the lobby, and anything else a random
             // live level. The `l => l` test drops destroyed entries.
@@ -343,12 +342,13 @@ namespace HostToolkit
                 // The folder may be gone when only an outside backup path remains.
                 Directory.CreateDirectory(dir);
                 var main = MainPath(name);
+                // Copying to a temp file first leaves the main file untouched if the copy fails, and
+                // reads the chosen backup (it may be the pre-restore copy) before it is overwritten.
+                var tmp = main + ".tmp";
+                File.Copy(backupPath, tmp, true);
                 // Only one pre-restore copy exists, and each restore overwrites it.
                 if (File.Exists(main))
                     File.Copy(main, dir + "/" + name + "_PRERESTORE.es3", true);
-                // Copying to a temp file first leaves the main file untouched if the copy fails.
-                var tmp = main + ".tmp";
-                File.Copy(backupPath, tmp, true);
                 // File.Move in .NET Standard 2.1 cannot overwrite, so the old main file is deleted
                 // first.
                 if (File.Exists(main)) File.Delete(main);
@@ -436,7 +436,6 @@ namespace HostToolkit
                 _retryAt = Time.unscaledTime;
                 rm.ResetProgress();
                 sm.LoadGame(file);
-                ResumeAuto();
                 var err = LevelLookup.Go(lv);
                 MarkDirty();
                 // Returning false here lets the original ChangeLevel run, after the save has

@@ -457,13 +457,15 @@ namespace HostToolkit
                 var dir = Root + "/" + name;
                 Directory.CreateDirectory(dir);
                 var main = MainPath(name);
+                // Copying to .tmp first means a failed copy leaves the main file untouched, and the
+                // chosen backup (it may be the _PRERESTORE copy itself) is read before that copy is
+                // written over.
+                var tmp = main + ".tmp";
+                File.Copy(backupPath, tmp, true);
                 // Each restore overwrites the one _PRERESTORE copy, so only the state just before
                 // the latest restore can be recovered.
                 var pre = dir + "/" + name + "_PRERESTORE.es3"; // 只留“刚刚”那一份，原档会被覆盖
                 if (File.Exists(main)) File.Copy(main, pre, true);
-                // Copying to .tmp first means a failed copy leaves the main file untouched.
-                var tmp = main + ".tmp";
-                File.Copy(backupPath, tmp, true);
                 if (File.Exists(main)) File.Delete(main);
                 File.Move(tmp, main);
             }

@@ -85,6 +85,8 @@ public class SavesTests : PluginTest
         Click("恢复备份"); Assert.True(Gui.ClickAfter("2025-01-03")); Engine.Frames(2); Click("确认恢复"); Seconds(1f);
         Assert.Equal(before, File.ReadAllBytes(Path.Combine(Dir(), "SAVE_WORLD_PRERESTORE.es3")));
         Assert.Equal(("Old 20250103", 77, "Level - Shop"), (Sm.teamName, SemiFunc.StatGetRunCurrency(), Rm.levelCurrent.name));
+        Click("恢复备份"); Assert.True(Gui.ClickAfter("还原前的存档")); Engine.Frames(2); Click("确认恢复"); Seconds(1f);
+        Assert.Equal(before, File.ReadAllBytes(Main()));
     }
 
     [Fact]
